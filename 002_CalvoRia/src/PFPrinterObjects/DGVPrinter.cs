@@ -128,7 +128,7 @@ namespace PFPrinterObjects
             using (StringFormat sub = new StringFormat(SubTitleFormatFlags) { Alignment = StringAlignment.Center })
             using (StringFormat right = new StringFormat { Alignment = StringAlignment.Far })
             {
-                float numH = PageNumbers ? font.GetHeight(g) : 0;
+                float numH = PageNumbers ? TextHeight(g, "Page", font, m.Width, right) : 0;
                 float titleH = TextHeight(g, Title, titleFont, m.Width, centre);
                 float subH = TextHeight(g, SubTitle, subFont, m.Width, sub);
                 float footH = TextHeight(g, Footer, font, m.Width, centre);
@@ -137,7 +137,8 @@ namespace PFPrinterObjects
                 if (_pages == null)
                     Paginate(g, m, m.Height - top - bottom);
 
-                ImbeddedImageList.DrawImbeddedImage(g, e.PageBounds.Width, e.PageBounds.Height, e.PageSettings.Margins);
+                Rectangle b = e.PageBounds;
+                ImbeddedImageList.DrawImbeddedImage(g, b.Width, b.Height, new Margins(m.Left, b.Right - m.Right, m.Top, b.Bottom - m.Bottom));
                 string number = ShowTotalPageNumber ? string.Format("Page {0} of {1}", _page + 1, _pages.Count)
                                                     : string.Format("Page {0}", _page + 1);
                 float y = m.Top;
