@@ -144,7 +144,7 @@ namespace CalvoRia.BC
 
             Array.Copy(sigSub, sigSub.Length - v.Length, v, 0, v.Length);
 
-            list.Add(new EmbeddedSignature(isCritical, v));
+            list.Add(new EmbeddedSignature(isCritical, false, v));
         }
 
         /// <param name="isCritical">True if the packet is critical.</param>
@@ -260,7 +260,7 @@ namespace CalvoRia.BC
         public const byte CLASS_SENSITIVE = 0x40;
 
         public RevocationKey(bool isCritical, byte[] data)
-            : base(SignatureSubpacketTag.RevocationKey, isCritical, data)
+            : base(SignatureSubpacketTag.RevocationKey, isCritical, false, data)
         {
         }
 
@@ -269,7 +269,7 @@ namespace CalvoRia.BC
             byte signatureClass,
             byte keyAlgorithm,
             byte[] fingerprint)
-            : base(SignatureSubpacketTag.RevocationKey, isCritical, CreateData(signatureClass, keyAlgorithm, fingerprint))
+            : base(SignatureSubpacketTag.RevocationKey, isCritical, false, CreateData(signatureClass, keyAlgorithm, fingerprint))
         {
         }
 
@@ -320,12 +320,12 @@ namespace CalvoRia.BC
         public const byte REASON_USER_NO_LONGER_USED = 32;
 
         public RevocationReason(bool isCritical, byte[] data)
-            : base(SignatureSubpacketTag.RevocationReason, isCritical, data)
+            : base(SignatureSubpacketTag.RevocationReason, isCritical, false, data)
         {
         }
 
         public RevocationReason(bool isCritical, byte reason, string description)
-            : base(SignatureSubpacketTag.RevocationReason, isCritical, CreateData(reason, description))
+            : base(SignatureSubpacketTag.RevocationReason, isCritical, false, CreateData(reason, description))
         {
         }
 

@@ -3980,7 +3980,7 @@ namespace CalvoRia.Pgp
                  // This private part only fills the slot required to build a ring around the
                  // certificate's RSA public key. Only the public ring is returned.
                  RsaPrivateCrtKeyParameters rsaPrivateCrtKeyParameters = new RsaPrivateCrtKeyParameters(new Org.BouncyCastle.Math.BigInteger("1"), new Org.BouncyCastle.Math.BigInteger("1"), new Org.BouncyCastle.Math.BigInteger("1"), new Org.BouncyCastle.Math.BigInteger("2"), new Org.BouncyCastle.Math.BigInteger("3"), new Org.BouncyCastle.Math.BigInteger("1"), new Org.BouncyCastle.Math.BigInteger("1"), new Org.BouncyCastle.Math.BigInteger("1"));
-                 PgpKeyPair elgamalKeyPair = new PgpKeyPair(pubKey, new PgpPrivateKey(rsaPrivateCrtKeyParameters, pubKey.KeyId));
+                 PgpKeyPair elgamalKeyPair = new PgpKeyPair(pubKey, new PgpPrivateKey(pubKey.KeyId, pubKey.PublicKeyPacket, rsaPrivateCrtKeyParameters));
 
                  PgpSignatureSubpacketGenerator signhashgen = new PgpSignatureSubpacketGenerator();
 

@@ -714,26 +714,26 @@ namespace CalvoRia.Pgp
 
 
         /// <summary>
-        /// The message is raised only when the mz handler has subscribers, so logging costs nothing
+        /// The message is raised only when the LogMessageEvent handler has subscribers, so logging costs nothing
         /// when no one listens.
         /// </summary>
         private void Debug(String message)
         {
-            if (mz != null)
+            if (LogMessageEvent != null)
             {
                 var args = new CalvoRia.Pgp.Logging.LogEventArgs(message);
-                mz(this, args);
+                LogMessageEvent(this, args);
             }
         }
 
         private void Debug(String message, String param)
         {
-            if (mz != null)
+            if (LogMessageEvent != null)
             {
                 // The message is a format string, so literal braces in it must be doubled or
                 // String.Format throws.
                 var args = new CalvoRia.Pgp.Logging.LogEventArgs(String.Format(message, param));
-                mz(this, args);
+                LogMessageEvent(this, args);
             }
         }
     }

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using C1.C1Zip;
 
 using Org.BouncyCastle.Bcpg;
 using Org.BouncyCastle.Bcpg.OpenPgp;

@@ -8,14 +8,8 @@ namespace CalvoRia.Pgp
     using Org.BouncyCastle.Bcpg.OpenPgp;
     using Org.BouncyCastle.Utilities.IO;
 
-    [Serializable]
-    public class PGPLib
+    public partial class PGPLib
     {
-        /// <summary>
-        /// Literal-data file name used when the caller supplies none.
-        /// </summary>
-        public const string CONSOLE = "_CONSOLE";
-        private HashAlgorithm hash;
 
         public void SignAndEncryptFilePBE(string inputFileName, string privateKeyFileName, string privateKeyPassword, string publicKeyFileName, string additionalDecryptionPassword, string outputFileName, bool armor, bool withIntegrityCheck)
         {
@@ -457,7 +451,7 @@ namespace CalvoRia.Pgp
 
         public void SignFile(string fileName, Stream privateKeyStream, string privateKeyPassword, Stream outStream, bool asciiArmor)
         {
-            PgpSecretKey key = this.ReadSigningSecretKey(privateKeyStream, privateKeyPassword);
+            PgpSecretKey key = ReadSigningSecretKey(privateKeyStream, privateKeyPassword);
             // This checks for a version 3 key, as SignStream does, but routes here to the
             // file-based V3 overload, which opens the file itself.
             if ((key.PublicKey != null) && (key.PublicKey.Version == 3))
@@ -486,7 +480,7 @@ namespace CalvoRia.Pgp
             {
                 internalFileName = "_CONSOLE";
             }
-            PgpSecretKey key = this.ReadSigningSecretKey(privateKeyStream, privateKeyPassword);
+            PgpSecretKey key = ReadSigningSecretKey(privateKeyStream, privateKeyPassword);
             // Version 3 keys take the V3 path, which re-reads the key from its encoded bytes.
             // Nothing below this branch runs for them.
             if ((key.PublicKey != null) && (key.PublicKey.Version == 3))
@@ -507,7 +501,7 @@ namespace CalvoRia.Pgp
                 PgpPrivateKey key2 = CalvoRia.BC.BaseLib.ExtractPrivateKey(key, privateKeyPassword);
                 // The digest comes from the hash field's ToString() parsed back, so the field must
                 // be set before any non-V3 signing or this line throws NullReferenceException.
-                PgpSignatureGenerator generator = new PgpSignatureGenerator(key.PublicKey.Algorithm, this.ParseHashAlgorithm(this.hash.ToString()));
+                PgpSignatureGenerator generator = new PgpSignatureGenerator(key.PublicKey.Algorithm, ParseHashAlgorithm(this.hash.ToString()));
                 // Signature type 0 is a binary-document signature, so the digest covers the raw
                 // bytes exactly as read, with no line-ending normalisation.
                 generator.InitSign(0, key2);

@@ -5,6 +5,7 @@ namespace CalvoRia.Pgp
     using Org.BouncyCastle.Security;
     using System;
     using System.IO;
+    using CalvoRia.Pgp.Exceptions;
 
     /// <summary>
     ///   Implements basic PGP actions like Encryption, Decryption, Signing and Verification

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
-using C1.C1Zip;
 using Org.BouncyCastle.Bcpg;
 using Org.BouncyCastle.Bcpg.OpenPgp;
 using Org.BouncyCastle.Security.Certificates;
@@ -10,7 +9,6 @@ using Org.BouncyCastle.Utilities;
 using Org.BouncyCastle.Security;
 using CalvoRia.Pgp.Exceptions;
 using CalvoRia.BC;
-using CalvoRia.Pgp.Streams;
 using CalvoRia.Pgp.Logging;
 using CalvoRia.Util;
 using Org.BouncyCastle.X509;
@@ -25,7 +23,7 @@ namespace CalvoRia.Pgp
     /// </summary>
     /// <seealso cref="KeyStore"/>
     [Serializable]
-    public class PGPLib
+    public partial class PGPLib
     {
         /// <summary>
         /// Gets the version info. This information is added to the Ascii armored output file

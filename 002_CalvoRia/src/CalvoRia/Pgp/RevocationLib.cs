@@ -4,6 +4,7 @@ using System.IO;
 using Org.BouncyCastle.Bcpg;
 using Org.BouncyCastle.Bcpg.OpenPgp;
 using IssuerKeyId = Org.BouncyCastle.Bcpg.Sig.IssuerKeyId;
+using RevocationKey = CalvoRia.BC.RevocationKey;
 
 using CalvoRia.BC;
 using CalvoRia.Pgp.Exceptions;
@@ -752,7 +753,7 @@ namespace CalvoRia.Pgp
                             // sometimes the issuer tag is not present - defer to later tests
                             if (subpacket != null)
                             {
-                                IssuerKeyId revokerKey = new IssuerKeyId(subpacket.IsCritical(), subpacket.GetData());
+                                IssuerKeyId revokerKey = new IssuerKeyId(subpacket.IsCritical(), false, subpacket.GetData());
 
                                 // Two conditions must hold: the issuer must be the ring's master
                                 // key, and the signature must verify as that master key signing
@@ -772,7 +773,7 @@ namespace CalvoRia.Pgp
                             // sometimes the issuer tag is not present - defer to later tests
                             if (subpacket != null)
                             {
-                                IssuerKeyId revokerKey = new IssuerKeyId(subpacket.IsCritical(), subpacket.GetData());
+                                IssuerKeyId revokerKey = new IssuerKeyId(subpacket.IsCritical(), false, subpacket.GetData());
 
                                 if (revokerKey.KeyId == pubRing.GetPublicKey().KeyId
                                     && VerifyRevocationSignature(certificateSignature, pubRing.GetPublicKey()))
@@ -854,7 +855,7 @@ namespace CalvoRia.Pgp
                             // sometimes the issuer tag is not present - defer to later tests
                             if (subpacket != null)
                             {
-                                IssuerKeyId revokerKey = new IssuerKeyId(subpacket.IsCritical(), subpacket.GetData());
+                                IssuerKeyId revokerKey = new IssuerKeyId(subpacket.IsCritical(), false, subpacket.GetData());
 
                                 // ContainsKey guards the lookup so an issuer id from the
                                 // certificate that the store does not hold is skipped rather than
@@ -880,7 +881,7 @@ namespace CalvoRia.Pgp
                             // sometimes the issuer tag is not present - defer to later tests
                             if (subpacket != null)
                             {
-                                IssuerKeyId revokerKey = new IssuerKeyId(subpacket.IsCritical(), subpacket.GetData());
+                                IssuerKeyId revokerKey = new IssuerKeyId(subpacket.IsCritical(), false, subpacket.GetData());
 
                                 if (keyStore.ContainsKey(revokerKey.KeyId))
                                 {
