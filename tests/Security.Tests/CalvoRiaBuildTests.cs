@@ -7,13 +7,14 @@ namespace Security.Tests
     public class CalvoRiaBuildTests
     {
         [Fact]
-        public void KeyStoreRsaKey_EncryptsAndDecryptsAFileToTheSameBytes()
+        public void KeyStoreRsaKey_EncryptsAndDecryptsAFileToTheSameBytesAfterReopening()
         {
             string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
             Directory.CreateDirectory(dir);
             try
             {
-                KeyStore store = new KeyStore(Path.Combine(dir, "test.keystore"), "store secret");
+                string storeFile = Path.Combine(dir, "test.keystore");
+                KeyStore store = new KeyStore(storeFile, "store secret");
                 store.GenerateRsaKeyPair(1024, "tester <tester@example.com>", "key secret");
                 byte[] data = new byte[3000];
                 new System.Random(7).NextBytes(data);
@@ -22,7 +23,7 @@ namespace Security.Tests
 
                 PGPLib pgp = new PGPLib();
                 pgp.EncryptFile(plain, store, "tester <tester@example.com>", encrypted, true, true);
-                pgp.DecryptFile(encrypted, store, "key secret", decrypted);
+                pgp.DecryptFile(encrypted, new KeyStore(storeFile, "store secret"), "key secret", decrypted);
 
                 Assert.NotEqual(data, File.ReadAllBytes(encrypted));
                 Assert.Equal(data, File.ReadAllBytes(decrypted));
