@@ -1,7 +1,10 @@
 namespace CalvoRia.Pgp
 {
-    /// <summary>Hash algorithms; names as PGPLib.ParseHashAlgorithm reads them, values the OpenPGP tags.</summary>
-    public enum HashAlgorithm { MD5 = 1, SHA1 = 2, RIPEMD160 = 3, MD2 = 5, SHA256 = 8, SHA384 = 9, SHA512 = 10, SHA224 = 11 }
+    /// <summary>
+    /// Hash algorithms, by name as PGPLib.ParseHashAlgorithm reads them (it gives the OpenPGP tag).
+    /// SHA256 comes first: PGPLib's hash field starts at 0, the default hash.
+    /// </summary>
+    public enum HashAlgorithm { SHA256, SHA384, SHA512, SHA224, SHA1, MD5, RIPEMD160, MD2 }
 
     /// <summary>Symmetric ciphers; names as PGPLib.ParseSymmetricAlgorithm reads them, values the OpenPGP tags.</summary>
     public enum CypherAlgorithm { IDEA = 1, TRIPLE_DES = 2, CAST5 = 3, BLOWFISH = 4, SAFER = 5, DES = 6, AES_128 = 7, AES_192 = 8, AES_256 = 9, TWOFISH = 10 }
