@@ -63,14 +63,14 @@ namespace CalvoRia.Tar
         internal TarEntry(byte[] header)
         {
             int off = NAMELEN;
+            if (ReadNumber(header, off + MODELEN + UIDLEN + GIDLEN + SIZELEN + MODTIMELEN, CHKSUMLEN) != Checksum(header))
+                throw new IOException("Invalid tar header checksum.");
             _name = ReadString(header, 0, NAMELEN);
             off += MODELEN + UIDLEN + GIDLEN;
             _size = ReadNumber(header, off, SIZELEN);
             off += SIZELEN;
             _modTime = _epoch.AddSeconds(ReadNumber(header, off, MODTIMELEN));
             off += MODTIMELEN;
-            if (ReadNumber(header, off, CHKSUMLEN) != Checksum(header))
-                throw new IOException("Invalid tar header checksum.");
             off += CHKSUMLEN;
             _typeFlag = header[off];
             off += 1 + NAMELEN;
