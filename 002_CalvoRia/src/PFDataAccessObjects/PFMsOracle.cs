@@ -7,15 +7,10 @@ using System.Data.Common;
 using System.Data.SqlClient;
 using System.Xml.Serialization;
 using System.Xml.Schema;
-using PFCodeProject;
-using PFFileSupport;
-using PFBlockEncryptionManager;
 using PFDataAccessObjects;
 using PFCollectionsObjects;
-using PFDataObjects;
 using System.Data.OracleClient;
 
-using pfSupportCSLibrary;
 
 namespace PFDataAccessObjects
 {
