@@ -14,8 +14,12 @@ namespace PFDataAccessObjects
         public event ResultDelegate returnResult;
         public event ResultAsStringDelegate returnResultAsString;
         private System.Text.StringBuilder _msg = new System.Text.StringBuilder();
-        private OleDbConnection _conn = new OleDbConnection();
-        private OleDbCommand _cmd = new OleDbCommand();
+        // Connection and command are made on first use, so a PFOleDb can be made where no OLE DB
+        // provider is installed (Mono) and its work that needs no connection still runs.
+        private OleDbConnection _oleDbConn;
+        private OleDbCommand _oleDbCmd;
+        private OleDbConnection _conn { get { return _oleDbConn ?? (_oleDbConn = new OleDbConnection()); } }
+        private OleDbCommand _cmd { get { return _oleDbCmd ?? (_oleDbCmd = new OleDbCommand()); } }
         private CommandType _commandType = CommandType.Text;
         /// <summary>
         /// 300 is in seconds, and it is applied to every command this class builds.
