@@ -1650,11 +1650,12 @@ namespace CalvoRia.Pgp
                     }
                 }
 
-                // DeleteKeyPair also saves when AutoSave is on, so a save happens before the
-                // re-encrypted ring is added below.
-                DeleteKeyPair(secRing.GetSecretKey().KeyId);
+                // DeletePrivateKey also saves when AutoSave is on, so a save happens before the
+                // re-encrypted ring is added below. The public ring stays.
+                DeletePrivateKey(secRing.GetSecretKey().KeyId);
 
                 secCollection = PgpSecretKeyRingBundle.AddSecretKeyRing(secCollection, _tmp);
+                ((KeyPairInformation)keys[_tmp.GetPublicKey().KeyId]).PrivateRing = _tmp;
                 changed = true;
             }
 
@@ -1741,9 +1742,10 @@ namespace CalvoRia.Pgp
                 }
             }
 
-            DeleteKeyPair(secRing.GetSecretKey().KeyId);
+            DeletePrivateKey(secRing.GetSecretKey().KeyId);
 
             secCollection = PgpSecretKeyRingBundle.AddSecretKeyRing(secCollection, secRing);
+            ((KeyPairInformation)keys[secRing.GetPublicKey().KeyId]).PrivateRing = secRing;
 
             if (autoSave)
             {
