@@ -62,7 +62,7 @@ namespace Security.Tests
             string file = Path.Combine(_dir, "gen.keystore");
             KeyStore store = new KeyStore(file, "store secret");
             store.GenerateRsaKeyPair(1024, "rsa", "p1");
-            store.GenerateElgamalKeyPair(1024, "elg", "p2");
+            store.GenerateElgamalKeyPair(512, "elg", "p2");
             store.GenerateEccKeyPair(EcCurve.P256, "ecc", "p3");
 
             KeyStore reopened = new KeyStore(file, "store secret");
@@ -72,7 +72,7 @@ namespace Security.Tests
             Assert.Equal(KeyAlgorithm.EC, reopened.GetKey("ecc").AlgorithmType);
             Assert.True(reopened.GetKey("elg").CheckPassword("p2"));
             Assert.True(reopened.GetKey("ecc").HasPrivateKey);
-            Assert.ThrowsAny<Exception>(() => new KeyStore(file, "wrong"));
+            Assert.Throws<WrongPasswordException>(() => new KeyStore(file, "wrong"));
         }
 
         [Theory]
@@ -131,6 +131,12 @@ namespace Security.Tests
             Assert.Equal(new[] { CompressionAlgorithm.ZLIB, CompressionAlgorithm.ZIP }, key.PreferredCompressions);
             Assert.Equal(new[] { HashAlgorithm.SHA512, HashAlgorithm.SHA256 }, key.PreferredHashes);
             Assert.Equal(new[] { CypherAlgorithm.AES_256, CypherAlgorithm.CAST5 }, key.PreferredCyphers);
+
+            string pub = Path.Combine(_dir, "pub.asc"), otherPriv = Path.Combine(_dir, "other.asc");
+            key.ExportPublicKey(pub, true);
+            Assert.Equal(key.KeyId, new PGPKeyPair(pub, file).KeyId);
+            PGPKeyPair.GenerateEccKeyPair(EcCurve.P256, "other", "p").ExportPrivateKey(otherPriv, true);
+            Assert.Throws<WrongPrivateKeyException>(() => new PGPKeyPair(pub, otherPriv));
         }
 
         [Fact]

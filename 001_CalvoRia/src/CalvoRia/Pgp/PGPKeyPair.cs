@@ -92,7 +92,7 @@ namespace CalvoRia.Pgp
                     throw new WrongPrivateKeyException("The specified private key does not belong to the public key");
                 }
             }
-            catch (PgpException pgpEx)
+            catch (PgpException pgpEx) when (!(pgpEx is WrongPrivateKeyException))
             {
                 // Failures that are neither PGP nor I/O errors escape unwrapped. This includes a
                 // missing ring, which makes the key ID check dereference null, and
