@@ -142,10 +142,10 @@ namespace Security.Tests
         [Fact]
         public void DeletingKeyPairPublicAndPrivateKeys_RemovesWhatWasAsked()
         {
-            KeyStore store = _keys.NewStore();
-            Assert.True(store.DeletePrivateKey(User));
-            Assert.True(store.ContainsPublicKey(User) && !store.ContainsPrivateKey(User));
-            Assert.False(store.GetKey(User).HasPrivateKey);
+            KeyStore store = _keys.NewStore(), byId = _keys.NewStore();
+            Assert.True(store.DeletePrivateKey(User) && byId.DeletePrivateKey(_keys.Key.KeyId));
+            Assert.True(store.ContainsPublicKey(User) && !store.ContainsPrivateKey(User) && !byId.ContainsPrivateKey(User));
+            Assert.False(store.GetKey(User).HasPrivateKey || byId.GetKey(User).HasPrivateKey);
 
             store = _keys.NewStore();
             Assert.True(store.DeletePublicKey(_keys.Key.KeyId));

@@ -1655,7 +1655,7 @@ namespace CalvoRia.Pgp
                 DeletePrivateKey(secRing.GetSecretKey().KeyId);
 
                 secCollection = PgpSecretKeyRingBundle.AddSecretKeyRing(secCollection, _tmp);
-                ((KeyPairInformation)keys[_tmp.GetPublicKey().KeyId]).PrivateRing = _tmp;
+                On_LoadKeys();
                 changed = true;
             }
 
@@ -1745,7 +1745,7 @@ namespace CalvoRia.Pgp
             DeletePrivateKey(secRing.GetSecretKey().KeyId);
 
             secCollection = PgpSecretKeyRingBundle.AddSecretKeyRing(secCollection, secRing);
-            ((KeyPairInformation)keys[secRing.GetPublicKey().KeyId]).PrivateRing = secRing;
+            On_LoadKeys();
 
             if (autoSave)
             {
@@ -2058,6 +2058,7 @@ namespace CalvoRia.Pgp
              if (ring != null)
              {
                 secCollection = PgpSecretKeyRingBundle.RemoveSecretKeyRing(secCollection, ring);
+                On_RemoveSecretRing(ring);
                 deleted = true;
              }
 
