@@ -521,6 +521,7 @@ namespace CalvoRia.Pgp
                             signatureGenerator.Generate().Encode(compressedOut);
                         }
                     }
+                    compressedDataGenerator.Close();
 
                 } finally {
                     if (encryptedOut != null) {
