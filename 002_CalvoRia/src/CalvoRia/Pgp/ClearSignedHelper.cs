@@ -78,16 +78,13 @@ namespace CalvoRia.Pgp
                 signature = generator.Generate();
             }
 
-            // The armor escapes lines that start with a dash; a text without a final line break
-            // gets one, so that the signature armor starts on its own line.
+            // The armor escapes lines that start with a dash; the line break after the text
+            // belongs to the armor, so that the signature armor starts on its own line.
             ArmoredOutputStream armor = new ArmoredOutputStream(output);
             armor.BeginClearText(hash);
             armor.Write(text.GetBuffer(), 0, (int)text.Length);
-            if (text.Length == 0 || (text.GetBuffer()[text.Length - 1] != '\n' && text.GetBuffer()[text.Length - 1] != '\r'))
-            {
-                byte[] newLine = BaseLib.AsciiGetBytes(BaseLib.GetNewLine());
-                armor.Write(newLine, 0, newLine.Length);
-            }
+            byte[] newLine = BaseLib.AsciiGetBytes(BaseLib.GetNewLine());
+            armor.Write(newLine, 0, newLine.Length);
             armor.EndClearText();
             signature.Encode(new BcpgOutputStream(armor));
             BaseLib.CloseAsciiStream(armor);
@@ -139,7 +136,7 @@ namespace CalvoRia.Pgp
         /// <summary>
         /// Reads the (dash-unescaped) text up to the signature armor and writes it to output. The
         /// armor reader hands out the first dash of the signature header line before it leaves
-        /// clear text mode: that dash is not text.
+        /// clear text mode: that dash is not text, nor is the line break before it.
         /// </summary>
         private static byte[] ReadClearText(ArmoredInputStream input, Stream output)
         {
@@ -153,13 +150,16 @@ namespace CalvoRia.Pgp
             {
                 text.SetLength(text.Length - 1);
             }
+            if (text.Length > 0 && text.GetBuffer()[text.Length - 1] == '\n')
+            {
+                text.SetLength(text.Length - (text.Length > 1 && text.GetBuffer()[text.Length - 2] == '\r' ? 2 : 1));
+            }
             output.Write(text.GetBuffer(), 0, (int)text.Length);
             return text.ToArray();
         }
 
         /// <summary>
-        /// The signed form of the text: lines without trailing blanks, joined by CR LF; a final
-        /// line break belongs to the armor and is not signed.
+        /// The signed form of the text: lines without trailing blanks, each line break made CR LF.
         /// </summary>
         private static byte[] Canonical(byte[] text)
         {
@@ -183,7 +183,7 @@ namespace CalvoRia.Pgp
                     end++;
                 }
                 start = end + 1;
-                if (start < text.Length)
+                if (end < text.Length)
                 {
                     result.WriteByte((byte)'\r');
                     result.WriteByte((byte)'\n');

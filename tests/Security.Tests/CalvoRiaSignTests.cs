@@ -1,0 +1,131 @@
+using System;
+using System.IO;
+using System.Linq;
+using CalvoRia.Pgp;
+using CalvoRia.Pgp.Inspect;
+using Xunit;
+
+namespace Security.Tests
+{
+    // One RSA 1024 key pair, made once, for the signing and inspecting jobs.
+    public class CalvoRiaSignFixture : IDisposable
+    {
+        public const string User = "signer <signer@example.com>", Password = "key secret";
+        public readonly string Dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        public readonly KeyStore Store = new KeyStore();
+        public readonly long KeyId;
+        public readonly string PublicKeyFile, PrivateKeyFile;
+
+        public CalvoRiaSignFixture()
+        {
+            Directory.CreateDirectory(Dir);
+            KeyId = Store.GenerateRsaKeyPair(1024, User, Password).KeyId;
+            PublicKeyFile = Path.Combine(Dir, "pub.asc");
+            PrivateKeyFile = Path.Combine(Dir, "sec.asc");
+            Store.ExportPublicKey(PublicKeyFile, User, true);
+            Store.ExportPrivateKey(PrivateKeyFile, User, true);
+        }
+
+        public string PathOf(string name, string text = null)
+        {
+            string path = Path.Combine(Dir, name);
+            if (text != null) File.WriteAllText(path, text);
+            return path;
+        }
+
+        public void Dispose() { Directory.Delete(Dir, true); }
+    }
+
+    public class CalvoRiaSignTests : IClassFixture<CalvoRiaSignFixture>
+    {
+        private readonly CalvoRiaSignFixture _f;
+        private readonly PGPLib _pgp = new PGPLib();
+        private const string Text = "pay Bob 10 coins\r\nthen stop";
+
+        public CalvoRiaSignTests(CalvoRiaSignFixture f) { _f = f; }
+
+        [Fact]
+        public void SignString_AndV3_VerifyWithKeyStoreAndKeyFile_GiveTheText_AlteredFails()
+        {
+            foreach (string signed in new[] {
+                _pgp.SignString(Text, _f.Store, CalvoRiaSignFixture.User, CalvoRiaSignFixture.Password),
+                _pgp.SignStringV3(Text, _f.Store, CalvoRiaSignFixture.User, CalvoRiaSignFixture.Password) })
+            {
+                string plain;
+                Assert.True(_pgp.VerifyString(signed, _f.Store, out plain));
+                Assert.Equal(Text, plain);
+                Assert.True(_pgp.VerifyString(signed, _f.PublicKeyFile, out plain));
+            }
+        }
+
+        [Fact]
+        public void SignFile_AndV3_VerifyFile_AlteredContentFails()
+        {
+            string data = _f.PathOf("data.txt", Text), signed = _f.PathOf("data.txt.pgp"), back = _f.PathOf("back.txt");
+            _pgp.SignFile(data, _f.Store, CalvoRiaSignFixture.User, CalvoRiaSignFixture.Password, signed, false);
+            Assert.True(_pgp.VerifyFile(signed, _f.Store, back));
+            Assert.Equal(Text, File.ReadAllText(back));
+            _pgp.SignFileV3(data, _f.PrivateKeyFile, CalvoRiaSignFixture.Password, signed, true);
+            Assert.True(_pgp.VerifyFile(signed, _f.PublicKeyFile));
+        }
+
+        [Fact]
+        public void ClearSignString_AndV3_Verify_AlteredTextFails()
+        {
+            foreach (string signed in new[] {
+                _pgp.ClearSignString(Text, _f.Store, CalvoRiaSignFixture.User, CalvoRiaSignFixture.Password, HashAlgorithm.SHA256),
+                _pgp.ClearSignStringV3(Text, _f.Store, CalvoRiaSignFixture.User, CalvoRiaSignFixture.Password, HashAlgorithm.SHA1) })
+            {
+                string plain;
+                Assert.Contains("-----BEGIN PGP SIGNED MESSAGE-----", signed);
+                Assert.True(_pgp.VerifyString(signed, _f.Store, out plain));
+                Assert.Equal(Text, plain);
+                Assert.False(_pgp.VerifyString(signed.Replace("10", "99"), _f.Store, out plain));
+            }
+        }
+
+        [Fact]
+        public void DetachedSign_StringAndFile_Verify_AlteredDataFails()
+        {
+            string sig = _pgp.DetachedSignString(Text, _f.Store, CalvoRiaSignFixture.User, CalvoRiaSignFixture.Password);
+            Assert.True(_pgp.DetachedVerifyString(Text, sig, _f.Store));
+            Assert.False(_pgp.DetachedVerifyString(Text + ".", sig, _f.Store));
+
+            string data = _f.PathOf("d.txt", Text), sigFile = _f.PathOf("d.txt.sig");
+            _pgp.DetachedSignFile(data, _f.PrivateKeyFile, CalvoRiaSignFixture.Password, sigFile, true);
+            Assert.True(_pgp.DetachedVerifyFile(data, sigFile, _f.PublicKeyFile));
+            File.AppendAllText(data, "!");
+            Assert.False(_pgp.DetachedVerifyFile(data, sigFile, _f.Store));
+        }
+
+        [Fact]
+        public void Inspect_TellsPublicKeyPbeAndSignedOnlyApart_AndListsKeyIds()
+        {
+            string data = _f.PathOf("i.txt", Text), pk = _f.PathOf("i.pk.pgp"), pbe = _f.PathOf("i.pbe.pgp"), signed = _f.PathOf("i.sig.pgp");
+            _pgp.EncryptFile(data, _f.Store, CalvoRiaSignFixture.User, pk, true, true);
+            _pgp.EncryptFilePBE(data, "pass phrase", pbe, false);
+            _pgp.SignFile(data, _f.Store, CalvoRiaSignFixture.User, CalvoRiaSignFixture.Password, signed, true);
+            PGPInspectLib inspect = new PGPInspectLib();
+
+            Assert.Equal(new[] { true, false, false }, new[] { pk, pbe, signed }.Select(p => inspect.IsPublicKeyEncrypted(new FileInfo(p))));
+            Assert.Equal(new[] { false, true, false }, new[] { pk, pbe, signed }.Select(p => inspect.IsPBEEncrypted(new FileInfo(p))));
+            Assert.Equal(new[] { false, false, true }, new[] { pk, pbe, signed }.Select(p => inspect.IsSignedOnly(new FileInfo(p))));
+
+            // The RSA master key is the first key fit for encryption, so the message is encrypted to it.
+            Assert.Equal(new[] { _f.KeyId }, inspect.ListEncryptionKeyIds(new FileInfo(pk)));
+            Assert.Equal(new[] { _f.KeyId }, inspect.ListSigningKeyIds(new FileInfo(signed)));
+        }
+
+        [Fact]
+        public void Inspect_ListOpenPgpFile_ListsTheFilesInAnEncryptedArchive()
+        {
+            string a = _f.PathOf("a.txt", "aaa"), b = _f.PathOf("b.txt", "bbbb"), enc = _f.PathOf("ab.pgp");
+            _pgp.EncryptFiles(new[] { a, b }, _f.Store, new[] { CalvoRiaSignFixture.User }, enc, false, true);
+
+            ContentItem[] items = new PGPInspectLib().ListOpenPgpFile(enc, _f.PrivateKeyFile, CalvoRiaSignFixture.Password);
+
+            Assert.Equal(new[] { "a.txt", "b.txt" }, items.Select(i => i.FileName).OrderBy(n => n));
+            Assert.All(items, i => Assert.False(i.IsDirectory));
+        }
+    }
+}
