@@ -2,7 +2,9 @@ using System;
 using System.IO;
 using System.Linq;
 using CalvoRia.Pgp;
+using CalvoRia.Pgp.Exceptions;
 using CalvoRia.Pgp.Inspect;
+using Org.BouncyCastle.Bcpg.OpenPgp;
 using Xunit;
 
 namespace Security.Tests
@@ -101,31 +103,115 @@ namespace Security.Tests
         [Fact]
         public void Inspect_TellsPublicKeyPbeAndSignedOnlyApart_AndListsKeyIds()
         {
-            string data = _f.PathOf("i.txt", Text), pk = _f.PathOf("i.pk.pgp"), pbe = _f.PathOf("i.pbe.pgp"), signed = _f.PathOf("i.sig.pgp");
+            string data = _f.PathOf("i.txt", Text), pk = _f.PathOf("i.pk.pgp"), pbe = _f.PathOf("i.pbe.pgp"), signed = _f.PathOf("i.sig.pgp"), both = _f.PathOf("i.se.pgp");
             _pgp.EncryptFile(data, _f.Store, CalvoRiaSignFixture.User, pk, true, true);
             _pgp.EncryptFilePBE(data, "pass phrase", pbe, false);
             _pgp.SignFile(data, _f.Store, CalvoRiaSignFixture.User, CalvoRiaSignFixture.Password, signed, true);
+            _pgp.SignAndEncryptFile(data, _f.Store, CalvoRiaSignFixture.User, CalvoRiaSignFixture.Password, CalvoRiaSignFixture.User, both, false, true);
             PGPInspectLib inspect = new PGPInspectLib();
 
             Assert.Equal(new[] { true, false, false }, new[] { pk, pbe, signed }.Select(p => inspect.IsPublicKeyEncrypted(new FileInfo(p))));
             Assert.Equal(new[] { false, true, false }, new[] { pk, pbe, signed }.Select(p => inspect.IsPBEEncrypted(new FileInfo(p))));
-            Assert.Equal(new[] { false, false, true }, new[] { pk, pbe, signed }.Select(p => inspect.IsSignedOnly(new FileInfo(p))));
+            Assert.Equal(new[] { false, false, true, false }, new[] { pk, pbe, signed, both }.Select(p => inspect.IsSignedOnly(new FileInfo(p))));
 
             // The RSA master key is the first key fit for encryption, so the message is encrypted to it.
             Assert.Equal(new[] { _f.KeyId }, inspect.ListEncryptionKeyIds(new FileInfo(pk)));
             Assert.Equal(new[] { _f.KeyId }, inspect.ListSigningKeyIds(new FileInfo(signed)));
+            Assert.Equal(new[] { _f.KeyId }, inspect.ListSigningKeyIds(new FileInfo(both), new FileInfo(_f.PrivateKeyFile), CalvoRiaSignFixture.Password));
         }
 
         [Fact]
-        public void Inspect_ListOpenPgpFile_ListsTheFilesInAnEncryptedArchive()
+        public void Inspect_ListOpenPgpFile_ListsTheFilesInEncryptedAndSignedMessages()
         {
-            string a = _f.PathOf("a.txt", "aaa"), b = _f.PathOf("b.txt", "bbbb"), enc = _f.PathOf("ab.pgp");
-            _pgp.EncryptFiles(new[] { a, b }, _f.Store, new[] { CalvoRiaSignFixture.User }, enc, false, true);
+            string a = _f.PathOf("a.txt", "aaa"), b = _f.PathOf("b.txt", "bbbb"), archive = _f.PathOf("ab.pgp"), signed = _f.PathOf("a.v3.pgp");
+            DateTime aTime = new DateTime(2020, 1, 2, 3, 4, 6);
+            File.SetLastWriteTime(a, aTime);
+            _pgp.EncryptFiles(new[] { a, b }, _f.Store, new[] { CalvoRiaSignFixture.User }, archive, false, true);
+            _pgp.SignAndEncryptFileV3(a, _f.Store, CalvoRiaSignFixture.User, CalvoRiaSignFixture.Password, CalvoRiaSignFixture.User, signed, true);
+            PGPInspectLib inspect = new PGPInspectLib();
 
-            ContentItem[] items = new PGPInspectLib().ListOpenPgpFile(enc, _f.PrivateKeyFile, CalvoRiaSignFixture.Password);
-
+            ContentItem[] items = inspect.ListOpenPgpFile(archive, _f.PrivateKeyFile, CalvoRiaSignFixture.Password);
             Assert.Equal(new[] { "a.txt", "b.txt" }, items.Select(i => i.FileName).OrderBy(n => n));
+            Assert.Equal(aTime, items.Single(i => i.FileName == "a.txt").ModificationTime);
             Assert.All(items, i => Assert.False(i.IsDirectory));
+
+            Assert.Equal("a.txt", inspect.ListOpenPgpFile(signed, _f.PrivateKeyFile, CalvoRiaSignFixture.Password).Single().FileName);
+        }
+    }
+}
+
+namespace Security.Tests
+{
+    // Each revocation test makes the keys it revokes.
+    public class CalvoRiaRevocationTests
+    {
+        private const string Password = "key secret";
+        private readonly RevocationLib _rev = new RevocationLib();
+
+        private static long NewKey(KeyStore store, string userId)
+        {
+            return store.GenerateRsaKeyPair(1024, userId, Password).KeyId;
+        }
+
+        [Fact]
+        public void RevocationCertificate_TextAndFile_AppliedRevokeTheKey()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(dir);
+            try
+            {
+                KeyStore store = new KeyStore();
+                long id = NewKey(store, "old <old@example.com>");
+                string pubFile = Path.Combine(dir, "pub.asc"), certFile = Path.Combine(dir, "rev.asc");
+                store.ExportPublicKey(pubFile, id, true);
+
+                string cert = _rev.CreateRevocationCertificateText(store, id, Password, RevocationLib.REASON_KEY_SUPERSEDED, "new key");
+                Assert.False(store.GetKey(id).Revoked);
+                _rev.RevokeKeyWithRevocationCertificateText(store, cert);
+                Assert.True(store.GetKey(id).Revoked);
+
+                _rev.CreateRevocationCertificateInFile(store, "old <old@example.com>", Password, RevocationLib.REASON_KEY_COMPROMISED, "lost", certFile);
+                _rev.RevokeKeyWithRevocationCertificateFile(pubFile, certFile);
+                KeyStore other = new KeyStore();
+                Assert.True(other.ImportPublicKey(pubFile).Revoked);
+                Assert.True(other.GetKey(id).Revoked);
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
+        public void RevokeUserIdSignature_ThenRevokeKey_RevokeDirectly()
+        {
+            KeyStore store = new KeyStore();
+            const string userId = "gone <gone@example.com>";
+            long id = NewKey(store, userId);
+
+            _rev.RevokeUserIdSignature(store, id, userId, Password, RevocationLib.REASON_USER_NO_LONGER_USED, "left");
+            PgpPublicKey master = store.GetKey(id).PublicRing.GetPublicKey();
+            Assert.Contains(master.GetSignaturesForId(userId).Cast<PgpSignature>(), s => s.SignatureType == PgpSignature.CertificationRevocation);
+            Assert.False(store.GetKey(id).Revoked);
+
+            _rev.RevokeKey(store, id, Password, RevocationLib.REASON_KEY_NO_LONGER_USED, "done");
+            Assert.True(store.GetKey(id).Revoked);
+            Assert.Throws<KeyIsRevokedException>(() => new PGPLib().EncryptString("hi", new MemoryStream(store.GetPublicKeyWithKeyId(id))));
+        }
+
+        [Fact]
+        public void DesignatedRevoker_RevokesTheKeyOnlyOnceAssigned()
+        {
+            KeyStore store = new KeyStore();
+            long id = NewKey(store, "owner <owner@example.com>"), revoker = NewKey(store, "revoker <revoker@example.com>");
+
+            Assert.ThrowsAny<PgpException>(() => _rev.RevokeKeyWithDesignatedRevoker(store, id, revoker, Password, RevocationLib.REASON_KEY_COMPROMISED, "stolen"));
+            _rev.AssignDesignatedRevoker(store, id, Password, revoker);
+            Assert.False(store.GetKey(id).Revoked);
+            _rev.RevokeKeyWithDesignatedRevoker(store, "owner <owner@example.com>", "revoker <revoker@example.com>", Password, RevocationLib.REASON_KEY_COMPROMISED, "stolen");
+
+            Assert.True(store.GetKey(id).Revoked);
+            Assert.False(store.GetKey(revoker).Revoked);
         }
     }
 }
