@@ -47,7 +47,7 @@ namespace Security.Tests
         public CalvoRiaSignTests(CalvoRiaSignFixture f) { _f = f; }
 
         [Fact]
-        public void SignString_AndV3_VerifyWithKeyStoreAndKeyFile_GiveTheText_AlteredFails()
+        public void SignString_AndV3_VerifyWithTheSignersKeyOnly_WrongPasswordThrows()
         {
             foreach (string signed in new[] {
                 _pgp.SignString(Text, _f.Store, CalvoRiaSignFixture.User, CalvoRiaSignFixture.Password),
@@ -57,7 +57,9 @@ namespace Security.Tests
                 Assert.True(_pgp.VerifyString(signed, _f.Store, out plain));
                 Assert.Equal(Text, plain);
                 Assert.True(_pgp.VerifyString(signed, _f.PublicKeyFile, out plain));
+                Assert.False(_pgp.VerifyString(signed, new KeyStore(), out plain));
             }
+            Assert.Throws<WrongPasswordException>(() => _pgp.SignString(Text, _f.Store, CalvoRiaSignFixture.User, "wrong"));
         }
 
         [Fact]
@@ -92,6 +94,7 @@ namespace Security.Tests
             string sig = _pgp.DetachedSignString(Text, _f.Store, CalvoRiaSignFixture.User, CalvoRiaSignFixture.Password);
             Assert.True(_pgp.DetachedVerifyString(Text, sig, _f.Store));
             Assert.False(_pgp.DetachedVerifyString(Text + ".", sig, _f.Store));
+            Assert.False(_pgp.DetachedVerifyString(Text, sig, new KeyStore()));
 
             string data = _f.PathOf("d.txt", Text), sigFile = _f.PathOf("d.txt.sig");
             _pgp.DetachedSignFile(data, _f.PrivateKeyFile, CalvoRiaSignFixture.Password, sigFile, true);
