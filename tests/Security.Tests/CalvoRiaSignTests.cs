@@ -63,14 +63,15 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void SignFile_AndV3_VerifyFile_AlteredContentFails()
+        public void SignFile_AndV3_VerifyFile_GivesBackTheFile()
         {
             string data = _f.PathOf("data.txt", Text), signed = _f.PathOf("data.txt.pgp"), back = _f.PathOf("back.txt");
             _pgp.SignFile(data, _f.Store, CalvoRiaSignFixture.User, CalvoRiaSignFixture.Password, signed, false);
             Assert.True(_pgp.VerifyFile(signed, _f.Store, back));
             Assert.Equal(Text, File.ReadAllText(back));
             _pgp.SignFileV3(data, _f.PrivateKeyFile, CalvoRiaSignFixture.Password, signed, true);
-            Assert.True(_pgp.VerifyFile(signed, _f.PublicKeyFile));
+            Assert.True(_pgp.VerifyFile(signed, _f.PublicKeyFile, back));
+            Assert.Equal(Text, File.ReadAllText(back));
         }
 
         [Fact]
