@@ -519,7 +519,6 @@ namespace CalvoRia.Pgp
                             // The signature goes into the compressed layer, next to its one-pass
                             // header.
                             signatureGenerator.Generate().Encode(compressedOut);
-                            compressedDataGenerator.Close();
                         }
                     }
                     compressedDataGenerator.Close();
