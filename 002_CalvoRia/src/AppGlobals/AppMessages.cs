@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Text;
 using System.Windows.Forms;
 
 namespace AppGlobals
@@ -18,17 +17,7 @@ namespace AppGlobals
 
         public static string FormatErrorMessage(Exception ex)
         {
-            StringBuilder msg = new StringBuilder();
-            for (Exception e = ex; e != null; e = e.InnerException)
-            {
-                msg.Append(e.GetType().FullName);
-                msg.Append(": ");
-                msg.Append(e.Message);
-                msg.Append(Environment.NewLine);
-                msg.Append(e.StackTrace);
-                msg.Append(Environment.NewLine);
-            }
-            return msg.ToString();
+            return PFTextObjects.PFTextProcessor.FormatErrorMessage(ex);
         }
 
         public static void DisplayErrorMessage(string message, bool writeToAppLog = false)
