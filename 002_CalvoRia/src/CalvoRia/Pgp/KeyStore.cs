@@ -1650,11 +1650,12 @@ namespace CalvoRia.Pgp
                     }
                 }
 
-                // DeleteKeyPair also saves when AutoSave is on, so a save happens before the
-                // re-encrypted ring is added below.
-                DeleteKeyPair(secRing.GetSecretKey().KeyId);
+                // DeletePrivateKey also saves when AutoSave is on, so a save happens before the
+                // re-encrypted ring is added below. The public ring stays.
+                DeletePrivateKey(secRing.GetSecretKey().KeyId);
 
                 secCollection = PgpSecretKeyRingBundle.AddSecretKeyRing(secCollection, _tmp);
+                On_LoadKeys();
                 changed = true;
             }
 
@@ -1741,9 +1742,10 @@ namespace CalvoRia.Pgp
                 }
             }
 
-            DeleteKeyPair(secRing.GetSecretKey().KeyId);
+            DeletePrivateKey(secRing.GetSecretKey().KeyId);
 
             secCollection = PgpSecretKeyRingBundle.AddSecretKeyRing(secCollection, secRing);
+            On_LoadKeys();
 
             if (autoSave)
             {
@@ -2056,6 +2058,7 @@ namespace CalvoRia.Pgp
              if (ring != null)
              {
                 secCollection = PgpSecretKeyRingBundle.RemoveSecretKeyRing(secCollection, ring);
+                On_RemoveSecretRing(ring);
                 deleted = true;
              }
 
@@ -3980,7 +3983,7 @@ namespace CalvoRia.Pgp
                  // This private part only fills the slot required to build a ring around the
                  // certificate's RSA public key. Only the public ring is returned.
                  RsaPrivateCrtKeyParameters rsaPrivateCrtKeyParameters = new RsaPrivateCrtKeyParameters(new Org.BouncyCastle.Math.BigInteger("1"), new Org.BouncyCastle.Math.BigInteger("1"), new Org.BouncyCastle.Math.BigInteger("1"), new Org.BouncyCastle.Math.BigInteger("2"), new Org.BouncyCastle.Math.BigInteger("3"), new Org.BouncyCastle.Math.BigInteger("1"), new Org.BouncyCastle.Math.BigInteger("1"), new Org.BouncyCastle.Math.BigInteger("1"));
-                 PgpKeyPair elgamalKeyPair = new PgpKeyPair(pubKey, new PgpPrivateKey(rsaPrivateCrtKeyParameters, pubKey.KeyId));
+                 PgpKeyPair elgamalKeyPair = new PgpKeyPair(pubKey, new PgpPrivateKey(pubKey.KeyId, pubKey.PublicKeyPacket, rsaPrivateCrtKeyParameters));
 
                  PgpSignatureSubpacketGenerator signhashgen = new PgpSignatureSubpacketGenerator();
 
