@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using System.Security.Cryptography;
 
 
-using PFBusinessObjects;
 
 namespace pfPgpKeyStoreManager
 {
