@@ -5,7 +5,8 @@ namespace PFPgpEncryptionObjects
 {
     /// <summary>
     /// Manages the keys of a password-protected key store file, or of a store in memory, through
-    /// CalvoRia's KeyStore. Changes reach the file only when SaveKeyStoreToDisk is called.
+    /// CalvoRia's KeyStore. Changes reach the file when SaveKeyStoreToDisk is called, and
+    /// ImportKey saves what it imports.
     /// </summary>
     public class PGPKeyManager
     {
@@ -87,11 +88,14 @@ namespace PFPgpEncryptionObjects
         }
 
         /// <summary>
-        /// Imports the public keys, private keys or key rings held in the file.
+        /// Imports the public keys, private keys or key rings held in the file, and saves a store
+        /// file.
         /// </summary>
         public PGPKeyInformation[] ImportKey(string keyFile)
         {
-            return ToKeyInformation(_keyStore.ImportKeyRing(keyFile));
+            PGPKeyInformation[] keys = ToKeyInformation(_keyStore.ImportKeyRing(keyFile));
+            _keyStore.Save();
+            return keys;
         }
 
         public void ExportPublicKey(string keyFile, string userId, bool asciiArmored)
