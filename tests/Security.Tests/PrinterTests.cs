@@ -9,6 +9,7 @@ using Xunit;
 
 namespace Security.Tests
 {
+    [Collection("WinForms")]
     public class PrinterTests
     {
         // Stands in for a printer, which can't be had here: Mono reads no page setting, and starts no
