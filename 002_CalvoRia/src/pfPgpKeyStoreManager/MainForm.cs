@@ -135,36 +135,31 @@ namespace pfPgpKeyStoreManager
 
         public DialogResult ShowOpenFileDialog()
         {
-            openFileDialog1.InitialDirectory = _saveSelectionsFolder;
-            openFileDialog1.FileName = _saveSelectionsFile;
-            openFileDialog1.Filter = _saveFilter;
-            openFileDialog1.FilterIndex = _saveFilterIndex;
-            DialogResult res = openFileDialog1.ShowDialog();
-            if (res == DialogResult.OK)
-            {
-                _saveSelectionsFile = openFileDialog1.FileName;
-                _saveSelectionsFolder = Path.GetDirectoryName(openFileDialog1.FileName);
-            }
-            return res;
+            return ShowFileDialog(openFileDialog1);
         }
 
         public DialogResult ShowSaveFileDialog()
         {
-            saveFileDialog1.InitialDirectory = _saveSelectionsFolder;
-            saveFileDialog1.FileName = _saveSelectionsFile;
-            saveFileDialog1.Filter = _saveFilter;
-            saveFileDialog1.FilterIndex = _saveFilterIndex;
-            DialogResult res = saveFileDialog1.ShowDialog();
-            if (res == DialogResult.OK)
-            {
-                _saveSelectionsFile = saveFileDialog1.FileName;
-                _saveSelectionsFolder = Path.GetDirectoryName(saveFileDialog1.FileName);
-            }
-            return res;
+            return ShowFileDialog(saveFileDialog1);
         }
         #endregion
 
         #region Private Methods
+        private DialogResult ShowFileDialog(FileDialog dialog)
+        {
+            dialog.InitialDirectory = _saveSelectionsFolder;
+            dialog.FileName = _saveSelectionsFile;
+            dialog.Filter = _saveFilter;
+            dialog.FilterIndex = _saveFilterIndex;
+            DialogResult res = dialog.ShowDialog();
+            if (res == DialogResult.OK)
+            {
+                _saveSelectionsFile = dialog.FileName;
+                _saveSelectionsFolder = Path.GetDirectoryName(dialog.FileName);
+            }
+            return res;
+        }
+
         private void CheckAllItems(CheckedListBox chklist)
         {
             for (int i = 0; i < chklist.Items.Count; i++)
