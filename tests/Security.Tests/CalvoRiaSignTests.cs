@@ -85,7 +85,7 @@ namespace Security.Tests
                 Assert.Contains("-----BEGIN PGP SIGNED MESSAGE-----", signed);
                 Assert.True(_pgp.VerifyString(signed, _f.Store, out plain));
                 Assert.Equal(Text, plain);
-                Assert.False(_pgp.VerifyString(signed.Replace("10", "99"), _f.Store, out plain));
+                Assert.False(_pgp.VerifyString(signed.Replace("pay Bob 10", "pay Bob 99"), _f.Store, out plain));
             }
         }
 
