@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -182,24 +183,6 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void LoadKeyListForm_ListsEachKey()
-        {
-            OnUiThread(() =>
-            {
-                CreateKey("gina@example.com");
-                CreateKey("hank@example.com");
-                using (KeyListForm klf = new KeyListForm(_frm))
-                {
-                    _proc.LoadKeyListForm(klf, _frm);
-                    string[] ids = klf.listviewKeys.Items.Cast<ListViewItem>().Select(i => i.SubItems[0].Text).OrderBy(x => x).ToArray();
-                    Assert.Equal(new[] { "gina@example.com", "hank@example.com" }, ids);
-                    ListViewItem gina = klf.listviewKeys.Items.Cast<ListViewItem>().Single(i => i.Text == "gina@example.com");
-                    Assert.Equal(new[] { "RSA", "1024", "pub/priv" }, new[] { gina.SubItems[1].Text, gina.SubItems[2].Text, gina.SubItems[4].Text });
-                }
-            });
-        }
-
-        [Fact]
         public void ExportKey_WritesThePublicKeyToTheChosenFile()
         {
             OnUiThread(() =>
@@ -260,7 +243,11 @@ namespace Security.Tests
                 using (KeyListForm klf = new KeyListForm(_frm))
                 {
                     Answer(() => _proc.CreateNewUserId(_frm, klf), "OK|mona@example.com|monapw", "OK");
-                    Assert.Equal(2, klf.listviewKeys.Items.Count);
+                    // The key list is loaded again with each key of the store.
+                    string[] ids = klf.listviewKeys.Items.Cast<ListViewItem>().Select(i => i.SubItems[0].Text).OrderBy(x => x).ToArray();
+                    Assert.Equal(new[] { "liam@example.com", "mona@example.com" }, ids);
+                    ListViewItem liam = klf.listviewKeys.Items.Cast<ListViewItem>().Single(i => i.Text == "liam@example.com");
+                    Assert.Equal(new[] { "RSA", "1024", "pub/priv" }, new[] { liam.SubItems[1].Text, liam.SubItems[2].Text, liam.SubItems[4].Text });
                 }
                 Assert.True(_frm._km.KeyExists("mona@example.com"));
             });
@@ -275,10 +262,14 @@ namespace Security.Tests
                 PGPKeyManager other = new PGPKeyManager();
                 other.CreateKey(1024, "nick@example.com", "RSA", "nickpw", "ZIP", "SHA256", "AES_128");
                 other.ExportKeyRing(file, "nick@example.com", true);
+                // The store already holds a key for the same user id; answering Yes deletes it by its key id.
+                CreateKey("nick@example.com");
 
-                Answer(() => _proc.ImportKey(_frm), "Open|" + file);
+                Answer(() => _proc.ImportKey(_frm), "Open|" + file, "Yes");
                 Assert.Equal("nick@example.com", _frm.txtUserId.Text);
-                Assert.True(new PGPKeyManager(Path.Combine(_dir, "test.keystore"), "storepw").Keys.Single().HasPrivateKeyRing);
+                PGPKeyInformation ki = new PGPKeyManager(Path.Combine(_dir, "test.keystore"), "storepw").Keys.Single();
+                Assert.Equal(other.Keys.Single().KeyId, ki.KeyId);
+                Assert.True(ki.HasPrivateKeyRing);
             });
         }
 
@@ -299,6 +290,35 @@ namespace Security.Tests
                 Assert.NotEqual(oldKeyId, ki.KeyId.ToString());
                 Assert.Equal("newkeypw", _frm.txtPassword.Text);
             });
+        }
+
+        [Fact]
+        public void ShowAppConfigManager_StartsTheSettingsEditor_ThenReloadsTheLoggingSetting()
+        {
+            // The test host's config file stands for the program's; a tiny editor of the test's own, named by
+            // the appConfigManagerpPath setting, stands for pfAppConfigManager and turns the logging setting on.
+            Configuration config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+            string editor = Path.Combine(_dir, "editor.sh");
+            File.WriteAllText(editor, "#!/bin/sh\nsed -i 's/\"SaveErrorMessagesToAppLog\" value=\"False\"/\"SaveErrorMessagesToAppLog\" value=\"True\"/' '"
+                + config.FilePath + "'\n");
+            System.Diagnostics.Process.Start("chmod", "+x \"" + editor + "\"").WaitForExit();
+            config.AppSettings.Settings.Add("appConfigManagerpPath", editor);
+            config.AppSettings.Settings.Add("SaveErrorMessagesToAppLog", "False");
+            config.Save();
+            try
+            {
+                OnUiThread(() =>
+                {
+                    _frm.SetLoggingValues();
+                    Assert.False(_frm._appProcessor.SaveErrorMessagesToAppLog);
+                    Answer(() => _frm._appProcessor.ShowAppConfigManager());
+                    Assert.True(_frm._appProcessor.SaveErrorMessagesToAppLog);
+                });
+            }
+            finally
+            {
+                File.Delete(config.FilePath);
+            }
         }
     }
 }

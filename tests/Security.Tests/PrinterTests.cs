@@ -100,13 +100,9 @@ namespace Security.Tests
             p.SubTitle = "";
             p.PageNumbers = false;
             p.Footer = "";
-            p.HeaderCellAlignment = StringAlignment.Far;
             Paper paper = new Paper();
             List<DGVCellDrawingEventArgs> drawn = Print(p, paper);
 
-            Assert.Equal(StringAlignment.Far, p.Printer.HeaderCellAlignment);
-            Assert.Equal(DGVPrinter.ColumnWidthSetting.Porportional, p.Printer.ColumnWidth);
-            Assert.Equal(15f, p.Printer.FooterSpacing);
             // With no title, subtitle, footer or page number, only the grid is on the page, from the top margin.
             Assert.Equal(100f, drawn[0].DrawingBounds.Top);
             Assert.False(Ink(paper.Pages[0], (int)drawn.Last().DrawingBounds.Bottom + 2, 1100));

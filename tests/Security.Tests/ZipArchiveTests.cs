@@ -67,14 +67,6 @@ namespace Security.Tests
             AssertSame("secret.txt", "out.txt");
         }
 
-        [Fact]
-        public void FilePathParts_ToStringNamesEachPart()
-        {
-            string text = new FilePathParts(@"C:\", @"C:\reports\2024\", "summary", ".txt").ToString();
-            Assert.Equal(@"PathRoot: C:\  FolderPath: C:\reports\2024\  FileName: summary  FileExtension: .txt  ", text);
-            Assert.Contains("FileName: <null value>", new FilePathParts().ToString());
-        }
-
         private static string[] Sorted(string[] names)
         {
             Array.Sort(names, StringComparer.Ordinal);

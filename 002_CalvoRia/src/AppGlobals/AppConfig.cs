@@ -1,4 +1,3 @@
-using System;
 using System.Configuration;
 
 namespace AppGlobals
@@ -8,10 +7,14 @@ namespace AppGlobals
     /// </summary>
     public static class AppConfig
     {
+        /// <summary>
+        /// The file is read again on each call, so a value that a settings editor has changed meanwhile
+        /// is seen: Mono's ConfigurationManager.RefreshSection does not reload appSettings.
+        /// </summary>
         public static string GetStringValueFromConfigFile(string key, string defaultValue)
         {
-            string value = ConfigurationManager.AppSettings[key];
-            return value ?? defaultValue;
+            KeyValueConfigurationElement setting = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None).AppSettings.Settings[key];
+            return setting != null ? setting.Value : defaultValue;
         }
     }
 }

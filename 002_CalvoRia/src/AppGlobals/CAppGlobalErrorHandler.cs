@@ -1,4 +1,3 @@
-using System;
 using System.Diagnostics;
 using System.Threading;
 using System.Windows.Forms;
@@ -20,14 +19,7 @@ namespace AppGlobals
             string msg = "Unhandled error: " + AppMessages.FormatErrorMessage(e.Exception);
             if (WriteToEventLog)
             {
-                try
-                {
-                    EventLog.WriteEntry("Application", msg, EventLogEntryType.Error);
-                }
-                catch (Exception ex)
-                {
-                    msg += Environment.NewLine + "Unable to write to the event log: " + ex.Message;
-                }
+                EventLog.WriteEntry("Application", msg, EventLogEntryType.Error);
             }
             AppMessages.DisplayErrorMessage(msg, WriteToAppLog);
             if (CancelApplicationOnGlobalError)

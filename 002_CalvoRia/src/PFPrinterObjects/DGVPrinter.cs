@@ -65,7 +65,9 @@ namespace PFPrinterObjects
         public void PrintDataGridView(DataGridView dgv)
         {
             if (ShowPrintDialog())
+            {
                 PrintNoDisplay(dgv);
+            }
         }
 
         public void PrintNoDisplay(DataGridView dgv)
@@ -77,7 +79,9 @@ namespace PFPrinterObjects
         public void PrintPreviewDataGridView(DataGridView dgv)
         {
             if (ShowPrintDialog())
+            {
                 PrintPreviewNoDisplay(dgv);
+            }
         }
 
         public void PrintPreviewNoDisplay(DataGridView dgv)
@@ -122,56 +126,65 @@ namespace PFPrinterObjects
             Graphics g = e.Graphics;
             Rectangle m = e.MarginBounds;
             Font font = _dgv.DefaultCellStyle.Font ?? _dgv.Font;
-            using (Font titleFont = new Font(font.FontFamily, font.Size * 2, FontStyle.Bold))
-            using (Font subFont = new Font(font.FontFamily, font.Size * 1.25f))
-            using (StringFormat centre = new StringFormat { Alignment = StringAlignment.Center })
-            using (StringFormat sub = new StringFormat(SubTitleFormatFlags) { Alignment = StringAlignment.Center })
-            using (StringFormat right = new StringFormat { Alignment = StringAlignment.Far })
+            using (Font titleFont = new Font(font.FontFamily, font.Size * 2, FontStyle.Bold), subFont = new Font(font.FontFamily, font.Size * 1.25f))
             {
-                float numH = PageNumbers ? TextHeight(g, "Page", font, m.Width, right) : 0;
-                float titleH = TextHeight(g, Title, titleFont, m.Width, centre);
-                float subH = TextHeight(g, SubTitle, subFont, m.Width, sub);
-                float footH = TextHeight(g, Footer, font, m.Width, centre);
-                float top = titleH + subH + (PageNumberInHeader ? numH : 0);
-                float bottom = FooterSpacing + footH + (PageNumberInHeader ? 0 : numH);
-                if (_pages == null)
-                    Paginate(g, m, m.Height - top - bottom);
-
-                Rectangle b = e.PageBounds;
-                ImbeddedImageList.DrawImbeddedImage(g, b.Width, b.Height, new Margins(m.Left, b.Right - m.Right, m.Top, b.Bottom - m.Bottom));
-                string number = ShowTotalPageNumber ? string.Format("Page {0} of {1}", _page + 1, _pages.Count)
-                                                    : string.Format("Page {0}", _page + 1);
-                float y = m.Top;
-                if (PageNumbers && PageNumberInHeader)
-                    g.DrawString(number, font, Brushes.Black, new RectangleF(m.Left, y, m.Width, numH), right);
-                y += PageNumberInHeader ? numH : 0;
-                DrawText(g, Title, titleFont, m.Left, ref y, m.Width, titleH, centre);
-                DrawText(g, SubTitle, subFont, m.Left, ref y, m.Width, subH, sub);
-
-                DataGridViewCellStyle headerStyle = _dgv.ColumnHeadersDefaultCellStyle;
-                float x = m.Left;
-                for (int c = 0; c < _columns.Count; x += _widths[c], c++)
-                    DrawCell(g, new RectangleF(x, y, _widths[c], _headerHeight), headerStyle, -1, _columns[c].Index,
-                        _columns[c].HeaderText, HeaderCellAlignment);
-                y += _headerHeight;
-
-                foreach (int r in _pages[_page])
+                using (StringFormat centre = new StringFormat { Alignment = StringAlignment.Center },
+                    sub = new StringFormat(SubTitleFormatFlags) { Alignment = StringAlignment.Center },
+                    right = new StringFormat { Alignment = StringAlignment.Far })
                 {
-                    x = m.Left;
+                    float numH = PageNumbers ? TextHeight(g, "Page", font, m.Width, right) : 0;
+                    float titleH = TextHeight(g, Title, titleFont, m.Width, centre);
+                    float subH = TextHeight(g, SubTitle, subFont, m.Width, sub);
+                    float footH = TextHeight(g, Footer, font, m.Width, centre);
+                    float top = titleH + subH + (PageNumberInHeader ? numH : 0);
+                    float bottom = FooterSpacing + footH + (PageNumberInHeader ? 0 : numH);
+                    if (_pages == null)
+                    {
+                        Paginate(g, m, m.Height - top - bottom);
+                    }
+
+                    Rectangle b = e.PageBounds;
+                    ImbeddedImageList.DrawImbeddedImage(g, b.Width, b.Height, new Margins(m.Left, b.Right - m.Right, m.Top, b.Bottom - m.Bottom));
+                    string number = ShowTotalPageNumber ? string.Format("Page {0} of {1}", _page + 1, _pages.Count)
+                                                        : string.Format("Page {0}", _page + 1);
+                    float y = m.Top;
+                    if (PageNumbers && PageNumberInHeader)
+                    {
+                        g.DrawString(number, font, Brushes.Black, new RectangleF(m.Left, y, m.Width, numH), right);
+                    }
+                    y += PageNumberInHeader ? numH : 0;
+                    DrawText(g, Title, titleFont, m.Left, ref y, m.Width, titleH, centre);
+                    DrawText(g, SubTitle, subFont, m.Left, ref y, m.Width, subH, sub);
+
+                    DataGridViewCellStyle headerStyle = _dgv.ColumnHeadersDefaultCellStyle;
+                    float x = m.Left;
                     for (int c = 0; c < _columns.Count; x += _widths[c], c++)
                     {
-                        DataGridViewCell cell = _dgv.Rows[r].Cells[_columns[c].Index];
-                        DataGridViewCellStyle style = cell.InheritedStyle;
-                        DrawCell(g, new RectangleF(x, y, _widths[c], _rowHeights[r]), style, r, _columns[c].Index,
-                            Convert.ToString(cell.FormattedValue), Alignment(style));
+                        DrawCell(g, new RectangleF(x, y, _widths[c], _headerHeight), headerStyle, -1, _columns[c].Index,
+                            _columns[c].HeaderText, HeaderCellAlignment);
                     }
-                    y += _rowHeights[r];
-                }
+                    y += _headerHeight;
 
-                y = m.Bottom - footH - (PageNumberInHeader ? 0 : numH);
-                DrawText(g, Footer, font, m.Left, ref y, m.Width, footH, centre);
-                if (PageNumbers && !PageNumberInHeader)
-                    g.DrawString(number, font, Brushes.Black, new RectangleF(m.Left, y, m.Width, numH), right);
+                    foreach (int r in _pages[_page])
+                    {
+                        x = m.Left;
+                        for (int c = 0; c < _columns.Count; x += _widths[c], c++)
+                        {
+                            DataGridViewCell cell = _dgv.Rows[r].Cells[_columns[c].Index];
+                            DataGridViewCellStyle style = cell.InheritedStyle;
+                            DrawCell(g, new RectangleF(x, y, _widths[c], _rowHeights[r]), style, r, _columns[c].Index,
+                                Convert.ToString(cell.FormattedValue), Alignment(style));
+                        }
+                        y += _rowHeights[r];
+                    }
+
+                    y = m.Bottom - footH - (PageNumberInHeader ? 0 : numH);
+                    DrawText(g, Footer, font, m.Left, ref y, m.Width, footH, centre);
+                    if (PageNumbers && !PageNumberInHeader)
+                    {
+                        g.DrawString(number, font, Brushes.Black, new RectangleF(m.Left, y, m.Width, numH), right);
+                    }
+                }
             }
             _page++;
             e.HasMorePages = _page < _pages.Count;
@@ -195,7 +208,9 @@ namespace PFPrinterObjects
             foreach (DataGridViewRow row in _dgv.Rows)
             {
                 if (row.IsNewRow || !row.Visible)
+                {
                     continue;
+                }
                 _rowHeights[row.Index] = _columns.Select((c, i) => CellHeight(g, Convert.ToString(row.Cells[c.Index].FormattedValue),
                     row.Cells[c.Index].InheritedStyle, _widths[i])).DefaultIfEmpty(0).Max();
                 if (used + _rowHeights[row.Index] > rowSpace && _pages[_pages.Count - 1].Count > 0)
@@ -214,19 +229,29 @@ namespace PFPrinterObjects
             DGVCellDrawingEventArgs args = new DGVCellDrawingEventArgs(g, bounds, style, row, column);
             OwnerDraw?.Invoke(this, args);
             if (args.Handled)
+            {
                 return;
+            }
             using (Brush back = new SolidBrush(style.BackColor.IsEmpty ? Color.White : style.BackColor))
+            {
                 g.FillRectangle(back, bounds);
+            }
             using (Brush fore = new SolidBrush(style.ForeColor.IsEmpty ? Color.Black : style.ForeColor))
-            using (StringFormat format = new StringFormat { Alignment = alignment, LineAlignment = StringAlignment.Center })
-                g.DrawString(text, style.Font ?? _dgv.Font, fore, bounds, format);
+            {
+                using (StringFormat format = new StringFormat { Alignment = alignment, LineAlignment = StringAlignment.Center })
+                {
+                    g.DrawString(text, style.Font ?? _dgv.Font, fore, bounds, format);
+                }
+            }
             g.DrawRectangle(Pens.Black, bounds.X, bounds.Y, bounds.Width, bounds.Height);
         }
 
         private void DrawText(Graphics g, string text, Font font, float x, ref float y, float width, float height, StringFormat format)
         {
             if (height > 0)
+            {
                 g.DrawString(text, font, Brushes.Black, new RectangleF(x, y, width, height), format);
+            }
             y += height;
         }
 

@@ -68,7 +68,6 @@ namespace pfPgpKeyStoreManager
             this.listviewKeys.TabIndex = 1;
             this.listviewKeys.UseCompatibleStateImageBehavior = false;
             this.listviewKeys.View = System.Windows.Forms.View.Details;
-            this.listviewKeys.DoubleClick += new System.EventHandler(this.listviewKeys_DoubleClick);
             // 
             // colUserId
             // 

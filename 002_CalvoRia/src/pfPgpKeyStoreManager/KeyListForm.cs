@@ -26,11 +26,6 @@ namespace pfPgpKeyStoreManager
         {
             _frm._appProcessor.CreateNewUserId(_frm, this);
         }
-
-        private void listviewKeys_DoubleClick(object sender, EventArgs e)
-        {
-            this.DialogResult = DialogResult.OK;
-        }
         #endregion
     }
 }

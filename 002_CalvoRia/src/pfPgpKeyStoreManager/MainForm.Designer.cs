@@ -32,8 +32,6 @@ namespace pfPgpKeyStoreManager
             this.mnuFile = new System.Windows.Forms.ToolStripMenuItem();
             this.mnuFileNewKeyStore = new System.Windows.Forms.ToolStripMenuItem();
             this.mnuFileOpenKeyStore = new System.Windows.Forms.ToolStripMenuItem();
-            this.mnuFileSeparator1 = new System.Windows.Forms.ToolStripSeparator();
-            this.mnuFileExit = new System.Windows.Forms.ToolStripMenuItem();
             this.mnuKeys = new System.Windows.Forms.ToolStripMenuItem();
             this.mnuKeysGetKeys = new System.Windows.Forms.ToolStripMenuItem();
             this.mnuKeysCreateKeyPair = new System.Windows.Forms.ToolStripMenuItem();
@@ -93,9 +91,7 @@ namespace pfPgpKeyStoreManager
             // 
             this.mnuFile.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
             this.mnuFileNewKeyStore,
-            this.mnuFileOpenKeyStore,
-            this.mnuFileSeparator1,
-            this.mnuFileExit});
+            this.mnuFileOpenKeyStore});
             this.mnuFile.Name = "mnuFile";
             this.mnuFile.Text = "&File";
             // 
@@ -110,16 +106,6 @@ namespace pfPgpKeyStoreManager
             this.mnuFileOpenKeyStore.Name = "mnuFileOpenKeyStore";
             this.mnuFileOpenKeyStore.Text = "&Open Key Store...";
             this.mnuFileOpenKeyStore.Click += new System.EventHandler(this.mnuFileOpenKeyStore_Click);
-            // 
-            // mnuFileSeparator1
-            // 
-            this.mnuFileSeparator1.Name = "mnuFileSeparator1";
-            // 
-            // mnuFileExit
-            // 
-            this.mnuFileExit.Name = "mnuFileExit";
-            this.mnuFileExit.Text = "E&xit";
-            this.mnuFileExit.Click += new System.EventHandler(this.mnuFileExit_Click);
             // 
             // mnuKeys
             // 
@@ -499,8 +485,6 @@ namespace pfPgpKeyStoreManager
         private System.Windows.Forms.ToolStripMenuItem mnuFile;
         private System.Windows.Forms.ToolStripMenuItem mnuFileNewKeyStore;
         private System.Windows.Forms.ToolStripMenuItem mnuFileOpenKeyStore;
-        private System.Windows.Forms.ToolStripSeparator mnuFileSeparator1;
-        private System.Windows.Forms.ToolStripMenuItem mnuFileExit;
         private System.Windows.Forms.ToolStripMenuItem mnuKeys;
         private System.Windows.Forms.ToolStripMenuItem mnuKeysGetKeys;
         private System.Windows.Forms.ToolStripMenuItem mnuKeysCreateKeyPair;

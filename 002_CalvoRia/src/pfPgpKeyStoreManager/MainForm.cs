@@ -12,7 +12,6 @@ namespace pfPgpKeyStoreManager
     public partial class MainForm : Form
     {
         #region Private Member Variables
-        private System.Text.StringBuilder _msg = new System.Text.StringBuilder();
         private bool _saveErrorMessagesToAppLog = false;
         private string _helpFilePath = string.Empty;
         #endregion
@@ -56,11 +55,6 @@ namespace pfPgpKeyStoreManager
             {
                 InitKeyInformation();
             }
-        }
-
-        private void mnuFileExit_Click(object sender, EventArgs e)
-        {
-            this.Close();
         }
 
         private void mnuKeysGetKeys_Click(object sender, EventArgs e)

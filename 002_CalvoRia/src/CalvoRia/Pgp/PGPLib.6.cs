@@ -499,8 +499,7 @@ namespace CalvoRia.Pgp
                     this.SetAsciiVersionHeader(outStream);
                 }
                 PgpPrivateKey key2 = CalvoRia.BC.BaseLib.ExtractPrivateKey(key, privateKeyPassword);
-                // The digest comes from the hash field's ToString() parsed back, so the field must
-                // be set before any non-V3 signing or this line throws NullReferenceException.
+                // The digest comes from the hash field's ToString() parsed back.
                 PgpSignatureGenerator generator = new PgpSignatureGenerator(key.PublicKey.Algorithm, ParseHashAlgorithm(this.hash.ToString()));
                 // Signature type 0 is a binary-document signature, so the digest covers the raw
                 // bytes exactly as read, with no line-ending normalisation.

@@ -58,13 +58,11 @@ namespace CalvoRia.Tar
         }
 
         /// <summary>
-        /// An entry read from a header block; throws IOException when its checksum is wrong.
+        /// An entry read from a header block.
         /// </summary>
         internal TarEntry(byte[] header)
         {
             int off = NAMELEN;
-            if (ReadNumber(header, off + MODELEN + UIDLEN + GIDLEN + SIZELEN + MODTIMELEN, CHKSUMLEN) != Checksum(header))
-                throw new IOException("Invalid tar header checksum.");
             _name = ReadString(header, 0, NAMELEN);
             off += MODELEN + UIDLEN + GIDLEN;
             _size = ReadNumber(header, off, SIZELEN);
@@ -188,17 +186,11 @@ namespace CalvoRia.Tar
         }
 
         /// <summary>
-        /// Reads an octal field, or a GNU base-256 field (first byte with its high bit set).
+        /// Reads an octal field.
         /// </summary>
         private static long ReadNumber(byte[] header, int offset, int length)
         {
             long value = 0;
-            if ((header[offset] & 0x80) != 0)
-            {
-                for (int i = 1; i < length; i++)
-                    value = (value << 8) | header[offset + i];
-                return value;
-            }
             int pos = offset;
             while (pos < offset + length && header[pos] == ' ')
                 pos++;
@@ -208,19 +200,11 @@ namespace CalvoRia.Tar
         }
 
         /// <summary>
-        /// Writes a zero-padded octal field ending in NUL, or base-256 when the value does not fit.
+        /// Writes a zero-padded octal field ending in NUL.
         /// </summary>
         private static void WriteNumber(byte[] header, int offset, int length, long value)
         {
-            string octal = Convert.ToString(value, 8);
-            if (octal.Length < length)
-            {
-                WriteString(header, offset, length, octal.PadLeft(length - 1, '0'));
-                return;
-            }
-            header[offset] = 0x80;
-            for (int i = length - 1; i > 0; i--, value >>= 8)
-                header[offset + i] = (byte)value;
+            WriteString(header, offset, length, Convert.ToString(value, 8).PadLeft(length - 1, '0'));
         }
 
         #endregion

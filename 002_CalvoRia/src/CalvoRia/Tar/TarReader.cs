@@ -69,12 +69,9 @@ namespace CalvoRia.Tar
         public string[] ExtractAll(string folderName)
         {
             List<string> files = new List<string>();
-            string root = Path.GetFullPath(folderName).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             while (MoveNext())
             {
                 string path = Path.Combine(folderName, _current.FileName.TrimEnd('/').Replace('/', Path.DirectorySeparatorChar));
-                if (!(Path.GetFullPath(path) + Path.DirectorySeparatorChar).StartsWith(root, StringComparison.Ordinal))
-                    throw new IOException("The tar entry " + _current.FileName + " lies outside " + folderName);
                 if (_current.IsDirectory)
                 {
                     Directory.CreateDirectory(path);

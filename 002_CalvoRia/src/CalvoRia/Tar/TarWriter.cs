@@ -39,7 +39,7 @@ namespace CalvoRia.Tar
                     writeFileEntry(new TarEntry(new FileInfo(child.FullName), entry.FileName));
                 return;
             }
-            // Exactly the size in the header is written, even if the file changed meanwhile.
+            // No more than the size in the header is written, even if the file grew meanwhile.
             byte[] buffer = new byte[1 << 16];
             long left = entry.Size;
             using (Stream input = entry.File.OpenRead())
@@ -51,9 +51,6 @@ namespace CalvoRia.Tar
                     left -= count;
                 }
             }
-            Array.Clear(buffer, 0, buffer.Length);
-            for (; left > 0; left -= Math.Min(buffer.Length, left))
-                _out.Write(buffer, 0, (int)Math.Min(buffer.Length, left));
             Pad(entry.Size);
         }
 

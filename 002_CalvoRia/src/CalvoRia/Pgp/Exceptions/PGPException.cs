@@ -18,13 +18,6 @@ namespace CalvoRia.Pgp.Exceptions
         public NonPGPDataException(string message, Exception innerException) : base(message, innerException) { }
     }
 
-    /// <summary>A key or file could not be read.</summary>
-    [Serializable]
-    public class KeyAccessException : PGPException
-    {
-        public KeyAccessException(string message) : base(message) { }
-        public KeyAccessException(string message, Exception innerException) : base(message, innerException) { }
-    }
 
     /// <summary>No suitable private key.</summary>
     [Serializable]
@@ -63,19 +56,7 @@ namespace CalvoRia.Pgp.Exceptions
         public KeyIsRevokedException(string message) : base(message) { }
     }
 
-    /// <summary>A signature could not be made.</summary>
-    [Serializable]
-    public class SigningException : PGPException
-    {
-        public SigningException(string message) : base(message) { }
-    }
 
-    /// <summary>Data could not be decrypted.</summary>
-    [Serializable]
-    public class DecryptionException : PGPException
-    {
-        public DecryptionException(string message) : base(message) { }
-    }
 
     /// <summary>The integrity check (MDC) of decrypted data failed.</summary>
     [Serializable]
@@ -98,10 +79,4 @@ namespace CalvoRia.Pgp.Exceptions
         public FileIsPBEEncryptedException(string message) : base(message) { }
     }
 
-    /// <summary>A key pair could not be generated.</summary>
-    [Serializable]
-    public class GenerateKeyPairException : PGPException
-    {
-        public GenerateKeyPairException(string message) : base(message) { }
-    }
 }

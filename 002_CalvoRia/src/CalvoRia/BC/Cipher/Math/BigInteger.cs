@@ -33,7 +33,6 @@ namespace CalvoRia.BC.Cipher.Math
         }
 
         public string ToString(int radix) { return _value.ToString(radix); }
-        public override string ToString() { return _value.ToString(); }
         public override bool Equals(object obj) { return obj is BigInteger b && _value.Equals(b._value); }
         public override int GetHashCode() { return _value.GetHashCode(); }
 
