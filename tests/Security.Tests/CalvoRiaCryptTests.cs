@@ -3,6 +3,7 @@ using System.IO;
 using System.Text;
 using CalvoRia.Pgp;
 using CalvoRia.Pgp.Exceptions;
+using Org.BouncyCastle.Bcpg.OpenPgp;
 using Xunit;
 
 namespace Security.Tests
@@ -94,6 +95,11 @@ namespace Security.Tests
             _pgp.EncryptFilePBE(plain, "pass word", enc, true, true);
             _pgp.DecryptFilePBE(enc, "pass word", back);
             Assert.Equal("pbe file", File.ReadAllText(back));
+            // asked for an integrity check, the file holds an integrity-protected (MDC) packet
+            using (Stream encIn = PgpUtilities.GetDecoderStream(File.OpenRead(enc)))
+            {
+                Assert.True(((PgpPbeEncryptedData)((PgpEncryptedDataList)new PgpObjectFactory(encIn).NextPgpObject())[0]).IsIntegrityProtected());
+            }
             Assert.Throws<WrongPasswordException>(() => _pgp.DecryptFilePBE(enc, "other word", back));
 
             Assert.Equal("pbe string", _pgp.DecryptStringPBE(_pgp.EncryptStringPBE("pbe string", "pass word"), "pass word"));

@@ -61,12 +61,15 @@ namespace Security.Tests
         {
             string file = Path.Combine(_dir, "gen.keystore");
             KeyStore store = new KeyStore(file, "store secret");
-            store.GenerateRsaKeyPair(1024, "rsa", "p1");
+            KeyPairInformation rsa = store.GenerateRsaKeyPair(1024, "rsa", "p1");
             store.GenerateElgamalKeyPair(512, "elg", "p2");
             store.GenerateEccKeyPair(EcCurve.P256, "ecc", "p3");
 
             KeyStore reopened = new KeyStore(file, "store secret");
             Assert.Equal(3, reopened.GetKeys().Length);
+            // the information the generator returns lists the one encryption subkey once, as the reopened store does
+            Assert.Single(rsa.PublicSubKeys);
+            Assert.Single(reopened.GetKey("rsa").PublicSubKeys);
             Assert.Equal(KeyAlgorithm.RSA, reopened.GetKey("rsa").AlgorithmType);
             Assert.Equal(KeyAlgorithm.ELGAMAL, reopened.GetKey("elg").AlgorithmType);
             Assert.Equal(KeyAlgorithm.EC, reopened.GetKey("ecc").AlgorithmType);

@@ -53,6 +53,11 @@ namespace Security.Tests
             Assert.Equal(0, zip.Remove("a.txt"));
             Assert.Equal(3, new ZipArchive(zip.FileName).Count);
             Assert.False(zip.Contains("a.txt"));
+
+            // AddFolderEx: each entry keeps the folder levels from the added folder down
+            ZipArchive ex = new ZipArchive(Path.Combine(_dir, "ex.zip"));
+            Assert.True(ex.AddFolderEx(Path.Combine(_dir, "data"), 1));
+            Assert.Equal(new[] { "data/sub/z.txt", "data/x.txt", "data/y.log" }, Sorted(ex.Entries));
         }
 
         [Fact]

@@ -394,7 +394,7 @@ namespace PFFileSystemObjects {
             string source_folder = folderName;
             PFFileSpec fs = new PFFileSpec(searchPattern);
             try {
-                if (!source_folder.EndsWith("\\")) { source_folder += "\\"; }
+                if (!source_folder.EndsWith(Path.DirectorySeparatorChar.ToString())) { source_folder += Path.DirectorySeparatorChar; }
                 string[] files = Directory.GetFiles(source_folder);
 
                 foreach (string file in files) {

@@ -19,7 +19,7 @@ namespace pfPgpKeyStoreManager
         #region Public Member Variables
         public PFAppProcessor _appProcessor = new PFAppProcessor();
         public PFPgpEncryptionObjects.PGPKeyManager _km = null;
-        public string _saveSelectionsFolder = string.Empty;
+        public string _saveSelectionsFolder = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
         public string _saveSelectionsFile = string.Empty;
         public string _saveFilter = "All Files|*.*";
         public int _saveFilterIndex = 1;

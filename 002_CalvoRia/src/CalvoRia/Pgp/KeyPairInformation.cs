@@ -121,6 +121,7 @@ namespace CalvoRia.Pgp
                 signingKey = PGPLib.IsForVerification(masterKey);
 
                 //fill in subkeys
+                publicSubKeys.Clear();
                 foreach (PgpPublicKey key in publicKeyRing.GetPublicKeys())
                 {
                     if (!key.IsMasterKey)

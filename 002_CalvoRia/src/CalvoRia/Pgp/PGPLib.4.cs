@@ -50,9 +50,7 @@ public partial class PGPLib
 		}
 		using Stream dataStream = fileInfo.OpenRead();
 		using Stream output = outputFile.Create();
-		// The withIntegrityCheck argument is not passed on here, so this overload's output depends
-		// only on what the five-argument EncryptStreamPBE does by default.
-		EncryptStreamPBE(dataStream, fileInfo.Name, passphrase, output, asciiArmor);
+		EncryptStreamPBE(dataStream, fileInfo.Name, passphrase, output, asciiArmor, withIntegrityCheck);
 	}
 
 	public void EncryptFolderPBE(FileInfo folder, string passphrase, FileInfo outputFile, bool asciiArmor, bool withIntegrityCheck)
