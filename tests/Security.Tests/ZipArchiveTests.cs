@@ -58,6 +58,7 @@ namespace Security.Tests
             ZipArchive ex = new ZipArchive(Path.Combine(_dir, "ex.zip"));
             Assert.True(ex.AddFolderEx(Path.Combine(_dir, "data"), 1));
             Assert.Equal(new[] { "data/sub/z.txt", "data/x.txt", "data/y.log" }, Sorted(ex.Entries));
+            Assert.Equal(ZipArchive.GetNumberOfPathLevels(_dir), ZipArchive.GetNumberOfPathLevels(_dir + Path.DirectorySeparatorChar));
         }
 
         [Fact]

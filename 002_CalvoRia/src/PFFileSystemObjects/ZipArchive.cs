@@ -985,7 +985,7 @@ namespace PFFileSystemObjects {
             string source_path = sourcePath;
 
             if (sourcePath.Length > 0) {
-                if (!source_path.EndsWith("\\")) { source_path = source_path + "\\"; }
+                if (!source_path.EndsWith(Path.DirectorySeparatorChar.ToString())) { source_path = source_path + Path.DirectorySeparatorChar; }
                 dirs = source_path.Split(new char[] { Path.DirectorySeparatorChar });
                 pathLevels = dirs.Length;
 
