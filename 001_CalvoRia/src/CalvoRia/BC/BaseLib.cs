@@ -446,7 +446,7 @@ namespace CalvoRia.BC
                         // find the next end of line
                         newLineIdx = sModified.IndexOf(nlStr, sModified.IndexOf("Comment", nFromIndex) + 1);
 
-						if (!sModified.Substring(newLineIdx + nlStr.Length, nlStr.Length).Equals(nlStr))
+						if (newLineIdx != -1 && !sModified.Substring(newLineIdx + nlStr.Length, nlStr.Length).Equals(nlStr))
 						{
 							sModified = sModified.Substring(0, newLineIdx + nlStr.Length) + nlStr + sModified.Substring(newLineIdx + nlStr.Length, sModified.Length - (newLineIdx + nlStr.Length));
 						}
