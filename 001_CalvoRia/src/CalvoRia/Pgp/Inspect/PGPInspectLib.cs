@@ -455,9 +455,9 @@ namespace CalvoRia.Pgp.Inspect
                     if (privateKeyStream == null)
                         throw new WrongPrivateKeyException("The private key stream parameter is null!");
 
-                    // signatureVerify is false here, so an encrypted message whose plaintext
-                    // starts with a one-pass signature list returns an empty array.
-                    return ListSigningKeysFromEncryptedData(encryptedList, false, null, privateKeyStream, privateKeyPassword, null);
+                    // signatureVerify is true here, so an encrypted message whose plaintext
+                    // starts with a one-pass signature list returns the signer key ids.
+                    return ListSigningKeysFromEncryptedData(encryptedList, true, null, privateKeyStream, privateKeyPassword, null);
                 }
                 catch (SignatureException)
                 {
