@@ -1529,7 +1529,7 @@ namespace CalvoRia.Pgp
             PgpSignatureGenerator sGen = null;
             try
             {
-                sGen = new PgpSignatureGenerator(pubKey.Algorithm, HashAlgorithmTag.Sha1);
+                sGen = new PgpSignatureGenerator(certKey.PublicKey.Algorithm, HashAlgorithmTag.Sha1);
 
                 sGen.InitSign((int)PgpSignature.DefaultCertification, BaseLib.ExtractPrivateKey(certKey, signingKeyPassword));
 
@@ -1595,13 +1595,16 @@ namespace CalvoRia.Pgp
                         throw e;
                     }
                 }
-                // DeleteKeyPair also removes the public ring and its lookup entries, and runs its
-                // own save when autoSave is on. Only the secret ring is added back on the next
-                // line.
-                DeleteKeyPair(secRing.GetSecretKey().KeyId);
+                // Only the secret ring is swapped. The public ring and its lookup entries stay.
+                secCollection = PgpSecretKeyRingBundle.RemoveSecretKeyRing(secCollection, secRing);
 
 
                 secCollection = PgpSecretKeyRingBundle.AddSecretKeyRing(secCollection, secRingNew);
+                KeyPairInformation info = (KeyPairInformation)keys[secRingNew.GetPublicKey().KeyId];
+                if (info != null)
+                {
+                    info.PrivateRing = secRingNew;
+                }
 
                 foundKeyPair = true;
             }
@@ -1691,10 +1694,15 @@ namespace CalvoRia.Pgp
                 }
             }
 
-            // The old ring is removed by key id, which also drops the public ring, before the
-            // re-encrypted secret ring is added back.
-            DeleteKeyPair(ring.GetSecretKey().KeyId);
+            // The old secret ring is removed by key id before the re-encrypted secret ring is
+            // added back. The public ring stays.
+            secCollection = PgpSecretKeyRingBundle.RemoveSecretKeyRing(secCollection, ring);
             secCollection = PgpSecretKeyRingBundle.AddSecretKeyRing(secCollection, ring);
+            KeyPairInformation info = (KeyPairInformation)keys[ring.GetPublicKey().KeyId];
+            if (info != null)
+            {
+                info.PrivateRing = ring;
+            }
 
             if (autoSave)
             {
@@ -2031,6 +2039,7 @@ namespace CalvoRia.Pgp
             if (secRing != null)
             {
                 secCollection = PgpSecretKeyRingBundle.RemoveSecretKeyRing(secCollection, secRing);
+                On_RemoveSecretRing(secRing);
                 found = true;
             }
 
@@ -2628,7 +2637,11 @@ namespace CalvoRia.Pgp
 
         private bool IsTrustedIntroducer(long keyId)
         {
-            PgpPublicKeyRing ring = FindPublicKeyRing(keyId);
+            PgpPublicKeyRing ring = GetPublicKeyRing(keyId);
+            if (ring == null)
+            {
+                return false;
+            }
             PgpPublicKey key = ring.GetPublicKey();
 
             foreach (PgpSignature signature in key.GetSignaturesOfType(PgpSignature.DefaultCertification))
@@ -3041,10 +3054,10 @@ namespace CalvoRia.Pgp
                 // transform the encryption key pair into an ECDH key pair
                 ECPrivateKeyParameters ecPriv = (ECPrivateKeyParameters)_encPair.Private;
                 // The second EC pair is rewrapped as an ECDH private key with SHA-384 as the KDF
-                // hash and Twofish as the key-wrap cipher. Those parameters then go into the
+                // hash and AES-256 as the key-wrap cipher. Those parameters then go into the
                 // encryption subkey packet.
                 ECDHPrivateKeyParameters ecdhPriv = new ECDHPrivateKeyParameters(EC, ecPriv.D, ecPriv.PublicKeyParamSet,
-                    (int)HashAlgorithmTag.Sha384, (int)SymmetricKeyAlgorithmTag.Twofish, new byte[]{});
+                    (int)HashAlgorithmTag.Sha384, (int)SymmetricKeyAlgorithmTag.Aes256, new byte[]{});
 
                 AsymmetricCipherKeyPair encPair = new AsymmetricCipherKeyPair(_encPair.Public, ecdhPriv);
 
@@ -3119,6 +3132,7 @@ namespace CalvoRia.Pgp
         {
             bool foundKeyRing = false;
             long keyID = pubRing.GetPublicKey().KeyId;
+            PgpPublicKeyRing oldRing = GetPublicKeyRing(keyID);
             KeyPairInformation info = new KeyPairInformation();
             if (pubCollection.Contains(keyID))
             {
@@ -3157,6 +3171,15 @@ namespace CalvoRia.Pgp
             {
                 throw new PgpException("unknown key ring in replace");
             }
+
+            if (oldRing != null)
+            {
+                foreach (PgpPublicKey oldKey in oldRing.GetPublicKeys())
+                {
+                    On_RemovePublicKey(oldKey);
+                }
+            }
+            On_AddPublicKey(pubRing);
 
             if (autoSave)
             {
