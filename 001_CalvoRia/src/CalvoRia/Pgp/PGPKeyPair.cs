@@ -226,16 +226,21 @@ namespace CalvoRia.Pgp
 
             var keyPair = new PGPKeyPair();
             // The time left until expiry is measured from the local clock at the moment of the
-            // call. Only its whole days are passed on, so anything under a full day is dropped.
-            // For example, 10 days and 20 hours ahead gives 10, and a date less than a day ahead
-            // gives 0.
+            // call. Only its whole days are passed on, so 10 days and 20 hours ahead gives 10,
+            // and a date less than a day ahead gives 1, as 0 would mean no expiry. A date not in
+            // the future is rejected.
             var validity = expirationDate.Subtract(DateTime.Now);
+            var validityDays = Math.Max(validity.Days, 1);
+            if (validity <= TimeSpan.Zero)
+            {
+                throw new ArgumentException("The expiration date must be in the future.", "expirationDate");
+            }
 
             var keyGenerator = KeyStore.CreateKeyRingGenerator(false, keySize, userId,
                 KeyAlgorithm.EC.ToString(), password,
                 KeyStore.ToString(compressionTypes),
                 KeyStore.ToString(hashingAlgorithmTypes),
-                KeyStore.ToString(cipherTypes), validity.Days);
+                KeyStore.ToString(cipherTypes), validityDays);
 
             var privateKeyRing = keyGenerator.GenerateSecretKeyRing();
 
@@ -394,15 +399,20 @@ namespace CalvoRia.Pgp
         {
             var keyPair = new PGPKeyPair();
             // The time left until expiry is measured from the local clock at the moment of the
-            // call. Only whole days reach the generator, so 3 days and 23 hours gives 3, and a
-            // date already past gives zero or a negative count.
+            // call. Only whole days reach the generator, so 3 days and 23 hours gives 3, a date
+            // less than a day ahead gives 1, and a date not in the future is rejected.
             var validity = expirationDate.Subtract(DateTime.Now);
+            var validityDays = Math.Max(validity.Days, 1);
+            if (validity <= TimeSpan.Zero)
+            {
+                throw new ArgumentException("The expiration date must be in the future.", "expirationDate");
+            }
 
             var keyGenerator = KeyStore.CreateKeyRingGenerator(false, keySize, userId,
                 keyAlgorithm.ToString(), password,
                 KeyStore.ToString(compressionTypes),
                 KeyStore.ToString(hashingAlgorithmTypes),
-                KeyStore.ToString(cipherTypes), validity.Days);
+                KeyStore.ToString(cipherTypes), validityDays);
 
             var privateKeyRing = keyGenerator.GenerateSecretKeyRing();
 
