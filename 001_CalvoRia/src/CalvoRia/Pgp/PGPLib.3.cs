@@ -597,13 +597,23 @@ namespace CalvoRia.Pgp
                 tarWriter.close();
                 inputFile = tarFile;
             }
-            using (Stream dataStream = inputFile.OpenRead())
+            try
             {
-                using (Stream outputStream = outputFile.Create())
+                using (Stream dataStream = inputFile.OpenRead())
                 {
-                    // The literal packet's file name is the name of the file actually encrypted,
-                    // so a folder is labelled with its .tar name.
-                    EncryptStreamPBE(dataStream, inputFile.Name, passphrase, outputStream, asciiArmor, withIntegrityCheck);
+                    using (Stream outputStream = outputFile.Create())
+                    {
+                        // The literal packet's file name is the name of the file actually encrypted,
+                        // so a folder is labelled with its .tar name.
+                        EncryptStreamPBE(dataStream, inputFile.Name, passphrase, outputStream, asciiArmor, withIntegrityCheck);
+                    }
+                }
+            }
+            finally
+            {
+                if (inputFile != dataFile)
+                {
+                    inputFile.Delete();
                 }
             }
         }
