@@ -405,8 +405,8 @@ namespace CalvoRia.Pgp
                 PgpLiteralDataGenerator lData = new PgpLiteralDataGenerator();
 
                 // The literal packet is marked as Text with the fixed name "text.txt" and a local
-                // timestamp. The declared length is taken from the string's character count.
-                using( Stream pOut =  lData.Open( cos, PgpLiteralData.Text, "text.txt", stringToSign.Length, DateTime.Now ))
+                // timestamp. The declared length is taken from the string's UTF-8 byte count.
+                using( Stream pOut =  lData.Open( cos, PgpLiteralData.Text, "text.txt", System.Text.Encoding.UTF8.GetByteCount(stringToSign), DateTime.Now ))
                 {
                     // The string is signed as its UTF-8 bytes. Verifiers must use the same
                     // encoding to get a match.
