@@ -305,6 +305,7 @@ namespace CalvoRia.Pgp
                 {
                     try
                     {
+                        retVal = true;
                         ParseSignedDataVersion3((PgpSignatureList)message, pgpObjectFactory, keyStore, null, outputFileStream);
                     }
                     catch (SignatureException e)
@@ -393,14 +394,30 @@ namespace CalvoRia.Pgp
 				
 				// create a tar of the contents of the directory
 				var tarWriter = new TarWriter ( fileToEncrypt.Create() );
-				tarWriter.writeFileEntry ( new TarEntry(file) );
-				tarWriter.close();
+				try
+				{
+					tarWriter.writeFileEntry ( new TarEntry(file) );
+				}
+				finally
+				{
+					tarWriter.close();
+				}
 
 				// mark that the file we just encrypted was directory by adding the pgp marker packet
 			}
             
-            InternalEncryptFile ( fileToEncrypt, publicKeys, outputFile, asciiArmor, 
-                                  withIntegrityCheck, writePgpMarker );
+            try
+            {
+                InternalEncryptFile ( fileToEncrypt, publicKeys, outputFile, asciiArmor, 
+                                      withIntegrityCheck, writePgpMarker );
+            }
+            finally
+            {
+                if (writePgpMarker)
+                {
+                    fileToEncrypt.Delete();
+                }
+            }
 		}
 
 		private void InternalEncryptFile(FileInfo dataFile, FileInfo[] publicKeyFiles, FileInfo outputFile, bool asciiArmor, bool withIntegrityCheck, bool writePgpMarker)
