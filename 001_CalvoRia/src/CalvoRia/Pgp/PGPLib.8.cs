@@ -328,6 +328,7 @@ namespace CalvoRia.Pgp
                     {
                         // write compressed data packet
                         signatureGenerator.Generate().Encode(___intermOut);
+                        pk6CompressedDataGenerator.Close();
                     }
                 }
             }
@@ -353,17 +354,21 @@ namespace CalvoRia.Pgp
             string fileName = ld.FileName;
             Stream unc = ld.GetInputStream();
 
+            Stream createdOut = null;
             if (fOut == null)
             {
-                fOut = File.Create(Path.GetFileName(fileName));
+                fOut = createdOut = File.Create(Path.GetFileName(fileName));
             }
 
             byte[] buf = new byte[1 << 20];
             int len;
 
-            while ((len = unc.Read(buf, 0, buf.Length)) > 0)
+            using (createdOut)
             {
-                fOut.Write(buf, 0, len);
+                while ((len = unc.Read(buf, 0, buf.Length)) > 0)
+                {
+                    fOut.Write(buf, 0, len);
+                }
             }
 
             return fileName;
@@ -389,21 +394,25 @@ namespace CalvoRia.Pgp
             string fileName = ld.FileName;
             Stream unc = ld.GetInputStream();
 
+            Stream createdOut = null;
             if (fOut == null)
             {
-                fOut = new FileStream(Path.GetFileName(fileName), FileMode.Create);
+                fOut = createdOut = new FileStream(Path.GetFileName(fileName), FileMode.Create);
             }
 
             byte[] buf = new byte[1 << 20];
             int len;
 
-            while ((len = unc.Read(buf, 0, buf.Length)) > 0)
+            using (createdOut)
             {
-                if(ops != null)
+                while ((len = unc.Read(buf, 0, buf.Length)) > 0)
                 {
-                    ops.Update(buf, 0, len);
+                    if(ops != null)
+                    {
+                        ops.Update(buf, 0, len);
+                    }
+                    fOut.Write(buf, 0, len);
                 }
-                fOut.Write(buf, 0, len);
             }
 
             return fileName;
@@ -685,10 +694,10 @@ namespace CalvoRia.Pgp
 
                 message = factory.NextPgpObject();
 
-                if(message != null && ops != null)
+                if(ops != null)
                 {
-                    PgpSignatureList l = (PgpSignatureList)message;
-                    if (!ops.Verify(l[0]))
+                    PgpSignatureList l = message as PgpSignatureList;
+                    if (l == null || !ops.Verify(l[0]))
                     {
                         Debug("The signature of the message did not passed verification.");
                         throw new SignatureException("The signature of the message did not passed verification.");
@@ -767,10 +776,10 @@ namespace CalvoRia.Pgp
 
                 message = factory.NextPgpObject();
 
-                if (message != null && ops != null)
+                if (ops != null)
                 {
-                    PgpSignatureList l = (PgpSignatureList)message;
-                    if (!ops.Verify(l[0]))
+                    PgpSignatureList l = message as PgpSignatureList;
+                    if (l == null || !ops.Verify(l[0]))
                     {
                         Debug("The signature of the message did not passed verification.");
                         throw new SignatureException("The signature of the message did not passed verification.");
