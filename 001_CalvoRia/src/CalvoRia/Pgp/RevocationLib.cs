@@ -454,7 +454,7 @@ namespace CalvoRia.Pgp
             // a subkey.
             unHashedSG.SetIssuerKeyID(false, privKey.GetSecretKey().KeyId);
 
-            PgpSignatureGenerator sGen = new PgpSignatureGenerator(pubKey.Algorithm, HashAlgorithmTag.Sha1);
+            PgpSignatureGenerator sGen = new PgpSignatureGenerator(privKey.GetPublicKey().Algorithm, HashAlgorithmTag.Sha1);
 
             // master keys and subkeys use different revocation signature types
             if (pubKey.IsMasterKey)
