@@ -164,6 +164,21 @@ namespace PFProcessObjects
             oProcess.StartInfo.RedirectStandardInput = this._redirectStandardInput;
 
             oProcess.Start();
+
+            string stdOutText = string.Empty;
+            string stdErrText = string.Empty;
+            System.Threading.Thread outReader = null;
+            System.Threading.Thread errReader = null;
+            if (this._redirectStandardOutput)
+            {
+                outReader = new System.Threading.Thread(() => { stdOutText = oProcess.StandardOutput.ReadToEnd(); });
+                outReader.Start();
+            }
+            if (this._redirectStandardError)
+            {
+                errReader = new System.Threading.Thread(() => { stdErrText = oProcess.StandardError.ReadToEnd(); });
+                errReader.Start();
+            }
             
             StartTime = DateTime.Now;
       
@@ -203,8 +218,8 @@ namespace PFProcessObjects
             }
 
 
-            // Streams are read only after the program exits. A program that fills a redirected
-            // pipe blocks and is then killed by the limit; with no limit it waits forever.
+            // Streams are read on separate threads while the program runs, so a program that
+            // fills a redirected pipe does not block on it.
             _msg.Length = 0;
             if (hasProcessRunTooLong)
             {
@@ -222,13 +237,15 @@ namespace PFProcessObjects
 
             if (this._redirectStandardOutput)
             {
-                _msg.Append(oProcess.StandardOutput.ReadToEnd());
+                outReader.Join();
+                _msg.Append(stdOutText);
                 _msg.Append(" ");
             }
 
             if (this._redirectStandardError)
             {
-                _msg.Append(oProcess.StandardError.ReadToEnd());
+                errReader.Join();
+                _msg.Append(stdErrText);
             }
 
             this._processMessages = _msg.ToString();
