@@ -34,6 +34,7 @@ namespace CalvoRia.Pgp
 										string outputFileName		// output where the decrypted data goes
                                         ) // decrypt file and verifies the signed data
 		{
+			bool outputCreated = false;
 			try
 			{
 				// All four files are opened before anything is read, so a missing key file fails
@@ -43,15 +44,17 @@ namespace CalvoRia.Pgp
 				using (Stream encryptedStream = File.OpenRead(encryptedFileName))
 				using (Stream outputStream = File.Create(outputFileName))
 				{
+					outputCreated = true;
 					return DecryptAndVerifyStream(encryptedStream, privateKeyStream, privateKeyPassword, publicKeyStream, outputStream);
 				}
 			}
 			catch (Exception exeption)
 			{
-				// The output file is created before any decryption, so on any failure the partly
-				// written file is removed before the exception goes on. File.Delete does not throw
-				// when the file does not exist.
-				File.Delete(outputFileName);
+				// The output file is created before any decryption, so on any failure after it was
+				// created the partly written file is removed before the exception goes on.
+				// File.Delete does not throw when the file does not exist.
+				if (outputCreated)
+					File.Delete(outputFileName);
 				throw exeption;
 			}
 		} //DecryptAndVerifyFile (non-PBE)
@@ -377,19 +380,23 @@ namespace CalvoRia.Pgp
 			if (privateKeyFile == null) throw new ArgumentNullException("privateKeyFile");
 			if (outputFile == null) throw new ArgumentNullException("outputFile");
 
+			bool outputCreated = false;
+
 			try
 			{
 				using (Stream encryptedStream = encryptedFile.OpenRead())
 				using (Stream privateKeyStream = privateKeyFile.OpenRead())
 				using (Stream outputStream = outputFile.Create())
 				{
+					outputCreated = true;
 					string returnString = DecryptStream(encryptedStream, privateKeyStream, privateKeyPassword, outputStream);
 					return returnString;
 				}
 			}
 			catch (Exception exeption)
 			{
-				File.Delete(outputFile.FullName);
+				if (outputCreated)
+					File.Delete(outputFile.FullName);
 				throw exeption;
 			}
 		} //DecryptFile
@@ -422,18 +429,21 @@ namespace CalvoRia.Pgp
                                     string outputFileName   // output where the Decrypted data goes
                                     ) // parses the given Encrypted document
 		{
+			bool outputCreated = false;
 			try
 			{
 				using (Stream encryptedStream = File.OpenRead(encryptedFileName))
 				using (Stream outputStream = File.Create(outputFileName))
 				{
+					outputCreated = true;
 					string returnString = this.DecryptStream(encryptedStream, privateKeyStream, privateKeyPassword, outputStream);
 					return returnString;
 				}
 			}
 			catch (Exception exeption)
 			{
-				File.Delete(outputFileName);
+				if (outputCreated)
+					File.Delete(outputFileName);
 				throw exeption;
 			}
 		} //DecryptFile
