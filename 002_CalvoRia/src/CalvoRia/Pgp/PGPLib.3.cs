@@ -695,10 +695,12 @@ namespace CalvoRia.Pgp
 					encryptedDataGenerator.AddMethod(encKey);
 				}
 
-                // The passphrase is always added as a method. With a key present, either the key
-                // or the passphrase can decrypt the message. A null passphrase fails here with a
-                // NullReferenceException.
-                encryptedDataGenerator.AddMethod(passphrase.ToCharArray());
+                // The passphrase is added as a method when provided. With a key present, either the key
+                // or the passphrase can decrypt the message. A null passphrase leaves only the key.
+                if (passphrase != null)
+                {
+                    encryptedDataGenerator.AddMethod(passphrase.ToCharArray());
+                }
 
                 // The inner streams are nested as literal inside compressed inside encrypted. Each
                 // one must be closed before the one around it, or its trailing packet data is
