@@ -18,9 +18,10 @@ namespace CalvoRia.Pgp
             FileInfo info3 = new FileInfo(publicKeyFileName);
             FileInfo info4 = new FileInfo(outputFileName);
             bool flag = false;
-            // If anything fails, including opening the inputs, the partly written output is
-            // removed. Because Create runs innermost, a failure before it still deletes any
-            // existing file of that name.
+            bool created = false;
+            // If anything fails after the output is created, the partly written output is
+            // removed. Because Create runs innermost, a failure before it leaves any
+            // existing file of that name in place.
             try
             {
                 using (Stream stream = file.OpenRead())
@@ -31,6 +32,7 @@ namespace CalvoRia.Pgp
                         {
                             using (Stream stream4 = info4.Create())
                             {
+                                created = true;
                                 // The source file's last write time is stamped into the literal
                                 // packet as its modification date.
                                 InternalSignAndEncryptStream(stream, inputFileName, stream2, privateKeyPassword, additionalDecryptionPassword, new Stream[] { stream3 }, stream4, file.LastWriteTime, armor, withIntegrityCheck);
@@ -41,7 +43,7 @@ namespace CalvoRia.Pgp
             }
             catch (Exception exception)
             {
-                flag = true;
+                flag = created;
                 throw exception;
             }
             finally
