@@ -277,11 +277,11 @@ namespace CalvoRia.Pgp {
 
                 PgpLiteralDataGenerator literalDataGenerator = new PgpLiteralDataGenerator();
                 // The literal packet is marked as text, named text.txt, with its length taken from
-                // the string's length.
+                // the string's UTF-8 byte count.
                 Stream lOut = literalDataGenerator.Open(bOut,
                                                         PgpLiteralData.Text,
                                                         "text.txt",
-                                                        stringToSign.Length,
+                                                        System.Text.Encoding.UTF8.GetByteCount(stringToSign),
                                                         DateTime.Now);
 
                 try
