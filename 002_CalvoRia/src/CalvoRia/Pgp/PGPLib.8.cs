@@ -572,16 +572,35 @@ namespace CalvoRia.Pgp
 				dataFile = new FileInfo(tmpTarFile);
 
 				var outStream = dataFile.Create();
-				var tarWriter = new TarWriter(outStream);
-				tarWriter.writeFileEntry(new TarEntry(file));
-				// The tar writer must be closed before encryption opens the archive, or its
-				// contents may not yet be written out.
-				tarWriter.close();
+				try
+				{
+					var tarWriter = new TarWriter(outStream);
+					tarWriter.writeFileEntry(new TarEntry(file));
+					// The tar writer must be closed before encryption opens the archive, or its
+					// contents may not yet be written out.
+					tarWriter.close();
+				}
+				catch
+				{
+					outStream.Close();
+					dataFile.Delete();
+					throw;
+				}
 			}
 
 			// dataIsDirectory goes through as writePgpMarker, so only archived folders get a
 			// marker packet in front.
-			InternalEncryptFile(dataFile, publicKeys, outputFile, asciiArmor, withIntegrityCheck, dataIsDirectory);
+			try
+			{
+				InternalEncryptFile(dataFile, publicKeys, outputFile, asciiArmor, withIntegrityCheck, dataIsDirectory);
+			}
+			finally
+			{
+				if (dataIsDirectory)
+				{
+					dataFile.Delete();
+				}
+			}
 		}
 
 		/// <summary>
