@@ -901,6 +901,11 @@ namespace CalvoRia.Pgp
                     }
                 }   
 
+                if (message2 == null)
+                {
+                    Debug("The signature of the message did not passed verification.");
+                    throw new SignatureException("The signature of the message did not passed verification.");
+                }
             }
             // Verification happens only after all data has been read, because the signature packet
             // follows the literal data.
@@ -1002,6 +1007,11 @@ namespace CalvoRia.Pgp
                     }
                 }
 
+                if (message2 == null)
+                {
+                    Debug("The signature of the message did not passed verification.");
+                    throw new SignatureException("The signature of the message did not passed verification.");
+                }
             }
             // The list holds the extracted tar entries or the single output file path.
             return literalDataFileNames;
