@@ -295,6 +295,7 @@ namespace CalvoRia.Pgp
         /// </exception>
         public void ClearSignFile(string inputFileName, string privateKeyFileName, string privateKeyPassword, string hashingAlgorithm, string outputFileName)
         {
+            bool outputCreated = false;
             try
             {
                 using (Stream inputFile = File.OpenRead(inputFileName))
@@ -303,6 +304,7 @@ namespace CalvoRia.Pgp
                     {
                         using (Stream outputFile = File.Create(outputFileName))
                         {
+                            outputCreated = true;
 
                             // The hash name is parsed inside the using blocks. That means the
                             // input, key and output files are already open, and the output file
@@ -337,7 +339,10 @@ namespace CalvoRia.Pgp
                 // file is no longer locked and can be removed. File.Create has already truncated
                 // any existing file at that path, so earlier content there is gone whether or not
                 // this delete succeeds.
-                File.Delete(outputFileName);
+                if (outputCreated)
+                {
+                    File.Delete(outputFileName);
+                }
                 // The failure is passed on to the caller after cleanup, so a wrong password or bad
                 // key still surfaces as an exception. No half-written .asc file is left behind.
                 throw e;
