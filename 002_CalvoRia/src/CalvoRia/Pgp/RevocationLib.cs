@@ -627,9 +627,9 @@ namespace CalvoRia.Pgp
             // the place the certificate readers look.
             unhashedGenerator.SetIssuerKeyID(false, privKey.GetSecretKey().KeyId);
 
-            // The algorithm comes from the key being revoked, while signing uses the secret ring's
-            // key. The two must share an algorithm.
-            PgpSignatureGenerator sigGenerator = new PgpSignatureGenerator(pubKey.Algorithm, HashAlgorithmTag.Sha1);
+            // The algorithm comes from the secret ring's signing key, which may differ from the
+            // algorithm of the key being revoked.
+            PgpSignatureGenerator sigGenerator = new PgpSignatureGenerator(privKey.GetSecretKey().PublicKey.Algorithm, HashAlgorithmTag.Sha1);
 
             // A master key gets KeyRevocation; a subkey gets SubkeyRevocation.
             if (pubKey.IsMasterKey)
@@ -646,8 +646,11 @@ namespace CalvoRia.Pgp
             sigGenerator.SetHashedSubpackets(hashedGenerator.Generate());
             sigGenerator.SetUnhashedSubpackets(unhashedGenerator.Generate());
 
-            // The signature covers pubKey alone, which may be a subkey when it was chosen by id.
-            PgpSignature certification = sigGenerator.GenerateCertification(pubKey);
+            // A master key revocation covers pubKey alone; a subkey revocation covers the master
+            // key together with the subkey.
+            PgpSignature certification = pubKey.IsMasterKey
+                ? sigGenerator.GenerateCertification(pubKey)
+                : sigGenerator.GenerateCertification(pubRing.GetPublicKey(), pubKey);
             pubKey = PgpPublicKey.AddCertification(pubKey, certification);
             // Rings are immutable, so the updated key is put back by building new rings.
             pubRing = PgpPublicKeyRing.RemovePublicKey(pubRing, pubKey);
