@@ -33,7 +33,7 @@ namespace CalvoRia.Tar
         protected   int GIDLEN     = 8;
         protected   int CHKSUMLEN  = 8;
         protected int SIZELEN  = 12;
-        protected long MAXSIZE  = 077777777777L; 
+        protected long MAXSIZE  = 0x1FFFFFFFFL; 
         protected   int MAGICLEN   = 8;
         protected int MODTIMELEN = 12;
         protected int UNAMELEN    = 32;
