@@ -342,6 +342,7 @@ namespace PFDataAccessObjects
                 rdr.Read();
                 cnt = Convert.ToInt32(rdr[0].ToString());
             }
+            rdr.Close();
 
             if (cnt > 0)
             {
@@ -376,6 +377,7 @@ namespace PFDataAccessObjects
                 rdr.Read();
                 cnt = Convert.ToInt32(rdr[0].ToString());
             }
+            rdr.Close();
 
             if (cnt > 0)
             {
@@ -838,9 +840,16 @@ namespace PFDataAccessObjects
                 {
                     if (dt.Columns[c].DataType.FullName == "System.Guid")
                     {
-                        // This cast fails on DBNull, so a null value in a Guid column throws here.
-                        Guid g = (Guid)dt.Rows[r][c];
-                        newRow[c] = g.ToString();
+                        // A null value in a Guid column is copied as DBNull.
+                        if (dt.Rows[r][c] == DBNull.Value)
+                        {
+                            newRow[c] = DBNull.Value;
+                        }
+                        else
+                        {
+                            Guid g = (Guid)dt.Rows[r][c];
+                            newRow[c] = g.ToString();
+                        }
                     }
                     else
                     {
