@@ -810,6 +810,12 @@ namespace PFDataAccessObjects
                 dbRemedyText = this.BuildInsertScript(dt);
                 da.InsertCommand = null;
                 da.InsertCommand = new OleDbCommand(dbRemedyText, _conn);
+                for (int p = 0; p < dt.Columns.Count; p++)
+                {
+                    OleDbParameter insParm = new OleDbParameter();
+                    insParm.SourceColumn = dt.Columns[p].ColumnName;
+                    da.InsertCommand.Parameters.Add(insParm);
+                }
             }
             // Conduct this test for Access, Sybase, anyone else whose database provider flags "Value" as a reserved word.
             for (int i = 0; i < dt.Columns.Count; i++)
@@ -840,9 +846,10 @@ namespace PFDataAccessObjects
             {
                 this.FixColumnDataValues(dt, dtTarget, supportedDataTypes);
             }
-            // The default batch size of 1 sends one INSERT per row. The rows are new in dtTarget,
-            // so Update inserts every one of them. AcceptChanges afterwards marks them unchanged.
-            da.UpdateBatchSize = updateBatchSize;
+            // The OLE DB adapter only supports a batch size of 1, which sends one INSERT per row.
+            // The rows are new in dtTarget, so Update inserts every one of them. AcceptChanges
+            // afterwards marks them unchanged.
+            da.UpdateBatchSize = 1;
             da.Update(dtTarget);
             dtTarget.AcceptChanges();
         }
