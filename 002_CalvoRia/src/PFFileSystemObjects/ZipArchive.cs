@@ -751,6 +751,7 @@ namespace PFFileSystemObjects {
                         * the file should be extracted out of the ZIP file or not.
                         */
                         if (fs.IsMatch(file.FileName)) {
+                            GetEntryDestination(string.Empty, file.FileName);
                             _zip.Entries.Extract(file.FileName);
                             extracted++;
                         }
