@@ -366,11 +366,14 @@ namespace pfPgpKeyStoreManager
             frm.txtKeyID.Text = ki.KeyId.ToString();
             frm.txtPassword.Text = string.Empty;
             frm.txtNewPrivateKeyPassword.Text = string.Empty;
-            // With zero valid days the expiration box is not cleared, so it keeps the previous
-            // key's text.
+            // With zero valid days the expiration box is cleared, so no previous key's text remains.
             if (ki.ValidDays > 0)
             {
                 frm.txtExpirationDate.Text = ki.CreationTime.AddDays(ki.ValidDays).ToString("MM/dd/yyyy HH:mm:ss");
+            }
+            else
+            {
+                frm.txtExpirationDate.Text = string.Empty;
             }
 
             frm.cboKeyType.Text = ki.Algorithm;
@@ -847,11 +850,19 @@ namespace pfPgpKeyStoreManager
                         // The new password is placed in the old-password box before CreateKeyPair,
                         // and that box's text is what gets passed as the private key password.
                         frm.txtPassword.Text = frm.txtNewPrivateKeyPassword.Text;
-                        // CreateKeyPair reports failure through its return value, which is not
-                        // checked; the success message and changePasswordSuccessful are set even
-                        // if creation failed after the old key was deleted.
-                        CreateKeyPair(frm, frm._km, frm.txtUserId.Text, frm.txtExpirationDate.Text, frm.cboKeyType, frm.cboKeySize, 
-                            frm.txtPassword.Text, frm.chklistCypher, frm.chklistHash, frm.chklistCompression);
+                        // CreateKeyPair reports failure through its return value; on failure the
+                        // success message is not shown and changePasswordSuccessful stays false.
+                        if (!CreateKeyPair(frm, frm._km, frm.txtUserId.Text, frm.txtExpirationDate.Text, frm.cboKeyType, frm.cboKeySize, 
+                            frm.txtPassword.Text, frm.chklistCypher, frm.chklistHash, frm.chklistCompression))
+                        {
+                            frm.txtPassword.Text = currentPassword;
+                            _msg.Length = 0;
+                            _msg.Append("Password change failed for ");
+                            _msg.Append(userId);
+                            _msg.Append(". The old key was deleted and a new key was not created.");
+                            frm.txtResultMessages.Text = _msg.ToString();
+                            throw new Exception(_msg.ToString());
+                        }
                         frm._km.SaveKeyStoreToDisk();
                         changePasswordSuccessful = true;
                         _msg.Length = 0;
