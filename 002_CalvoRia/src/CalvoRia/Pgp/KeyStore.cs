@@ -1586,9 +1586,7 @@ namespace CalvoRia.Pgp
 
             try
             {
-                // The generator uses the algorithm of the key being signed, not the signer's. The
-                // key-id overload uses the signer's algorithm instead.
-                sGen = new Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureGenerator(key.Algorithm, HashAlgorithmTag.Sha1);
+                sGen = new Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureGenerator(publicKeySigner.PublicKey.Algorithm, HashAlgorithmTag.Sha1);
                 sGen.InitSign(PgpSignature.DefaultCertification, BaseLib.ExtractPrivateKey(publicKeySigner, signingKeyPassword));
 
                 PgpSignature certification = sGen.GenerateCertification(keyUserId, key);
@@ -2226,13 +2224,13 @@ namespace CalvoRia.Pgp
                 throw new System.ArgumentException("Please specify the Elliptic Curve for this key pair", "curve");
             }
 
-            // Only whole days count: a date 36.9 days ahead gives 36. A past date or one under a
-            // day away gives 0 or less, which means no expiration.
+            // Only whole days count: a date 36.9 days ahead gives 36, and one under a day away
+            // gives 1. A date not in the future is refused.
             TimeSpan activeTime = validToDate.Subtract(DateTime.Now);           
 
             return GenerateKeyPair(keySize, userId, EC, password,
                     ToString(compressionTypes), ToString(hashingAlgorithmTypes),
-                        ToString(cipherTypes), (long)activeTime.Days);
+                        ToString(cipherTypes), ValidDays(activeTime));
         }
 
         /// <summary>
@@ -2361,13 +2359,12 @@ namespace CalvoRia.Pgp
                                                 HashAlgorithm[] hashingAlgorithmTypes, CypherAlgorithm[] cipherTypes,
                                                 DateTime validToDate)
         {
-            // Whole days only, as above. 0 or a negative count produces a key without an
-            // expiration time.
+            // Whole days only, as above, and a date not in the future is refused.
             TimeSpan activeTime = validToDate.Subtract(DateTime.Now);
 
             return GenerateKeyPair(keySize, userId, keyAlgorithm.ToString(), password,
                     ToString(compressionTypes), ToString(hashingAlgorithmTypes),
-                        ToString(cipherTypes), (long)activeTime.Days);
+                        ToString(cipherTypes), ValidDays(activeTime));
         }
 
          /// <summary>
@@ -2391,7 +2388,21 @@ namespace CalvoRia.Pgp
             // Same day rounding as the other expiring overloads.
             TimeSpan activeTime = validToDate.Subtract(DateTime.Now);
             return GenerateKeyPair(keySize, userId, keyAlgorithm, password, compressionTypes, hashingAlgorithmTypes,
-                   cipherTypes, (long)activeTime.Days);
+                   cipherTypes, ValidDays(activeTime));
+        }
+
+        /// <summary>
+        /// Whole days in activeTime, and at least one, as zero days or less would give a key that
+        /// never expires. A time not in the future is refused.
+        /// </summary>
+        private static long ValidDays(TimeSpan activeTime)
+        {
+            long days = Math.Max(activeTime.Days, 1);
+            if (activeTime <= TimeSpan.Zero)
+            {
+                throw new ArgumentException("The expiration date must be in the future.", "validToDate");
+            }
+            return days;
         }
 
         /// <summary>
@@ -2782,7 +2793,11 @@ namespace CalvoRia.Pgp
         /// </summary>
         private bool IsTrustedIntroducer(long keyId)
         {
-            Org.BouncyCastle.Bcpg.OpenPgp.PgpPublicKeyRing publicKeyRing = FindPublicKeyRing(keyId);
+            Org.BouncyCastle.Bcpg.OpenPgp.PgpPublicKeyRing publicKeyRing = GetPublicKeyRing(keyId);
+            if (publicKeyRing == null)
+            {
+                return false;
+            }
             Org.BouncyCastle.Bcpg.OpenPgp.PgpPublicKey publicKey = publicKeyRing.GetPublicKey();
 
             foreach (Org.BouncyCastle.Bcpg.OpenPgp.PgpSignature certifier in publicKey.GetSignaturesOfType(PgpSignature.DefaultCertification))
@@ -3223,7 +3238,7 @@ namespace CalvoRia.Pgp
                 // The second EC pair is re-wrapped as ECDH private parameters so it can serve as
                 // the encryption subkey.
                 ECDHPrivateKeyParameters priv2ecdh = new ECDHPrivateKeyParameters(EC,
-                              priv2.D, priv2.PublicKeyParamSet, 9, 10, new byte[0]);
+                              priv2.D, priv2.PublicKeyParamSet, (int)HashAlgorithmTag.Sha384, (int)SymmetricKeyAlgorithmTag.Aes256, new byte[0]);
                 AsymmetricCipherKeyPair grip2ecdh = new AsymmetricCipherKeyPair(grip2.Public, priv2ecdh);
 
 
@@ -3317,6 +3332,7 @@ namespace CalvoRia.Pgp
             bool replaced = false;
 
             long id = pubRing.GetPublicKey().KeyId;
+            Org.BouncyCastle.Bcpg.OpenPgp.PgpPublicKeyRing oldRing = GetPublicKeyRing(id);
             // A fresh KeyPairInformation replaces the cached entry. Anything held only on the old
             // instance is not carried over.
             KeyPairInformation kp = new KeyPairInformation();
@@ -3358,6 +3374,14 @@ namespace CalvoRia.Pgp
             {
                 throw new Org.BouncyCastle.Bcpg.OpenPgp.PgpException("unknown key ring in replace");
             }
+
+            // The user-id and hex-id lookups follow the new ring, so an added or changed user id
+            // is found and a removed one is not.
+            foreach (Org.BouncyCastle.Bcpg.OpenPgp.PgpPublicKey oldKey in oldRing.GetPublicKeys())
+            {
+                On_RemovePublicKey(oldKey);
+            }
+            On_AddPublicKey(pubRing);
 
             if (autoSave)
             {
