@@ -511,7 +511,7 @@ namespace CalvoRia.BC
 				    if(arcString.IndexOf("Comment", currpoint) != -1) {
 					    currpoint = arcString.IndexOf("Comment", currpoint);	  //move it up to start comment cos we want the next /r/n 
 					    int secondSearch_endline = arcString.IndexOf(endline, arcString.IndexOf("Comment", currpoint)+1);
-					    if(!arcString.Substring(secondSearch_endline+endline.Length, endline.Length).Equals(endline)) //missing, insert it
+					    if(secondSearch_endline != -1 && !arcString.Substring(secondSearch_endline+endline.Length, endline.Length).Equals(endline)) //missing, insert it
 						    arcString = arcString.Substring(0, secondSearch_endline+endline.Length) + endline + arcString.Substring(secondSearch_endline+endline.Length);
 				    } else {
 					    int secondSearch_endline = arcString.IndexOf(endline, arcString.IndexOf("Version", currpoint)+1);
