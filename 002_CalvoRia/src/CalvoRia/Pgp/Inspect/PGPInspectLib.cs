@@ -422,7 +422,7 @@ namespace CalvoRia.Pgp.Inspect
 					}
 					// If decryption succeeds but no signature is found, this returns an empty
 					// array and the checks below are skipped.
-					long[] chksnList = ListSigningKeysFromEncryptedData(enc, false, null, privateKeyStream, privateKeyPassword, null);
+					long[] chksnList = ListSigningKeysFromEncryptedData(enc, true, null, privateKeyStream, privateKeyPassword, null);
 					return chksnList;
 				} catch(SignatureException)
 				{
@@ -824,8 +824,8 @@ namespace CalvoRia.Pgp.Inspect
 			
 			if (message is PgpOnePassSignatureList) 
 			{
-				// With signatureVerify false, as the public caller passes, a one-pass list
-				// directly inside the encryption yields an empty array here.
+				// With signatureVerify true, as the public caller passes, a one-pass list
+				// directly inside the encryption yields its signer key ids here.
 				if (signatureVerify) 
 				{
 					return ListSigningKeysFromOnePassSignatureList((PgpOnePassSignatureList) message);
