@@ -556,15 +556,19 @@ namespace CalvoRia.Pgp
             Stream ldInput = ld.GetInputStream();
             
             // With no target stream, the file is created in the current working directory under
-            // the embedded name with any path removed. This method does not close that stream.
-            if (fOut == null) fOut = File.Create(Path.GetFileName(literalDataFileName));
+            // the embedded name with any path removed, and closed when the data is written.
+            Stream createdOut = null;
+            if (fOut == null) fOut = createdOut = File.Create(Path.GetFileName(literalDataFileName));
 
             Byte[] buffer = new Byte[1048576];
             int count;
             // Data is copied in 1 MiB chunks until Read returns 0.
-            while ((count = ldInput.Read(buffer, 0, buffer.Length)) > 0)
+            using (createdOut)
             {
-                fOut.Write(buffer, 0, count);
+                while ((count = ldInput.Read(buffer, 0, buffer.Length)) > 0)
+                {
+                    fOut.Write(buffer, 0, count);
+                }
             }
             return literalDataFileName;
         }
@@ -616,18 +620,22 @@ namespace CalvoRia.Pgp
             Stream ldInput = ld.GetInputStream();
 
             // With no target stream, a file is created in the current directory under the stripped
-            // embedded name. That stream is not closed here.
-            if (fOut == null) fOut = new FileStream(Path.GetFileName(literalDataFileName), FileMode.Create);
+            // embedded name, and closed when the data is written.
+            Stream createdOut = null;
+            if (fOut == null) fOut = createdOut = new FileStream(Path.GetFileName(literalDataFileName), FileMode.Create);
 
             Byte[] buffer = new Byte[1048576];
             int count;
-            while ((count = ldInput.Read(buffer, 0, buffer.Length)) > 0)
+            using (createdOut)
             {
-                // if an signature is associated with the data, update the signature info with the data
-                if (ops != null) ops.Update(buffer, 0, count);
-                // Data is written after it has been added to the hash, so the output matches what
-                // was verified.
-                fOut.Write(buffer, 0, count);
+                while ((count = ldInput.Read(buffer, 0, buffer.Length)) > 0)
+                {
+                    // if an signature is associated with the data, update the signature info with the data
+                    if (ops != null) ops.Update(buffer, 0, count);
+                    // Data is written after it has been added to the hash, so the output matches what
+                    // was verified.
+                    fOut.Write(buffer, 0, count);
+                }
             }
             return literalDataFileName;
         }
