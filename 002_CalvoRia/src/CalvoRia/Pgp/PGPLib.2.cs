@@ -263,19 +263,22 @@ namespace CalvoRia.Pgp
 										string outputFileName		// output where the decrypted data goes
                                         ) // decrypt file and verifies the signed data
 		{
+			bool outputCreated = false;
 			try
 			{
-				// The output file is created before the encrypted file is opened, so a missing
-				// input file still leaves an output file to delete in the catch block.
-				using (Stream outputStream = File.Create(outputFileName))
+				// The encrypted file is opened before the output file is created, so a missing
+				// input file leaves any existing output file in place.
 				using (Stream encryptedStream = File.OpenRead(encryptedFileName))
+				using (Stream outputStream = File.Create(outputFileName))
 				{
+					outputCreated = true;
 					return DecryptAndVerifyStream(encryptedStream, keyStore, privateKeyPassword, outputStream);
 				}
 			}
 			catch (Exception exeption)
 			{
-				File.Delete(outputFileName);
+				if (outputCreated)
+					File.Delete(outputFileName);
 				throw exeption;
 			}
 		}//DecryptAndVerifyFile (KeyStore)
@@ -459,6 +462,7 @@ namespace CalvoRia.Pgp
 		{
 			// Stays empty unless the message holds a literal packet that carries a file name.
 			string fileName = string.Empty;
+			bool outputCreated = false;
 			try
 			{
 				using (Stream inputStream = File.OpenRead(encryptedFileName))
@@ -481,6 +485,7 @@ namespace CalvoRia.Pgp
 					bool verified = false;
 					using (Stream outFile = File.Create(outputFileName))
 					{
+						outputCreated = true;
 						if (fileObject is PgpEncryptedDataList)
 						{
 							PgpEncryptedDataList pgpEncryptedDataList = (PgpEncryptedDataList)fileObject;
@@ -508,9 +513,10 @@ namespace CalvoRia.Pgp
 			}
 			catch (Exception ex)
 			{
-				File.Delete(outputFileName);
+				if (outputCreated)
+					File.Delete(outputFileName);
 				// A PgpException is wrapped by newPGPException; any other exception is rethrown as
-				// it is. In both cases the output file has been deleted first.
+				// it is. In both cases an output file created here has been deleted first.
 				if (ex is PgpException)
 					throw BC.BaseLib.newPGPException((PgpException)ex);
 				else

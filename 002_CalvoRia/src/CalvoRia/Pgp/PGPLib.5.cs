@@ -71,6 +71,7 @@ namespace CalvoRia.Pgp
         {
             // Set only on failure. Successful output is kept.
             bool exceptionThrown = false;
+            bool outputCreated = false;
             try
             {
                 using (Stream privateKeyStream = privateKeyFile.OpenRead())
@@ -79,6 +80,7 @@ namespace CalvoRia.Pgp
                     {
                         using (Stream encryptedOutputStream = outputFile.Create())
                         {
+                            outputCreated = true;
                             // inputFile.Name, without its directory, becomes the internal file
                             // name.
                             SignAndEncryptFile(inputFile.FullName, inputFile.Name, privateKeyStream, password, publicKeyStream, encryptedOutputStream, asciiArmor, withIntegrityCheck);
@@ -88,7 +90,7 @@ namespace CalvoRia.Pgp
             }
             catch (Exception e)
             {
-                exceptionThrown = true;
+                exceptionThrown = outputCreated;
                 // The flag lets the finally block delete the output after the using blocks above
                 // have closed the output stream. Deleting while the stream is still open could
                 // fail because the file is still in use.
@@ -121,6 +123,7 @@ namespace CalvoRia.Pgp
         public void SignAndEncryptFileV3(FileInfo inputFile, FileInfo privateKeyFile, string password, FileInfo publicKeyFile, FileInfo outputFile, bool asciiArmor)
         {
             bool exceptionThrown = false;
+            bool outputCreated = false;
             try
             {
                 using (Stream privateKeyStream = privateKeyFile.OpenRead())
@@ -129,6 +132,7 @@ namespace CalvoRia.Pgp
                         {
                             using (Stream encryptedOutputStream = outputFile.Create())
                             {
+                                outputCreated = true;
                                 // inputFile.Name, without its directory, becomes the internal file
                                 // name.
                                 SignAndEncryptFileV3(inputFile.FullName, inputFile.Name, privateKeyStream, password, publicKeyStream, encryptedOutputStream, asciiArmor);
@@ -138,7 +142,7 @@ namespace CalvoRia.Pgp
             }
             catch (Exception e)
             {
-                exceptionThrown = true;
+                exceptionThrown = outputCreated;
                 throw e;
             }
             finally
@@ -575,6 +579,7 @@ namespace CalvoRia.Pgp
             } 
             
             bool exceptionThrown = false;
+            bool outputCreated = false;
             // ContentType is instance state. The old value is saved here and restored in finally,
             // so the Binary override below does not leak into later calls on this object.
             ContentDataType oldContentType = ContentType;
@@ -593,6 +598,7 @@ namespace CalvoRia.Pgp
                     {
                         using (Stream output = File.Create(outputFileName))
                         {                            
+                                outputCreated = true;
                                 // When files were mixed, encFile.Name is the tar file name, so
                                 // that name becomes the internal file name recorded in the
                                 // message.
@@ -603,7 +609,7 @@ namespace CalvoRia.Pgp
             }
             catch (Exception e)
             {
-                exceptionThrown = true;
+                exceptionThrown = outputCreated;
                 throw e;
             }
             finally
@@ -688,6 +694,7 @@ namespace CalvoRia.Pgp
             }
 
             bool exceptionThrown = false;
+            bool outputCreated = false;
             ContentDataType oldContentType = ContentType;
             try
             {
@@ -706,6 +713,7 @@ namespace CalvoRia.Pgp
                     {
                         using (Stream output = File.Create(outputFileName))
                         {
+                            outputCreated = true;
                             InternalSignAndEncryptStream(clearIn, encFile.Name, privateKeyStream, signingPrivateKeyPassword,
                                                          string.Empty, publicKeyStreams, output, DateTime.UtcNow, asciiArmor,
                                                          withIntegrityCheck, isMixFilesOperation);
@@ -715,7 +723,7 @@ namespace CalvoRia.Pgp
             }
             catch (Exception e)
             {
-                exceptionThrown = true;
+                exceptionThrown = outputCreated;
                 throw e;
             }
             finally
@@ -791,6 +799,7 @@ namespace CalvoRia.Pgp
             }
 
             bool exceptionThrown = false;
+            bool outputCreated = false;
             ContentDataType oldContentType = ContentType;
             try
             {
@@ -807,6 +816,7 @@ namespace CalvoRia.Pgp
                     {
                         using (Stream output = File.Create(outputFileName))
                         {
+                            outputCreated = true;
                             InternalSignAndEncryptStream(clearIn, encFile.Name, privateKeyStream, signingPrivateKeyPassword,
                                                          string.Empty, publicKeyStreams, output, DateTime.UtcNow, asciiArmor,
                                                          withIntegrityCheck, isMixFilesOperation);
@@ -816,7 +826,7 @@ namespace CalvoRia.Pgp
             }
             catch (Exception e)
             {
-                exceptionThrown = true;
+                exceptionThrown = outputCreated;
                 throw e;
             }
             finally
@@ -852,6 +862,7 @@ namespace CalvoRia.Pgp
         /// prior to PGP 8. These versions need another line that contains the file name.</remarks>
         public void SignAndEncryptFile(string inputFileName, string privateKeyFileName, string password, string publicKeyFileName, string outputFileName, bool asciiArmor, bool withIntegrityCheck)
         {
+            bool outputCreated = false;
             try
             {                
                 // Only used for its Name, without the directory, as the internal file name.
@@ -862,6 +873,7 @@ namespace CalvoRia.Pgp
                     {
                         using (Stream encryptedOut = File.Create(outputFileName))
                         {
+                            outputCreated = true;
                             SignAndEncryptFile(inputFileName, inputFile.Name, privateKey, password, publicKey, encryptedOut, asciiArmor, withIntegrityCheck);
                         }
                     }
@@ -869,10 +881,12 @@ namespace CalvoRia.Pgp
             }
             catch (Exception e)
             {
-				// The output is deleted on any failure, including a failure to open the key files,
-				// in which case there may be nothing to delete. File.Delete does not throw for a
-				// missing file.
-				File.Delete(outputFileName);
+				// The output is deleted on any failure after it was created. A failure to open the
+				// key files leaves any existing file of that name in place.
+				if (outputCreated)
+				{
+					File.Delete(outputFileName);
+				}
                 throw e;
             }
         }
@@ -897,6 +911,7 @@ namespace CalvoRia.Pgp
             FileInfo publicKeyFileInfo = new FileInfo(publicKeyFileName);
             FileInfo fileToEncrypt = new FileInfo(outputFileName);
             bool exceptionThrown = false;
+            bool outputCreated = false;
             try
             {
                 using (Stream privateKeyIn = privateKeyFileInfo.OpenRead())
@@ -905,6 +920,7 @@ namespace CalvoRia.Pgp
                     {
                         using (Stream encryptedOut = fileToEncrypt.Create())
                         {
+                            outputCreated = true;
                             // The full input path is passed both as the file to read and as the
                             // internal file name, unlike the FileInfo overload, which passes only
                             // inputFile.Name.
@@ -915,7 +931,7 @@ namespace CalvoRia.Pgp
             }
             catch (Exception e)
             {
-                exceptionThrown = true;
+                exceptionThrown = outputCreated;
                 throw e;
             }
             finally

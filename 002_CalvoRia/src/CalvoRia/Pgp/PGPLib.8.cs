@@ -480,6 +480,7 @@ namespace CalvoRia.Pgp
 		/// <throws>  PGPException </throws>
 		public bool VerifyFile(string dataFileName, string publicKeyFileName, string outputFileName)
 		{
+			bool outputCreated = false;
 			try
 			{
 				using (Stream publicKey = File.OpenRead(publicKeyFileName))
@@ -490,6 +491,7 @@ namespace CalvoRia.Pgp
 						// that raises no exception still leaves the file in place.
 						using (Stream output = File.Create(outputFileName))
 						{
+							outputCreated = true;
 							return VerifyStream(data, publicKey, output);
 						}
 					}
@@ -499,7 +501,10 @@ namespace CalvoRia.Pgp
 			{
 				// On any exception the output file is deleted, so no partial output is left
 				// behind, and the exception is then rethrown.
-				File.Delete(outputFileName);
+				if (outputCreated)
+				{
+					File.Delete(outputFileName);
+				}
 				throw e;
 			}
 		}
@@ -531,12 +536,14 @@ namespace CalvoRia.Pgp
 		/// <throws>  PGPException </throws>
 		public bool VerifyFile(string dataFileName, KeyStore keyStore, string outputFileName)
 		{
+			bool outputCreated = false;
 			try
 			{
 				using (Stream data = File.OpenRead(dataFileName))
 				{
 					using (Stream output = File.Create(outputFileName))
 					{
+						outputCreated = true;
 						return VerifyStream(data, keyStore, output);
 					}
 				}
@@ -545,7 +552,10 @@ namespace CalvoRia.Pgp
 			{
 				// Same cleanup as the public-key overload: the output file is removed before
 				// rethrowing.
-				File.Delete(outputFileName);
+				if (outputCreated)
+				{
+					File.Delete(outputFileName);
+				}
 				throw e;
 			}
 		}

@@ -369,6 +369,7 @@ namespace CalvoRia.Pgp
         /// </exception>
         public void ClearSignFile(string inputFileName, KeyStore keyStore, string privateKeyUserId, string privateKeyPassword, HashAlgorithm hashingAlgorithm, string outputFileName)
         {
+            bool outputCreated = false;
             try
             {
                 using (Stream inputFile = File.OpenRead(inputFileName))
@@ -380,6 +381,7 @@ namespace CalvoRia.Pgp
                     {
                         using (Stream outputFile = File.Create(outputFileName))
                         {
+                            outputCreated = true;
 
                             // Enum overloads still go through the name parser. A member name it
                             // does not map gives a negative value and falls back to SHA-256, the
@@ -403,7 +405,10 @@ namespace CalvoRia.Pgp
             {
                 // As in the file overload, a failed signing leaves no output file. The delete
                 // happens after the key store stream and both files are closed.
-                File.Delete(outputFileName);
+                if (outputCreated)
+                {
+                    File.Delete(outputFileName);
+                }
                 throw e;
             }
         }
@@ -427,6 +432,7 @@ namespace CalvoRia.Pgp
         /// </exception>
         public void ClearSignFile(string inputFileName, KeyStore keyStore, long privateKeyId, string privateKeyPassword, HashAlgorithm hashingAlgorithm, string outputFileName)
         {
+            bool outputCreated = false;
             try
             {
                 using (Stream inputFile = File.OpenRead(inputFileName))
@@ -437,6 +443,7 @@ namespace CalvoRia.Pgp
                     {
                         using (Stream outputFile = File.Create(outputFileName))
                         {
+                            outputCreated = true;
 
                             HashAlgorithmTag hash = ParseHashAlgorithm(hashingAlgorithm.ToString());
                             if ((int)hash < 0)
@@ -455,7 +462,10 @@ namespace CalvoRia.Pgp
             }
             catch (Exception e)
             {
-                File.Delete(outputFileName);
+                if (outputCreated)
+                {
+                    File.Delete(outputFileName);
+                }
                 throw e;
             }
         }
@@ -541,6 +551,7 @@ namespace CalvoRia.Pgp
         /// </exception>
         public void ClearSignFileV3(string inputFileName, string privateKeyFileName, string privateKeyPassword, string hashingAlgorithm, string outputFileName)
         {
+            bool outputCreated = false;
             try
             {
                 using (Stream inputFile = File.OpenRead(inputFileName))
@@ -549,6 +560,7 @@ namespace CalvoRia.Pgp
                     {
                         using (Stream outputFile = File.Create(outputFileName))
                         {
+                            outputCreated = true;
 
                             HashAlgorithmTag hash = ParseHashAlgorithm(hashingAlgorithm);
                             if ((int)hash < 0)
@@ -571,7 +583,10 @@ namespace CalvoRia.Pgp
             {
                 // The partial V3 output is removed on any exception, for the same reasons as in
                 // ClearSignFile.
-                File.Delete(outputFileName);
+                if (outputCreated)
+                {
+                    File.Delete(outputFileName);
+                }
                 throw e;
             }
         }
