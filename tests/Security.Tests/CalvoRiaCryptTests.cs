@@ -68,6 +68,12 @@ namespace Security.Tests
             Assert.Throws<WrongPrivateKeyException>(() => _pgp.DecryptString(encString, EveStore, "eve <eve@example.com> pw"));
             Assert.Throws<WrongPasswordException>(() => _pgp.DecryptString(encString, Store, "not the password"));
             Assert.Throws<NonPGPDataException>(() => _pgp.DecryptString("just plain text", Store, Alice + " pw"));
+
+            // a missing input file leaves a file already at the output path as it was
+            string keyFile = Path.Combine(_dir, "key.asc"), kept = WriteFile("kept.txt", "kept");
+            Store.ExportPrivateKey(keyFile, Alice, true);
+            Assert.Throws<FileNotFoundException>(() => _pgp.DecryptFile(Path.Combine(_dir, "missing.pgp"), keyFile, Alice + " pw", kept));
+            Assert.Equal("kept", File.ReadAllText(kept));
         }
 
         [Fact]

@@ -64,9 +64,13 @@ namespace Security.Tests
             KeyPairInformation rsa = store.GenerateRsaKeyPair(1024, "rsa", "p1");
             store.GenerateElgamalKeyPair(512, "elg", "p2");
             store.GenerateEccKeyPair(EcCurve.P256, "ecc", "p3");
+            // a key asked to expire in under a day is given one day, not none
+            KeyPairInformation soon = store.GenerateKeyPair(1024, "soon", KeyAlgorithm.RSA, "p4", new[] { CompressionAlgorithm.ZIP },
+                new[] { HashAlgorithm.SHA256 }, new[] { CypherAlgorithm.AES_256 }, DateTime.Now.AddHours(12));
+            Assert.Equal(1, soon.ValidDays);
 
             KeyStore reopened = new KeyStore(file, "store secret");
-            Assert.Equal(3, reopened.GetKeys().Length);
+            Assert.Equal(4, reopened.GetKeys().Length);
             // the information the generator returns lists the one encryption subkey once, as the reopened store does
             Assert.Single(rsa.PublicSubKeys);
             Assert.Single(reopened.GetKey("rsa").PublicSubKeys);
@@ -181,6 +185,8 @@ namespace Security.Tests
             Assert.True(store.ChangeUserId(id, Pass, User, "bob"));
             Assert.Equal(new[] { "bob" }, store.GetKey(id).UserIds);
             Assert.True(store.ContainsKey("bob") && !store.ContainsKey(User));
+            Assert.Equal(id, store.GetKey("bob").KeyId);
+            Assert.Null(store.GetKey(User));
             Assert.Throws<PGPException>(() => store.ChangeUserId(id, "wrong", "bob", "eve"));
 
             Assert.True(store.DeleteUserId(id, "bob"));

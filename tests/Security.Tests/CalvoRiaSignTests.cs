@@ -60,6 +60,11 @@ namespace Security.Tests
                 Assert.False(_pgp.VerifyString(signed, new KeyStore(), out plain));
             }
             Assert.Throws<WrongPasswordException>(() => _pgp.SignString(Text, _f.Store, CalvoRiaSignFixture.User, "wrong"));
+
+            // text whose UTF-8 bytes outnumber its characters
+            string back;
+            Assert.True(_pgp.VerifyString(_pgp.SignString("pay Zoë 10 €", _f.Store, CalvoRiaSignFixture.User, CalvoRiaSignFixture.Password), _f.Store, out back));
+            Assert.Equal("pay Zoë 10 €", back);
         }
 
         [Fact]

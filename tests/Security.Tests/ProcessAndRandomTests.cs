@@ -13,10 +13,14 @@ namespace Security.Tests
         {
             PFProcess p = new PFProcess();
             p.ExecutableToRun = "/bin/sh";
-            p.Arguments = "-c \"echo hello from sh; exit 3\"";
+            // more output than a pipe holds, which is read while the program runs
+            p.Arguments = "-c \"echo hello from sh; yes | head -c 200000; exit 3\"";
             p.RedirectStandardOutput = true;
+            p.MaxProcessRunSeconds = 10;
             p.Run();
             Assert.Contains("hello from sh", p.ProcessMessages);
+            Assert.DoesNotContain("exceeding maximum allowed runtime", p.ProcessMessages);
+            Assert.True(p.ProcessMessages.Length > 200000);
             Assert.Equal(3, p.ProcessExitCode);
         }
 
