@@ -133,10 +133,10 @@ namespace CalvoRia.BC
             // RsaGeneral marks the key as usable for both signing and encryption.
             PgpKeyPair keyPair = new PgpKeyPair(PublicKeyAlgorithmTag.RsaGeneral, keypair, time);
 
-            PgpSignatureSubpacketGenerator signhashgen = new PgpSignatureSubpacketGenerator();
+            PgpSignatureSubpacketGenerator subpacketGenerator = new PgpSignatureSubpacketGenerator();
             // Flags the single user ID as primary in a non-critical subpacket.
-            signhashgen.SetPrimaryUserId(false, true);
-            PgpSignatureSubpacketVector vector = signhashgen.Generate();
+            subpacketGenerator.SetPrimaryUserId(false, true);
+            PgpSignatureSubpacketVector vector = subpacketGenerator.Generate();
             // The subject-derived alias becomes the user ID, and the passphrase is the PKCS#12
             // password.
             PgpKeyRingGenerator pgpPrivGen = new PgpKeyRingGenerator(PgpSignature.DefaultCertification, keyPair, stringAlias, SymmetricKeyAlgorithmTag.Cast5, password.ToCharArray(), true, vector, null, new SecureRandom());
@@ -451,7 +451,7 @@ namespace CalvoRia.BC
 
 			    MemoryStream secret = new MemoryStream();
 
-			    long input_start_position = memStream.Position;
+			    long startPosition = memStream.Position;
 			    int c, c1, c2;
 			    // Skip any initial spaces
 			    c = memStream.ReadByte();
@@ -471,7 +471,7 @@ namespace CalvoRia.BC
 					    c1 = c2;
 					    c2 = memStream.ReadByte();
 					    if(c2 == -1) {
-						    memStream.Position = input_start_position;
+						    memStream.Position = startPosition;
 						    return memStream;	// Just return the original, something's not right...
 					    }
 				    }
@@ -493,53 +493,53 @@ namespace CalvoRia.BC
 
 			    // After writing, Position equals the length, so the whole buffer is decoded;
 			    // non-ASCII bytes become '?'.
-			    string arcString = BaseLib.AsciiGetString(secret.ToArray(), (int)secret.Position);
+			    string armoredText = BaseLib.AsciiGetString(secret.ToArray(), (int)secret.Position);
 
 			    // Some \n's may have been converted to \r\r\n
-			    arcString = arcString.Replace("\r\r\n", BaseLib.GetNewLine());
+			    armoredText = armoredText.Replace("\r\r\n", BaseLib.GetNewLine());
 			    // Collapse doubled line breaks when armor headers are present
-			    if(arcString.IndexOf("Comment") != -1 || arcString.IndexOf("Version") != -1)
-				    arcString = arcString.Replace("\r\n\r\n", BaseLib.GetNewLine());
+			    if(armoredText.IndexOf("Comment") != -1 || armoredText.IndexOf("Version") != -1)
+				    armoredText = armoredText.Replace("\r\n\r\n", BaseLib.GetNewLine());
 
 			    // Make sure a single empty line follows the Comment / Version header line
-			    int currpoint = 0;
+			    int searchStart = 0;
 			    string endline = BaseLib.GetNewLine();
 			    // Example: "Version: X\r\nmQ..." becomes "Version: X\r\n\r\nmQ...", so a blank
 			    // line separates the armor headers from the body.
-			    while(arcString.IndexOf("Comment", currpoint) != -1 || arcString.IndexOf("Version", currpoint) != -1) 
+			    while(armoredText.IndexOf("Comment", searchStart) != -1 || armoredText.IndexOf("Version", searchStart) != -1) 
                 {
-				    if(arcString.IndexOf("Comment", currpoint) != -1) {
-					    currpoint = arcString.IndexOf("Comment", currpoint);	  //move it up to start comment cos we want the next /r/n 
-					    int secondSearch_endline = arcString.IndexOf(endline, arcString.IndexOf("Comment", currpoint)+1);
-					    if(secondSearch_endline != -1 && !arcString.Substring(secondSearch_endline+endline.Length, endline.Length).Equals(endline)) //missing, insert it
-						    arcString = arcString.Substring(0, secondSearch_endline+endline.Length) + endline + arcString.Substring(secondSearch_endline+endline.Length);
+				    if(armoredText.IndexOf("Comment", searchStart) != -1) {
+					    searchStart = armoredText.IndexOf("Comment", searchStart);	  //move it up to start comment cos we want the next /r/n 
+					    int headerLineEnd = armoredText.IndexOf(endline, armoredText.IndexOf("Comment", searchStart)+1);
+					    if(headerLineEnd != -1 && !armoredText.Substring(headerLineEnd+endline.Length, endline.Length).Equals(endline)) //missing, insert it
+						    armoredText = armoredText.Substring(0, headerLineEnd+endline.Length) + endline + armoredText.Substring(headerLineEnd+endline.Length);
 				    } else {
-					    int secondSearch_endline = arcString.IndexOf(endline, arcString.IndexOf("Version", currpoint)+1);
-					    currpoint= arcString.IndexOf("Version", currpoint);	  //move it up to start version cos we want the next /r/n 
-					    if(!arcString.Substring(secondSearch_endline+endline.Length, endline.Length).Equals(endline)) //missing, insert it
-						    arcString = arcString.Substring(0, secondSearch_endline+endline.Length) + endline + arcString.Substring(secondSearch_endline+endline.Length);
+					    int headerLineEnd = armoredText.IndexOf(endline, armoredText.IndexOf("Version", searchStart)+1);
+					    searchStart= armoredText.IndexOf("Version", searchStart);	  //move it up to start version cos we want the next /r/n 
+					    if(!armoredText.Substring(headerLineEnd+endline.Length, endline.Length).Equals(endline)) //missing, insert it
+						    armoredText = armoredText.Substring(0, headerLineEnd+endline.Length) + endline + armoredText.Substring(headerLineEnd+endline.Length);
 				    }
 				    // Moves past the keyword just handled, so the next search finds a later
 				    // occurrence and the loop ends.
-				    currpoint++;
+				    searchStart++;
 			    }
 			    // Rebuild the text line by line, dropping the trailing line break
 			    string lEndline = BaseLib.GetNewLine();
-			    StringBuilder l_ReCleanTheCoding = new StringBuilder();
+			    StringBuilder rebuiltText = new StringBuilder();
 			    // ReadLine splits on \r, \n and \r\n, so every line break comes out as
 			    // Environment.NewLine.
-			    System.IO.StringReader lsSingleLineReader = new System.IO.StringReader(arcString);
+			    System.IO.StringReader lineReader = new System.IO.StringReader(armoredText);
 			    string line;
-			    line = lsSingleLineReader.ReadLine();
+			    line = lineReader.ReadLine();
 			    while(line != null) 
                 {
-				    l_ReCleanTheCoding.Append(line);
-				    line = lsSingleLineReader.ReadLine();
+				    rebuiltText.Append(line);
+				    line = lineReader.ReadLine();
 				    if(line != null)
-					    l_ReCleanTheCoding.Append(lEndline);
+					    rebuiltText.Append(lEndline);
 			    }
 
-			    ret = new MemoryStream(BaseLib.AsciiGetBytes(l_ReCleanTheCoding.ToString()));			
+			    ret = new MemoryStream(BaseLib.AsciiGetBytes(rebuiltText.ToString()));			
 			    return ret;
 		    }
 

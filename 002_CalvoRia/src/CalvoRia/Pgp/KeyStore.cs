@@ -1449,19 +1449,19 @@ namespace CalvoRia.Pgp
                 // Only the first entry of the encrypted list is tried. The store is always written
                 // with a single passphrase method.
                 PgpPbeEncryptedData data = (PgpPbeEncryptedData)encryptedData[0];
-                Stream unc;
+                Stream decryptedStream;
                 try
                 {
                     // A wrong passphrase surfaces from the library as a data validation error and
                     // is rethrown as WrongPasswordException.
-                    unc = data.GetDataStream(password.ToCharArray());
+                    decryptedStream = data.GetDataStream(password.ToCharArray());
                 }
                 catch (PgpDataValidationException ex)
                 {
                     throw new WrongPasswordException("Password is incorrect.", ex.GetBaseException());
                 }
 
-                fact = new PgpObjectFactory(unc);
+                fact = new PgpObjectFactory(decryptedStream);
 
                 PgpLiteralData pub = (PgpLiteralData)fact.NextPgpObject();
                 byte[] encoding = ReadCollection(pub);
@@ -2958,48 +2958,48 @@ namespace CalvoRia.Pgp
             // certification, plus an ElGamal encryption subkey.
             if (ELGAMAL.Equals(keyAlgorithm, StringComparison.InvariantCultureIgnoreCase) || DSA.Equals(keyAlgorithm, StringComparison.InvariantCultureIgnoreCase))
             {
-                DsaParametersGenerator dpg = new DsaParametersGenerator();
+                DsaParametersGenerator dsaParametersGenerator = new DsaParametersGenerator();
                 
                  // The DSA master is always 1024 bits with certainty 25. keySize only affects the
                  // ElGamal subkey.
-                 dpg.Init(
+                 dsaParametersGenerator.Init(
                           1024, //size
 						  25,  // certanty
 						  new SecureRandom());	
                 
                 
-                DsaKeyGenerationParameters dkgp = new DsaKeyGenerationParameters(new SecureRandom(), dpg.GenerateParameters());
+                DsaKeyGenerationParameters dsaKeyGenerationParameters = new DsaKeyGenerationParameters(new SecureRandom(), dsaParametersGenerator.GenerateParameters());
                 
-                 DsaKeyPairGenerator dkpg = new DsaKeyPairGenerator();      
-                 dkpg.Init(dkgp);
+                 DsaKeyPairGenerator dsaKeyPairGenerator = new DsaKeyPairGenerator();      
+                 dsaKeyPairGenerator.Init(dsaKeyGenerationParameters);
 
-                Org.BouncyCastle.Crypto.AsymmetricCipherKeyPair dsapk = dkpg.GenerateKeyPair();
+                Org.BouncyCastle.Crypto.AsymmetricCipherKeyPair dsaKeys = dsaKeyPairGenerator.GenerateKeyPair();
 
                 //ELGAMAL
-                ElGamal elf = new ElGamal();
+                ElGamal elGamalGroupGenerator = new ElGamal();
                
 
                 // The ElGamal group comes from the CalvoRia generator. Its numbers are carried
                 // into Bouncy Castle through their hex text, because the two BigInteger types do
                 // not convert directly.
-                CalvoRia.BC.Cipher.Math.BigInteger[][] k = elf.Generate(keySize);
+                CalvoRia.BC.Cipher.Math.BigInteger[][] k = elGamalGroupGenerator.Generate(keySize);
 
-                Org.BouncyCastle.Math.BigInteger y =  new Org.BouncyCastle.Math.BigInteger(k[0][1].ToString(16), 16);
-                Org.BouncyCastle.Math.BigInteger x =  new Org.BouncyCastle.Math.BigInteger(k[0][0].ToString(16), 16);
+                Org.BouncyCastle.Math.BigInteger g =  new Org.BouncyCastle.Math.BigInteger(k[0][1].ToString(16), 16);
+                Org.BouncyCastle.Math.BigInteger p =  new Org.BouncyCastle.Math.BigInteger(k[0][0].ToString(16), 16);
 
-                Org.BouncyCastle.Crypto.Parameters.ElGamalParameters egp = new Org.BouncyCastle.Crypto.Parameters.ElGamalParameters(x, y);
-                ElGamalKeyGenerationParameters egkgp = new ElGamalKeyGenerationParameters(new SecureRandom(), egp);
-                Org.BouncyCastle.Crypto.Generators.ElGamalKeyPairGenerator elgpg = new Org.BouncyCastle.Crypto.Generators.ElGamalKeyPairGenerator();
+                Org.BouncyCastle.Crypto.Parameters.ElGamalParameters elGamalParameters = new Org.BouncyCastle.Crypto.Parameters.ElGamalParameters(p, g);
+                ElGamalKeyGenerationParameters elGamalKeyGenerationParameters = new ElGamalKeyGenerationParameters(new SecureRandom(), elGamalParameters);
+                Org.BouncyCastle.Crypto.Generators.ElGamalKeyPairGenerator elGamalKeyPairGenerator = new Org.BouncyCastle.Crypto.Generators.ElGamalKeyPairGenerator();
                 
-                 elgpg.Init(egkgp);
+                 elGamalKeyPairGenerator.Init(elGamalKeyGenerationParameters);
 
-                 Org.BouncyCastle.Crypto.AsymmetricCipherKeyPair elgamalpk = elgpg.GenerateKeyPair();      
+                 Org.BouncyCastle.Crypto.AsymmetricCipherKeyPair elGamalKeys = elGamalKeyPairGenerator.GenerateKeyPair();      
 
                 //create PGPKeyPairs for secret and public keys. Note the ELGAMAL and DSA algorithms are combined together in one KeyPair
                 Org.BouncyCastle.Bcpg.OpenPgp.PgpKeyPair dsaKeyPair =
-                        new Org.BouncyCastle.Bcpg.OpenPgp.PgpKeyPair(Org.BouncyCastle.Bcpg.PublicKeyAlgorithmTag.Dsa, dsapk, DateTime.UtcNow);
+                        new Org.BouncyCastle.Bcpg.OpenPgp.PgpKeyPair(Org.BouncyCastle.Bcpg.PublicKeyAlgorithmTag.Dsa, dsaKeys, DateTime.UtcNow);
                 Org.BouncyCastle.Bcpg.OpenPgp.PgpKeyPair elgamalKeyPair =
-                            new Org.BouncyCastle.Bcpg.OpenPgp.PgpKeyPair(Org.BouncyCastle.Bcpg.PublicKeyAlgorithmTag.ElGamalEncrypt, elgamalpk, DateTime.UtcNow);
+                            new Org.BouncyCastle.Bcpg.OpenPgp.PgpKeyPair(Org.BouncyCastle.Bcpg.PublicKeyAlgorithmTag.ElGamalEncrypt, elGamalKeys, DateTime.UtcNow);
 
                 Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureSubpacketGenerator gen = new Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureSubpacketGenerator();
                                
@@ -3007,7 +3007,7 @@ namespace CalvoRia.Pgp
                 {
                     gen.SetKeyExpirationTime(
                         false, /* is critical */
-                        (long)expirationAfterDays * 24L * 60L * 60L); /* in seconds */               
+                        expirationAfterDays * 24L * 60L * 60L); /* in seconds */               
                 }
 
                 // PGP 6 compatible keys omit key-flag subpackets and are signed without the SHA-1
@@ -3059,14 +3059,14 @@ namespace CalvoRia.Pgp
                                                         null,
                                                         new SecureRandom());
                                 
-                Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureSubpacketGenerator signhashgen = new Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureSubpacketGenerator();
+                Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureSubpacketGenerator subkeySubpacketGenerator = new Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureSubpacketGenerator();
 
                 // Add signature subpackets to the subkey
                 // free any ususual algorithm settings - the subkeys have their own capabilities
                 if(!pgp6Compatible)
                 {
                     // The true flag marks the subkey's key flags as critical.
-                    signhashgen.SetKeyFlags(
+                    subkeySubpacketGenerator.SetKeyFlags(
                                      true,
 
                                      KeyFlags.ENCRYPT_COMMS
@@ -3074,7 +3074,7 @@ namespace CalvoRia.Pgp
                 }
                 
 
-                keyRingGen.AddSubKey(elgamalKeyPair, signhashgen.Generate(),
+                keyRingGen.AddSubKey(elgamalKeyPair, subkeySubpacketGenerator.Generate(),
                         null);
             }
             else if(RSA.Equals(keyAlgorithm, StringComparison.InvariantCultureIgnoreCase))
@@ -3087,31 +3087,31 @@ namespace CalvoRia.Pgp
                                       new SecureRandom(), keySize,
                                                  25));
 
-               Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureSubpacketGenerator hashGen = new Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureSubpacketGenerator();
+               Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureSubpacketGenerator masterSubpacketGenerator = new Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureSubpacketGenerator();
 
 
                 if (expirationAfterDays > 0)
                 {
-                    hashGen.SetKeyExpirationTime(
+                    masterSubpacketGenerator.SetKeyExpirationTime(
                         false, /* is critical */
-                        (long)(expirationAfterDays * 24 * 60 * 60)); /* in seconds */
+                        (expirationAfterDays * 24 * 60 * 60)); /* in seconds */
 
                 }
 
-                hashGen.SetKeyFlags(
+                masterSubpacketGenerator.SetKeyFlags(
                                      false,
                                      KeyFlags.SIGN_DATA | KeyFlags.CERTIFY_OTHER);
 
                 if (symetricAlgorithms.Length > 1)
                 {
-                    hashGen.SetPreferredSymmetricAlgorithms(
+                    masterSubpacketGenerator.SetPreferredSymmetricAlgorithms(
                              false,
                              symetricAlgorithms);
                 }
 
                 if(hashing.Length > 1)
                 {
-                    hashGen.SetPreferredHashAlgorithms(
+                    masterSubpacketGenerator.SetPreferredHashAlgorithms(
                              false,
                              hashing);
                 }
@@ -3119,43 +3119,43 @@ namespace CalvoRia.Pgp
 
                 if (comp.Length > 1)
                 {
-					hashGen.SetPreferredCompressionAlgorithms(
+					masterSubpacketGenerator.SetPreferredCompressionAlgorithms(
 							false,
 							comp);       
                 }
 
-                 hashGen.SetPrimaryUserId(
+                 masterSubpacketGenerator.SetPrimaryUserId(
                                  false,
                                  true);
 
 
 
-                Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureSubpacketVector signhackeda = hashGen.Generate();
+                Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureSubpacketVector masterKeySubpackets = masterSubpacketGenerator.Generate();
 
                 // Two independent RSA pairs are created: the first becomes the signing/certifying
                 // master, the second the encryption subkey.
-                Org.BouncyCastle.Crypto.AsymmetricCipherKeyPair grip1 = kpg.GenerateKeyPair();
-                Org.BouncyCastle.Crypto.AsymmetricCipherKeyPair grip2 = kpg.GenerateKeyPair();
+                Org.BouncyCastle.Crypto.AsymmetricCipherKeyPair masterKeys = kpg.GenerateKeyPair();
+                Org.BouncyCastle.Crypto.AsymmetricCipherKeyPair encryptionKeys = kpg.GenerateKeyPair();
                  
 
                 Org.BouncyCastle.Bcpg.OpenPgp.PgpKeyPair    keyPair = new Org.BouncyCastle.Bcpg.OpenPgp.PgpKeyPair(
-                    Org.BouncyCastle.Bcpg.PublicKeyAlgorithmTag.RsaGeneral, grip1, DateTime.UtcNow);
+                    Org.BouncyCastle.Bcpg.PublicKeyAlgorithmTag.RsaGeneral, masterKeys, DateTime.UtcNow);
 
                Org.BouncyCastle.Bcpg.OpenPgp.PgpKeyPair subkeyPair = new Org.BouncyCastle.Bcpg.OpenPgp.PgpKeyPair(
-                Org.BouncyCastle.Bcpg.PublicKeyAlgorithmTag.RsaGeneral, grip2, DateTime.UtcNow);
+                Org.BouncyCastle.Bcpg.PublicKeyAlgorithmTag.RsaGeneral, encryptionKeys, DateTime.UtcNow);
 
 
                 keyRingGen = new Org.BouncyCastle.Bcpg.OpenPgp.PgpKeyRingGenerator(
                                             Org.BouncyCastle.Bcpg.OpenPgp.PgpSignature.DefaultCertification, keyPair, userId,
                                                     SymmetricKeyAlgorithmTag.Cast5, password.ToCharArray(), 
-                                                    true, signhackeda, (Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureSubpacketVector)null,
+                                                    true, masterKeySubpackets, (Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureSubpacketVector)null,
                                                      new SecureRandom());
 
-                Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureSubpacketGenerator signhashgen = new Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureSubpacketGenerator();
+                Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureSubpacketGenerator subkeySubpacketGenerator = new Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureSubpacketGenerator();
 
                 // Add signature subpackets to the subkey
                 // free any ususual algorithm settings - the subkeys have their own capabilities
-                signhashgen.SetKeyFlags(
+                subkeySubpacketGenerator.SetKeyFlags(
                                      false,
 
                                      KeyFlags.ENCRYPT_COMMS
@@ -3163,7 +3163,7 @@ namespace CalvoRia.Pgp
 
        
 
-                 keyRingGen.AddSubKey(subkeyPair, signhashgen.Generate(),
+                 keyRingGen.AddSubKey(subkeyPair, subkeySubpacketGenerator.Generate(),
                         null);
 
 
@@ -3190,29 +3190,29 @@ namespace CalvoRia.Pgp
               kpg.Init(new Org.BouncyCastle.Crypto.Parameters.ECKeyGenerationParameters(oid,
                                       random));
 		                
-               Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureSubpacketGenerator hashGen = new Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureSubpacketGenerator();
+               Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureSubpacketGenerator masterSubpacketGenerator = new Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureSubpacketGenerator();
 
                 if (expirationAfterDays > 0)
                 {
-                    hashGen.SetKeyExpirationTime(
+                    masterSubpacketGenerator.SetKeyExpirationTime(
                         false, /* is critical */
-                        (long)(expirationAfterDays * 24 * 60 * 60)); /* in seconds */
+                        (expirationAfterDays * 24 * 60 * 60)); /* in seconds */
                  }
 
-                hashGen.SetKeyFlags(
+                masterSubpacketGenerator.SetKeyFlags(
                                      false,
                                      KeyFlags.SIGN_DATA | KeyFlags.CERTIFY_OTHER);
 
                 if (symetricAlgorithms.Length > 1)
                 {
-                    hashGen.SetPreferredSymmetricAlgorithms(
+                    masterSubpacketGenerator.SetPreferredSymmetricAlgorithms(
                              false,
                              symetricAlgorithms);
                 }
 
                 if (hashing.Length > 1)
                 {
-                    hashGen.SetPreferredHashAlgorithms(
+                    masterSubpacketGenerator.SetPreferredHashAlgorithms(
                              false,
                              hashing);
                 }
@@ -3220,51 +3220,51 @@ namespace CalvoRia.Pgp
 
                 if (comp.Length > 1)
                 {
-					hashGen.SetPreferredCompressionAlgorithms(
+					masterSubpacketGenerator.SetPreferredCompressionAlgorithms(
 							false,
 							comp);          
                 }
 
-                 hashGen.SetPrimaryUserId(                                 
+                 masterSubpacketGenerator.SetPrimaryUserId(                                 
                                  false,
                                  true);
 
-                 Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureSubpacketVector signhackeda = hashGen.Generate();
+                 Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureSubpacketVector masterKeySubpackets = masterSubpacketGenerator.Generate();
 
-                Org.BouncyCastle.Crypto.AsymmetricCipherKeyPair grip1 = kpg.GenerateKeyPair();
-                Org.BouncyCastle.Crypto.AsymmetricCipherKeyPair grip2 = kpg.GenerateKeyPair();
+                Org.BouncyCastle.Crypto.AsymmetricCipherKeyPair masterKeys = kpg.GenerateKeyPair();
+                Org.BouncyCastle.Crypto.AsymmetricCipherKeyPair encryptionKeys = kpg.GenerateKeyPair();
 
-                ECPrivateKeyParameters priv2 = (ECPrivateKeyParameters)grip2.Private;
+                ECPrivateKeyParameters encryptionPrivateKey = (ECPrivateKeyParameters)encryptionKeys.Private;
                 // The second EC pair is re-wrapped as ECDH private parameters so it can serve as
                 // the encryption subkey.
-                ECDHPrivateKeyParameters priv2ecdh = new ECDHPrivateKeyParameters(EC,
-                              priv2.D, priv2.PublicKeyParamSet, (int)HashAlgorithmTag.Sha384, (int)SymmetricKeyAlgorithmTag.Aes256, new byte[0]);
-                AsymmetricCipherKeyPair grip2ecdh = new AsymmetricCipherKeyPair(grip2.Public, priv2ecdh);
+                ECDHPrivateKeyParameters ecdhPrivateKey = new ECDHPrivateKeyParameters(EC,
+                              encryptionPrivateKey.D, encryptionPrivateKey.PublicKeyParamSet, (int)HashAlgorithmTag.Sha384, (int)SymmetricKeyAlgorithmTag.Aes256, new byte[0]);
+                AsymmetricCipherKeyPair ecdhKeyPair = new AsymmetricCipherKeyPair(encryptionKeys.Public, ecdhPrivateKey);
 
 
                 Org.BouncyCastle.Bcpg.OpenPgp.PgpKeyPair keyPair = new Org.BouncyCastle.Bcpg.OpenPgp.PgpKeyPair(
-                Org.BouncyCastle.Bcpg.PublicKeyAlgorithmTag.ECDsa, grip1, DateTime.UtcNow);
+                Org.BouncyCastle.Bcpg.PublicKeyAlgorithmTag.ECDsa, masterKeys, DateTime.UtcNow);
 
                Org.BouncyCastle.Bcpg.OpenPgp.PgpKeyPair subkeyPair = new Org.BouncyCastle.Bcpg.OpenPgp.PgpKeyPair(
-                Org.BouncyCastle.Bcpg.PublicKeyAlgorithmTag.EC, grip2ecdh, DateTime.UtcNow);
+                Org.BouncyCastle.Bcpg.PublicKeyAlgorithmTag.EC, ecdhKeyPair, DateTime.UtcNow);
 
                 keyRingGen = new Org.BouncyCastle.Bcpg.OpenPgp.PgpKeyRingGenerator(
                                             Org.BouncyCastle.Bcpg.OpenPgp.PgpSignature.DefaultCertification, keyPair, userId, 
                                                     SymmetricKeyAlgorithmTag.Aes256, password.ToCharArray(), 
-                                                    true, signhackeda, (Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureSubpacketVector)null,
+                                                    true, masterKeySubpackets, (Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureSubpacketVector)null,
                                                    random );
 
-                Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureSubpacketGenerator signhashgen = new Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureSubpacketGenerator();
+                Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureSubpacketGenerator subkeySubpacketGenerator = new Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureSubpacketGenerator();
 
                 // Add signature subpackets to the subkey
                 // free any ususual algorithm settings - the subkeys have their own capabilities
-                signhashgen.SetKeyFlags(
+                subkeySubpacketGenerator.SetKeyFlags(
                                      false,
 
                                      KeyFlags.ENCRYPT_COMMS
                                        | KeyFlags.ENCRYPT_STORAGE);
 
-                 keyRingGen.AddSubKey(subkeyPair, signhashgen.Generate(),
+                 keyRingGen.AddSubKey(subkeyPair, subkeySubpacketGenerator.Generate(),
                         null);
 
 
@@ -3965,19 +3965,19 @@ namespace CalvoRia.Pgp
 
                 string primaryUserId = BaseLib.CreateAliasFromX509Name(cert.SubjectDN);
 
-                DsaParametersGenerator dpg = new DsaParametersGenerator();
-                dpg.Init(1024, //size
+                DsaParametersGenerator dsaParametersGenerator = new DsaParametersGenerator();
+                dsaParametersGenerator.Init(1024, //size
 						  25,  // certanty
 						  new SecureRandom());
 
-                DsaKeyGenerationParameters dkgp = new DsaKeyGenerationParameters(new SecureRandom(), dpg.GenerateParameters());
-                DsaKeyPairGenerator dkpg = new DsaKeyPairGenerator();      
-                dkpg.Init(dkgp);
+                DsaKeyGenerationParameters dsaKeyGenerationParameters = new DsaKeyGenerationParameters(new SecureRandom(), dsaParametersGenerator.GenerateParameters());
+                DsaKeyPairGenerator dsaKeyPairGenerator = new DsaKeyPairGenerator();      
+                dsaKeyPairGenerator.Init(dsaKeyGenerationParameters);
 
-                var dsapk = dkpg.GenerateKeyPair();
+                var dsaKeys = dsaKeyPairGenerator.GenerateKeyPair();
 
               
-                PgpKeyPair dsaKeyPair = new PgpKeyPair(PublicKeyAlgorithmTag.Dsa, dsapk, DateTime.UtcNow);               
+                PgpKeyPair dsaKeyPair = new PgpKeyPair(PublicKeyAlgorithmTag.Dsa, dsaKeys, DateTime.UtcNow);               
                 PgpSignatureSubpacketGenerator gen = new PgpSignatureSubpacketGenerator();
 
                 DateTime exp = cert.NotAfter;
@@ -4009,16 +4009,16 @@ namespace CalvoRia.Pgp
                  RsaPrivateCrtKeyParameters rsaPrivateCrtKeyParameters = new RsaPrivateCrtKeyParameters(new Org.BouncyCastle.Math.BigInteger("1"), new Org.BouncyCastle.Math.BigInteger("1"), new Org.BouncyCastle.Math.BigInteger("1"), new Org.BouncyCastle.Math.BigInteger("2"), new Org.BouncyCastle.Math.BigInteger("3"), new Org.BouncyCastle.Math.BigInteger("1"), new Org.BouncyCastle.Math.BigInteger("1"), new Org.BouncyCastle.Math.BigInteger("1"));
                  PgpKeyPair elgamalKeyPair = new PgpKeyPair(pubKey, new PgpPrivateKey(pubKey.KeyId, pubKey.PublicKeyPacket, rsaPrivateCrtKeyParameters));
 
-                 PgpSignatureSubpacketGenerator signhashgen = new PgpSignatureSubpacketGenerator();
+                 PgpSignatureSubpacketGenerator subkeySubpacketGenerator = new PgpSignatureSubpacketGenerator();
 
                 // Add signature subpackets to the subkey
                 // free any ususual algorithm settings - the subkeys have their own capabilities
-                 signhashgen.SetKeyFlags(
+                 subkeySubpacketGenerator.SetKeyFlags(
                                     true,
                                  KeyFlags.SIGN_DATA | KeyFlags.ENCRYPT_COMMS
                                    | KeyFlags.ENCRYPT_STORAGE);
 
-                 keyRingGen.AddSubKey(elgamalKeyPair, signhashgen.Generate(),
+                 keyRingGen.AddSubKey(elgamalKeyPair, subkeySubpacketGenerator.Generate(),
                         null);            
 
                 keyRingGen.GenerateSecretKeyRing();
@@ -4178,19 +4178,19 @@ namespace CalvoRia.Pgp
             // Secret keys whose ids are no longer in the public collection had their index entries
             // only through this secret ring, so those entries are dropped. When all remain public,
             // only the private half is detached from the cached entry.
-            bool first = false;
+            bool hadSecretOnlyKeys = false;
 
             foreach (Org.BouncyCastle.Bcpg.OpenPgp.PgpSecretKey sk in secRing.GetSecretKeys())
             {
                 if (!pubCollection.Contains(sk.KeyId)) //First one will not contain the id - it will be a regular delete, other ones will.
                 {
-                    first = true;
+                    hadSecretOnlyKeys = true;
                     On_RemovePublicKey(sk.PublicKey);
                 }
             }
 
             //Remove the KeyPairInformation if that's really a regular delete, otherwise just remove the PGPSCretKeyRing
-            if (first)
+            if (hadSecretOnlyKeys)
             {
                 keys.Remove(secRing.GetPublicKey().KeyId);
             }
