@@ -48,14 +48,14 @@ namespace CalvoRia.Pgp
 					return DecryptAndVerifyStream(encryptedStream, privateKeyStream, privateKeyPassword, publicKeyStream, outputStream);
 				}
 			}
-			catch (Exception exeption)
+			catch (Exception exception)
 			{
 				// The output file is created before any decryption, so on any failure after it was
 				// created the partly written file is removed before the exception goes on.
 				// File.Delete does not throw when the file does not exist.
 				if (outputCreated)
 					File.Delete(outputFileName);
-				throw exeption;
+				throw exception;
 			}
 		} //DecryptAndVerifyFile (non-PBE)
 
@@ -176,10 +176,10 @@ namespace CalvoRia.Pgp
 			using (Stream publicStream = new MemoryStream(BC.BaseLib.AsciiGetBytes(publicKey)))
 			{
 				outputString = string.Empty;
-				bool outputBool = DecryptAndVerifyStream(inputStream, privateStream, privateKeyPassword, publicStream, outputMemoryStream);
+				bool verified = DecryptAndVerifyStream(inputStream, privateStream, privateKeyPassword, publicStream, outputMemoryStream);
 				outputString = BC.BaseLib.UTF8GetString(outputMemoryStream.ToArray());
 
-				return outputBool;
+				return verified;
 			}
 		} // DecryptAndVerifyString (Non-PBE)
 
@@ -196,9 +196,9 @@ namespace CalvoRia.Pgp
 			using (Stream privateStream = privateKeyFile.OpenRead())
 			using (Stream publicStream = publicKeyFile.OpenRead())
 			{
-				bool outputBool = DecryptAndVerifyStream(inputStream, privateStream, privateKeyPassword, publicStream, outputMemoryStream);
+				bool verified = DecryptAndVerifyStream(inputStream, privateStream, privateKeyPassword, publicStream, outputMemoryStream);
 				outputString = BC.BaseLib.UTF8GetString(outputMemoryStream.ToArray());
-				return outputBool;
+				return verified;
 			}
 		} // DecryptAndVerifyString (Non-PBE)
 
@@ -216,9 +216,9 @@ namespace CalvoRia.Pgp
 			using (MemoryStream outputMemoryStream = new MemoryStream(1024 * 1024))
 			{
 
-				bool outputBool = DecryptAndVerifyStream(inputStream, privateKeyStream, privateKeyPassword, publicKeyStream, outputMemoryStream);
+				bool verified = DecryptAndVerifyStream(inputStream, privateKeyStream, privateKeyPassword, publicKeyStream, outputMemoryStream);
 				outputString = BC.BaseLib.UTF8GetString(outputMemoryStream.ToArray());
-				return outputBool;
+				return verified;
 			}
 		} // DecryptAndVerifyString (Non-PBE)
 
@@ -238,10 +238,10 @@ namespace CalvoRia.Pgp
 			using (MemoryStream outputMemoryStream = new MemoryStream(1024 * 1024))
 			{
 
-				bool outputBool = DecryptAndVerifyStream(inputStream, keyStore, privateKeyPassword, outputMemoryStream);
+				bool verified = DecryptAndVerifyStream(inputStream, keyStore, privateKeyPassword, outputMemoryStream);
 				outputString = BC.BaseLib.UTF8GetString(outputMemoryStream.ToArray());
 
-				return outputBool;
+				return verified;
 			}
 		}//DecryptAndVerifyString (KeyStore)
 
@@ -275,11 +275,11 @@ namespace CalvoRia.Pgp
 					return DecryptAndVerifyStream(encryptedStream, keyStore, privateKeyPassword, outputStream);
 				}
 			}
-			catch (Exception exeption)
+			catch (Exception exception)
 			{
 				if (outputCreated)
 					File.Delete(outputFileName);
-				throw exeption;
+				throw exception;
 			}
 		}//DecryptAndVerifyFile (KeyStore)
 
@@ -396,11 +396,11 @@ namespace CalvoRia.Pgp
 					return returnString;
 				}
 			}
-			catch (Exception exeption)
+			catch (Exception exception)
 			{
 				if (outputCreated)
 					File.Delete(outputFile.FullName);
-				throw exeption;
+				throw exception;
 			}
 		} //DecryptFile
 
@@ -443,11 +443,11 @@ namespace CalvoRia.Pgp
 					return returnString;
 				}
 			}
-			catch (Exception exeption)
+			catch (Exception exception)
 			{
 				if (outputCreated)
 					File.Delete(outputFileName);
-				throw exeption;
+				throw exception;
 			}
 		} //DecryptFile
 
@@ -649,10 +649,10 @@ namespace CalvoRia.Pgp
 					}
 					else if (fileObject is PgpSignatureList)
 					{
-						PgpSignatureList pghSignatureList = (PgpSignatureList)fileObject;
+						PgpSignatureList signatureList = (PgpSignatureList)fileObject;
 						// A signature list that comes before the data is handled by the version 3
 						// parser.
-						returnString = ParseSignedDataVersion3(pghSignatureList, pgpFactory, null, null, outputStream);
+						returnString = ParseSignedDataVersion3(signatureList, pgpFactory, null, null, outputStream);
 					}
 					else if (fileObject is PgpLiteralData)
 					{
@@ -749,8 +749,8 @@ namespace CalvoRia.Pgp
 					}
 					else if (fileObject is PgpSignatureList)
 					{
-						PgpSignatureList pghSignatureList = (PgpSignatureList)fileObject;
-						returnString = ParseSignedDataVersion3(pghSignatureList, pgpFactory, null, null, outputStream);
+						PgpSignatureList signatureList = (PgpSignatureList)fileObject;
+						returnString = ParseSignedDataVersion3(signatureList, pgpFactory, null, null, outputStream);
 					}
 					else if (fileObject is PgpLiteralData)
 					{
@@ -838,8 +838,8 @@ namespace CalvoRia.Pgp
 					}
 					else if (fileObject is PgpSignatureList)
 					{
-						PgpSignatureList pghSignatureList = (PgpSignatureList)fileObject;
-						returnStrings = ParseSignedDataVersion3To(pghSignatureList, pgpFactory, null, null, outputFolderName);
+						PgpSignatureList signatureList = (PgpSignatureList)fileObject;
+						returnStrings = ParseSignedDataVersion3To(signatureList, pgpFactory, null, null, outputFolderName);
 					}
 					else if (fileObject is PgpLiteralData)
 					{

@@ -94,7 +94,7 @@ namespace CalvoRia.Pgp
 		{
 			isSigned = false;
             Stream clear = null;
-            PgpPbeEncryptedData pked = null;
+            PgpPbeEncryptedData pbeData = null;
 
             // Support for PGP 2.x
             if (enc is BC.Pgp2xPbeEncryptedData)
@@ -114,11 +114,11 @@ namespace CalvoRia.Pgp
                 {
                     if (ed is PgpPbeEncryptedData)
                     {
-                        pked = (PgpPbeEncryptedData)ed;
+                        pbeData = (PgpPbeEncryptedData)ed;
 
                         try
                         {
-                            clear = pked.GetDataStream(passwd.ToCharArray());
+                            clear = pbeData.GetDataStream(passwd.ToCharArray());
                         }
                         catch (PgpDataValidationException ex)
                         {
@@ -135,25 +135,25 @@ namespace CalvoRia.Pgp
                throw new FileIsEncryptedException("The file is encrypted with an OpenPGP key. Use DecryptFile instead.");
             }
 
-            string outDec = String.Empty;
+            string embeddedFileName = String.Empty;
 			
 			PgpObjectFactory fact = new PgpObjectFactory(clear);
 			
 			object message = fact.NextPgpObject();
             if (message is PgpCompressedData)
             {
-                outDec = ParseCompressedData((PgpCompressedData)message, signatureVerify, out isSigned, keyStore, publicKeyStream, outputFileStream);
+                embeddedFileName = ParseCompressedData((PgpCompressedData)message, signatureVerify, out isSigned, keyStore, publicKeyStream, outputFileStream);
             }
             else if (message is PgpOnePassSignatureList)
             {
                 isSigned = true;
                 if (signatureVerify)
                 {
-                    outDec = ParseSignedData((PgpOnePassSignatureList)message, fact, keyStore, publicKeyStream, outputFileStream);
+                    embeddedFileName = ParseSignedData((PgpOnePassSignatureList)message, fact, keyStore, publicKeyStream, outputFileStream);
                 }
                 else
                 {
-                    outDec = ParseSignedData((PgpOnePassSignatureList)message, fact, null, null, outputFileStream);
+                    embeddedFileName = ParseSignedData((PgpOnePassSignatureList)message, fact, null, null, outputFileStream);
                 }
             }
             else if (message is PgpSignatureList)
@@ -161,16 +161,16 @@ namespace CalvoRia.Pgp
                 isSigned = true;
                 if (signatureVerify)
                 {
-                    outDec = ParseSignedDataVersion3((PgpSignatureList)message, fact, keyStore, publicKeyStream, outputFileStream);
+                    embeddedFileName = ParseSignedDataVersion3((PgpSignatureList)message, fact, keyStore, publicKeyStream, outputFileStream);
                 }
                 else
                 {
-                    outDec = ParseSignedDataVersion3((PgpSignatureList)message, fact, null, null, outputFileStream);
+                    embeddedFileName = ParseSignedDataVersion3((PgpSignatureList)message, fact, null, null, outputFileStream);
                 }
             }
             else if (message is PgpLiteralData)
             {
-                outDec = ParseLiteralData((PgpLiteralData)message, outputFileStream);
+                embeddedFileName = ParseLiteralData((PgpLiteralData)message, outputFileStream);
             }
             else if (message == null)
 			{
@@ -181,11 +181,11 @@ namespace CalvoRia.Pgp
 				throw new NonPGPDataException("Unknown message format: " + message);
 			}
 
-            if (pked != null && pked.IsIntegrityProtected())
+            if (pbeData != null && pbeData.IsIntegrityProtected())
             {
                 try
                 {
-                    if (!pked.Verify())
+                    if (!pbeData.Verify())
                     {
                         throw new IntegrityCheckException("The encrypted data is corrupted!");
                     }
@@ -202,13 +202,13 @@ namespace CalvoRia.Pgp
                 }
             }
 
-            return outDec;
+            return embeddedFileName;
 		}
 
 		private string[] ParsePBEEncryptedDataTo(PgpEncryptedDataList enc,  bool signatureVerify, string passwd, KeyStore keyStore, System.IO.Stream publicKeyStream, string outputFolderName)
 		{
 			System.IO.Stream clear = null;
-            PgpPbeEncryptedData pked = null;
+            PgpPbeEncryptedData pbeData = null;
 
             // Support for PGP 2.x
             if (enc is BC.Pgp2xPbeEncryptedData)
@@ -228,11 +228,11 @@ namespace CalvoRia.Pgp
                 {
                     if (ed is PgpPbeEncryptedData)
                     {
-                        pked = (PgpPbeEncryptedData)ed;
+                        pbeData = (PgpPbeEncryptedData)ed;
 
                         try
                         {
-                            clear = pked.GetDataStream(passwd.ToCharArray());
+                            clear = pbeData.GetDataStream(passwd.ToCharArray());
                         }
                         catch (PgpDataValidationException ex)
                         {
@@ -249,7 +249,7 @@ namespace CalvoRia.Pgp
 				throw new FileIsEncryptedException("The file is encrypted with an OpenPGP key. Use DecryptTo instead.");
 			}
 			
-			string[] outDec = new string[0];
+			string[] embeddedFileNames = new string[0];
 			
 			PgpObjectFactory fact = new PgpObjectFactory(clear);
 			
@@ -257,45 +257,45 @@ namespace CalvoRia.Pgp
 			
 			if(message is PgpCompressedData)
 			{
-				outDec = ParseCompressedDataTo((PgpCompressedData)message, signatureVerify, keyStore, publicKeyStream, outputFolderName);
+				embeddedFileNames = ParseCompressedDataTo((PgpCompressedData)message, signatureVerify, keyStore, publicKeyStream, outputFolderName);
 			}
 			else if (message is PgpOnePassSignatureList)
 			{
 				if(signatureVerify)
                 {
-					outDec = ParseSignedDataTo((PgpOnePassSignatureList)message, fact, keyStore, publicKeyStream, outputFolderName);
+					embeddedFileNames = ParseSignedDataTo((PgpOnePassSignatureList)message, fact, keyStore, publicKeyStream, outputFolderName);
                 }
 				else
 				{
-					outDec = ParseSignedDataTo((PgpOnePassSignatureList)message, fact, null, null, outputFolderName);
+					embeddedFileNames = ParseSignedDataTo((PgpOnePassSignatureList)message, fact, null, null, outputFolderName);
 				}
 			}
 			else if (message is PgpSignatureList)
 			{
 				if(signatureVerify)
                 {
-                    outDec = ParseSignedDataVersion3To((PgpSignatureList)message, fact, keyStore, publicKeyStream, outputFolderName);
+                    embeddedFileNames = ParseSignedDataVersion3To((PgpSignatureList)message, fact, keyStore, publicKeyStream, outputFolderName);
                 }
 				else
 				{
-                    outDec = ParseSignedDataVersion3To((PgpSignatureList)message, fact, null, null, outputFolderName);
+                    embeddedFileNames = ParseSignedDataVersion3To((PgpSignatureList)message, fact, null, null, outputFolderName);
 				}
 			}
 			else if (message is PgpLiteralData)
 			{
-				outDec = ParseLiteralDataTo((PgpLiteralData)message, null, outputFolderName);
+				embeddedFileNames = ParseLiteralDataTo((PgpLiteralData)message, null, outputFolderName);
 			}
 			else
 			{
 				throw new NonPGPDataException("Unknown message format: " + message);
 			}
 			
-			if( pked != null && pked.IsIntegrityProtected() )
+			if( pbeData != null && pbeData.IsIntegrityProtected() )
 		
             {
                 try
                 {
-                    if (!pked.Verify())
+                    if (!pbeData.Verify())
                     {
                         throw new IntegrityCheckException("The encrypted data is corrupted!");
                     }
@@ -311,7 +311,7 @@ namespace CalvoRia.Pgp
                     // ignore
                 }
             }
-			return outDec;
+			return embeddedFileNames;
 		}
 
         private string ParseEncryptedData(PgpEncryptedDataList enc,  bool signatureVerify,  out bool hasSignature, KeyStore keyStore, System.IO.Stream privateKeyStream, string passwd, System.IO.Stream publicKeyStream, System.IO.Stream outputFileStream)
@@ -332,24 +332,24 @@ namespace CalvoRia.Pgp
 
             PgpPrivateKey pgpPrivKey = null;
 			
-			PgpPublicKeyEncryptedData pbe = null;
-            string[] keyEncryptionIndex = new string[enc.Count];
+			PgpPublicKeyEncryptedData publicKeyData = null;
+            string[] recipientKeyIdsHex = new string[enc.Count];
             
-            Fill(keyEncryptionIndex, "Password encrypted");
+            Fill(recipientKeyIdsHex, "Password encrypted");
 
             for (int i = 0; i < enc.Count; i++)
             {
                 object obj = enc[i];
                 if (obj is PgpPublicKeyEncryptedData)
                 {
-                    pbe = (PgpPublicKeyEncryptedData)obj;
-                    string keyAsHex = KeyPairInformation.KeyIdToHex(pbe.KeyId);
+                    publicKeyData = (PgpPublicKeyEncryptedData)obj;
+                    string keyAsHex = KeyPairInformation.KeyIdToHex(publicKeyData.KeyId);
                     Debug("Encrypted with key {0}", "0".Equals(keyAsHex) ? "wildcard" : keyAsHex);
-                    keyEncryptionIndex[i] = KeyPairInformation.KeyIdToHex(pbe.KeyId);
+                    recipientKeyIdsHex[i] = KeyPairInformation.KeyIdToHex(publicKeyData.KeyId);
 
                     try
                     {
-                        pgpPrivKey = BC.BaseLib.GetPrivateKey(secCollection, pbe.KeyId, passwd.ToCharArray());
+                        pgpPrivKey = BC.BaseLib.GetPrivateKey(secCollection, publicKeyData.KeyId, passwd.ToCharArray());
                     }
                     catch (WrongPasswordException wpEx)
                     {
@@ -367,7 +367,7 @@ namespace CalvoRia.Pgp
                 throw exWrongPassword;
             }
 
-            if(pbe == null)
+            if(publicKeyData == null)
 			{
                 Debug("This file is encrypted with a password.");
 				throw new FileIsPBEEncryptedException("This file is encrypted with a password. Use DecryptFilePBE instead.");
@@ -384,18 +384,18 @@ namespace CalvoRia.Pgp
                         break;
                     }
                     throw new WrongPrivateKeyException("Decryption of data encrypted using KEY-ID(s) : "
-                        + string.Join(",", keyEncryptionIndex) + " failed, using incorrect private KEY-ID :" + currentKeyId + "");
+                        + string.Join(",", recipientKeyIdsHex) + " failed, using incorrect private KEY-ID :" + currentKeyId + "");
                 }
                 else
                 {
                     throw new WrongPrivateKeyException("Decryption of data encrypted using KEY-ID(s) : "
-                        + string.Join(",", keyEncryptionIndex) + " failed, no matching key was found in the KeyStore.");
+                        + string.Join(",", recipientKeyIdsHex) + " failed, no matching key was found in the KeyStore.");
                 }
 			}
 
-            string decData = string.Empty;
+            string embeddedFileName = string.Empty;
 
-            System.IO.Stream clear = pbe.GetDataStream(pgpPrivKey);
+            System.IO.Stream clear = publicKeyData.GetDataStream(pgpPrivKey);
 			
 			PgpObjectFactory fact = new PgpObjectFactory(clear);
 
@@ -403,7 +403,7 @@ namespace CalvoRia.Pgp
 
             if (message is PgpCompressedData)
             {
-                decData = ParseCompressedData((PgpCompressedData)message, signatureVerify, out hasSignature, keyStore, publicKeyStream, outputFileStream);
+                embeddedFileName = ParseCompressedData((PgpCompressedData)message, signatureVerify, out hasSignature, keyStore, publicKeyStream, outputFileStream);
 			}
 			else if (message is PgpOnePassSignatureList)
 			{
@@ -412,11 +412,11 @@ namespace CalvoRia.Pgp
 			    hasSignature = true;
                 if (signatureVerify)
                 {
-                    decData = ParseSignedData((PgpOnePassSignatureList)message, fact, keyStore, publicKeyStream, outputFileStream);
+                    embeddedFileName = ParseSignedData((PgpOnePassSignatureList)message, fact, keyStore, publicKeyStream, outputFileStream);
                 }
 				else
 				{
-                    decData = ParseSignedData((PgpOnePassSignatureList)message, fact, null, null, outputFileStream);
+                    embeddedFileName = ParseSignedData((PgpOnePassSignatureList)message, fact, null, null, outputFileStream);
 				}
 			}
             else if (message is PgpSignatureList)
@@ -425,16 +425,16 @@ namespace CalvoRia.Pgp
                 hasSignature = true;
                 if (signatureVerify)
                 {
-                    decData = ParseSignedDataVersion3((PgpSignatureList)message, fact, keyStore, publicKeyStream, outputFileStream);
+                    embeddedFileName = ParseSignedDataVersion3((PgpSignatureList)message, fact, keyStore, publicKeyStream, outputFileStream);
                 }
                 else
                 {
-                    decData = ParseSignedDataVersion3((PgpSignatureList)message, fact, null, null, outputFileStream);
+                    embeddedFileName = ParseSignedDataVersion3((PgpSignatureList)message, fact, null, null, outputFileStream);
                 }
             }
             else if (message is PgpLiteralData)
             {
-                decData = ParseLiteralData((PgpLiteralData)message, outputFileStream);
+                embeddedFileName = ParseLiteralData((PgpLiteralData)message, outputFileStream);
             }
             else
             {
@@ -442,12 +442,12 @@ namespace CalvoRia.Pgp
             }
             
 
-            if (pbe != null && pbe.IsIntegrityProtected())
+            if (publicKeyData != null && publicKeyData.IsIntegrityProtected())
             {
                 // For a unvalid MDC
                 try
                 {
-                    if (!pbe.Verify())
+                    if (!publicKeyData.Verify())
                     {
                         throw new IntegrityCheckException("The encrypted data is corrupted!");
                     }
@@ -463,7 +463,7 @@ namespace CalvoRia.Pgp
                     // ignore
                 }
             }
-            return decData;
+            return embeddedFileName;
         }
 
 
@@ -481,19 +481,19 @@ namespace CalvoRia.Pgp
             }
             PgpPrivateKey pgpPrivKey = null;
 			
-			PgpPublicKeyEncryptedData pbe = null;
-            string[] keyEncryptionIndex = new string[enc.Count];
+			PgpPublicKeyEncryptedData publicKeyData = null;
+            string[] recipientKeyIdsHex = new string[enc.Count];
             
-            Fill(keyEncryptionIndex, "Password encrypted");
+            Fill(recipientKeyIdsHex, "Password encrypted");
 
 			for (int i = 0; i < enc.Count; i++)
 			{
 				object obj = enc[i];
 				if(obj is PgpPublicKeyEncryptedData)
 				{
-					pbe = (PgpPublicKeyEncryptedData)obj;
-					pgpPrivKey = BC.BaseLib.GetPrivateKey(secCollection, pbe.KeyId, passwd.ToCharArray());
-                    keyEncryptionIndex[i] = KeyPairInformation.KeyIdToHex(pbe.KeyId);
+					publicKeyData = (PgpPublicKeyEncryptedData)obj;
+					pgpPrivKey = BC.BaseLib.GetPrivateKey(secCollection, publicKeyData.KeyId, passwd.ToCharArray());
+                    recipientKeyIdsHex[i] = KeyPairInformation.KeyIdToHex(publicKeyData.KeyId);
 					if(pgpPrivKey != null)
 						break;
 				}
@@ -511,52 +511,52 @@ namespace CalvoRia.Pgp
                         break;
                     }
                     throw new WrongPrivateKeyException("Decryption of data encrypted using KEY-ID(s) : "
-                        + string.Join(",", keyEncryptionIndex) + " failed, using incorrect private KEY-ID :" + currentKeyId + "");
+                        + string.Join(",", recipientKeyIdsHex) + " failed, using incorrect private KEY-ID :" + currentKeyId + "");
                 }
                 else
                 {
                     throw new WrongPrivateKeyException("Decryption of data encrypted using KEY-ID(s) : "
-                        + string.Join(",", keyEncryptionIndex) + " failed, no matching key was found in the KeyStore.");
+                        + string.Join(",", recipientKeyIdsHex) + " failed, no matching key was found in the KeyStore.");
                 }
 			}
 
 
-			System.IO.Stream clear = pbe.GetDataStream(pgpPrivKey);
+			System.IO.Stream clear = publicKeyData.GetDataStream(pgpPrivKey);
 			
-			string[] decData = new string[0];
+			string[] embeddedFileNames = new string[0];
 			PgpObjectFactory fact = new PgpObjectFactory(clear);
 
 			object message = fact.NextPgpObject();
 
             if (message is PgpCompressedData)
             {
-                decData = ParseCompressedDataTo((PgpCompressedData)message, signatureVerify, keyStore, publicKeyStream, outputFolderName);
+                embeddedFileNames = ParseCompressedDataTo((PgpCompressedData)message, signatureVerify, keyStore, publicKeyStream, outputFolderName);
 			}
 			else if (message is PgpOnePassSignatureList)
             {
 				if(signatureVerify)
                 {
-					decData = ParseSignedDataTo((PgpOnePassSignatureList)message, fact, keyStore, publicKeyStream, outputFolderName);
+					embeddedFileNames = ParseSignedDataTo((PgpOnePassSignatureList)message, fact, keyStore, publicKeyStream, outputFolderName);
 				}
 				else
 				{
-					decData = ParseSignedDataTo((PgpOnePassSignatureList)message, fact, null, null, outputFolderName);
+					embeddedFileNames = ParseSignedDataTo((PgpOnePassSignatureList)message, fact, null, null, outputFolderName);
 				}
 			}
 			else if (message is PgpSignatureList)
 			{
 				if(signatureVerify)
                 {
-					decData = ParseSignedDataVersion3To((PgpSignatureList)message, fact, keyStore, publicKeyStream, outputFolderName);
+					embeddedFileNames = ParseSignedDataVersion3To((PgpSignatureList)message, fact, keyStore, publicKeyStream, outputFolderName);
 				}
 				else
 				{
-					decData = ParseSignedDataVersion3To((PgpSignatureList)message, fact, null, null, outputFolderName);
+					embeddedFileNames = ParseSignedDataVersion3To((PgpSignatureList)message, fact, null, null, outputFolderName);
 				}
 			}
 			else if (message is PgpLiteralData)
 			{
-				decData = ParseLiteralDataTo((PgpLiteralData)message, null, outputFolderName);
+				embeddedFileNames = ParseLiteralDataTo((PgpLiteralData)message, null, outputFolderName);
 			}
 			else
 			{
@@ -564,13 +564,13 @@ namespace CalvoRia.Pgp
 			}
             
 			
-			if( pbe != null && pbe.IsIntegrityProtected() )
+			if( publicKeyData != null && publicKeyData.IsIntegrityProtected() )
 		
             {
                 try
                 {
                     
-                    if (!pbe.Verify())
+                    if (!publicKeyData.Verify())
                     {
                         throw new IntegrityCheckException("The encrypted data is corrupted!");
                     }
@@ -586,7 +586,7 @@ namespace CalvoRia.Pgp
                     // ignore
                 }
             }
-          	return decData;
+          	return embeddedFileNames;
         }
 
 

@@ -70,10 +70,10 @@ namespace CalvoRia.Pgp
         /// <param name="lastModified">the timestamp of the file modification that will be used when writing out the data to the provided outputstream</param>
         private void WriteFileToLiteralData(System.IO.Stream outputstream, char fileMode, System.IO.Stream fileinputstream, string fileName, long fileLength, DateTime lastModified)
         {
-            var lData = new PgpLiteralDataGenerator();
+            var literalDataGenerator = new PgpLiteralDataGenerator();
             // The length given here is written into the literal data header, so fileLength must
             // match the number of bytes PipeAll copies from fileinputstream.
-            var pOut = lData.Open(outputstream, fileMode, fileName, fileLength, lastModified);
+            var pOut = literalDataGenerator.Open(outputstream, fileMode, fileName, fileLength, lastModified);
             try
             {
                 BaseLib.PipeAll(fileinputstream, pOut);
@@ -96,11 +96,11 @@ namespace CalvoRia.Pgp
         /// <param name="lastModified">the timestamp of the file modification that will be used when writing out the data to the provided outputstream</param>
         private void WriteFileToLiteralDataUnlimited(System.IO.Stream outputstream, char fileMode, System.IO.Stream fileinputstream, string fileName, DateTime lastModified)
         {
-            var lData = new PgpLiteralDataGenerator();
+            var literalDataGenerator = new PgpLiteralDataGenerator();
             // The buffer form of Open writes the literal packet in partial-length chunks, so the
             // total size does not need to be known in advance. The chunk buffer is 1 << 20 =
             // 1,048,576 bytes.
-            var pOut = lData.Open(outputstream, fileMode, fileName, lastModified, new byte[1 << 20]);
+            var pOut = literalDataGenerator.Open(outputstream, fileMode, fileName, lastModified, new byte[1 << 20]);
             try
             {
                 var buf = new byte[1 << 20];
@@ -111,7 +111,7 @@ namespace CalvoRia.Pgp
                 {
                     pOut.Write(buf, 0, len);
                 }
-                if (lData != null) lData.Close();
+                if (literalDataGenerator != null) literalDataGenerator.Close();
             }
             finally //close streams
             {
@@ -174,27 +174,27 @@ namespace CalvoRia.Pgp
         {
             using(System.IO.Stream outputFile = file)
             {
-                byte[] mem = memory.GetBuffer();
+                byte[] sourceBytes = memory.GetBuffer();
                 long len = memory.Length;
                 int pos = 0;
                 var buffer = new byte[1 << 16];
                 while (len > 0)
                 {
-                    int read;
+                    int chunkLength;
                     // Copies in slices of at most 1 << 16 = 65,536 bytes. For example, a 150,000
                     // byte stream is written as 65,536 + 65,536 + 18,928.
                     if (len > 1 << 16)
                     {
-                        read = 1 << 16;
+                        chunkLength = 1 << 16;
                     }
                     else
                     {
-                        read = (int)len;
+                        chunkLength = (int)len;
                     }
-                    Array.Copy(mem, pos, buffer, 0, read);
-                    outputFile.Write(buffer, 0, read);
-                    len -= read;
-                    pos += read;
+                    Array.Copy(sourceBytes, pos, buffer, 0, chunkLength);
+                    outputFile.Write(buffer, 0, chunkLength);
+                    len -= chunkLength;
+                    pos += chunkLength;
                 }
                 outputFile.Flush();
                 outputFile.Close();
@@ -225,8 +225,8 @@ namespace CalvoRia.Pgp
         /// </summary>
         internal SymmetricKeyAlgorithmTag PreferredCypher(PgpPublicKeyRing encKeyRing)
         {
-            SymmetricKeyAlgorithmTag preferredCypher = ParseSymmetricAlgorithm(Cypher.ToString());
-            SymmetricKeyAlgorithmTag defaultCypher = SymmetricKeyAlgorithmTag.Null;
+            SymmetricKeyAlgorithmTag configuredCypher = ParseSymmetricAlgorithm(Cypher.ToString());
+            SymmetricKeyAlgorithmTag recipientCypher = SymmetricKeyAlgorithmTag.Null;
 
             // take all PGP key rings for an encryption key
             // get each signature from the key ring
@@ -238,7 +238,7 @@ namespace CalvoRia.Pgp
                 IEnumerator signatures = key.GetSignatures().GetEnumerator();
                 // The loop stops after the first signature that yields a defined algorithm, and
                 // Null (0) means nothing has been found yet.
-                while (defaultCypher == 0 && signatures.MoveNext())
+                while (recipientCypher == 0 && signatures.MoveNext())
                 {
                     var signature = (PgpSignature)signatures.Current;
 
@@ -255,10 +255,10 @@ namespace CalvoRia.Pgp
                                 // Only the first defined entry is kept, so the recipient's top
                                 // listed cipher wins even when the configured Cypher appears later
                                 // in the list.
-                                if (defaultCypher == 0)
-                                    defaultCypher = (SymmetricKeyAlgorithmTag)p;
+                                if (recipientCypher == 0)
+                                    recipientCypher = (SymmetricKeyAlgorithmTag)p;
                             }
-                            if (preferredCypher.Equals(defaultCypher))
+                            if (configuredCypher.Equals(recipientCypher))
                             {
                                 break;
                             }
@@ -270,20 +270,20 @@ namespace CalvoRia.Pgp
             }
             // The fallback applies only when no signature carried a usable preference: version 3
             // keys get IDEA, and all other keys get the configured Cypher.
-            if (defaultCypher == 0)
+            if (recipientCypher == 0)
             {	// if no algorithm was defined by the receiver, 
                 // use the default one given to us from the constructor
                 if (encKeyRing.GetPublicKey().Version == 3)
                 {
-                    defaultCypher = SymmetricKeyAlgorithmTag.Idea;
+                    recipientCypher = SymmetricKeyAlgorithmTag.Idea;
                 }
                 else
                 {
-                    defaultCypher = preferredCypher;
+                    recipientCypher = configuredCypher;
                 }
             }
 
-            return defaultCypher;
+            return recipientCypher;
         }
 
         /// <summary>
@@ -291,15 +291,15 @@ namespace CalvoRia.Pgp
         /// </summary>
         internal SymmetricKeyAlgorithmTag PreferredCypher(PgpPublicKey encKey)
         {
-            SymmetricKeyAlgorithmTag preferredCypher = ParseSymmetricAlgorithm(Cypher.ToString());
+            SymmetricKeyAlgorithmTag configuredCypher = ParseSymmetricAlgorithm(Cypher.ToString());
 
-            SymmetricKeyAlgorithmTag defaultCypher = SymmetricKeyAlgorithmTag.Null;
+            SymmetricKeyAlgorithmTag recipientCypher = SymmetricKeyAlgorithmTag.Null;
 
             // take all PGP key rings for an encryption key
             // get each signature from the key ring
             // get the HashedSubPackets
             IEnumerator signatures = encKey.GetSignatures().GetEnumerator();
-            while (defaultCypher == 0 && signatures.MoveNext())
+            while (recipientCypher == 0 && signatures.MoveNext())
             {
                 var signature = (PgpSignature)signatures.Current;
 
@@ -319,10 +319,10 @@ namespace CalvoRia.Pgp
                             // Unlike the ring variant, each defined entry overwrites the previous
                             // one. The result is the configured Cypher if it appears in the list,
                             // otherwise the last defined entry.
-                            defaultCypher = (SymmetricKeyAlgorithmTag)p;
+                            recipientCypher = (SymmetricKeyAlgorithmTag)p;
                         }
 
-                        if (preferredCypher.Equals(defaultCypher))
+                        if (configuredCypher.Equals(recipientCypher))
                         {
                             break;
                         }
@@ -330,24 +330,24 @@ namespace CalvoRia.Pgp
                 }
             }
 
-            if (defaultCypher == 0)
+            if (recipientCypher == 0)
             {	// if no algorithm was defined by the receiver, 
                 // use the default one given to us from the constructor
                 if (encKey.Version == 3)
                 {
-                    defaultCypher = SymmetricKeyAlgorithmTag.Idea;
+                    recipientCypher = SymmetricKeyAlgorithmTag.Idea;
                 }
                 else if (encKey.Algorithm == PublicKeyAlgorithmTag.EC)
                 {
-                    defaultCypher = SymmetricKeyAlgorithmTag.Aes256;
+                    recipientCypher = SymmetricKeyAlgorithmTag.Aes256;
                 }
                 else
                 {
-                    defaultCypher = preferredCypher;
+                    recipientCypher = configuredCypher;
                 }
             }
 
-            return defaultCypher;
+            return recipientCypher;
         }
 
         /// <summary>
@@ -357,11 +357,11 @@ namespace CalvoRia.Pgp
         /// </summary>
         private HashAlgorithmTag PreferredHash(PgpPublicKey encKey)
         {
-            var preferredHash = ParseHashAlgorithm(Hash.ToString());
-            var defaultHash = -1;
+            var configuredHash = ParseHashAlgorithm(Hash.ToString());
+            var recipientHash = -1;
 
             IEnumerator signatures = encKey.GetSignatures().GetEnumerator();
-            while (defaultHash == -1 && signatures.MoveNext())
+            while (recipientHash == -1 && signatures.MoveNext())
             {
                 var signature = (PgpSignature)signatures.Current;
 
@@ -378,10 +378,10 @@ namespace CalvoRia.Pgp
                         // if it's defined take it
                         if (Enum.IsDefined(typeof(HashAlgorithmTag), p))
                         {
-                            defaultHash = p;
+                            recipientHash = p;
                         }
 
-                        if ((int)preferredHash == defaultHash)
+                        if ((int)configuredHash == recipientHash)
                         {
                             break;
                         }
@@ -389,7 +389,7 @@ namespace CalvoRia.Pgp
                 }
             }
 
-            if (defaultHash == -1)
+            if (recipientHash == -1)
             {	// if no algorithm was defined by the receiver, 
                 // NOTE: do not force the hash algorithm usage since it should work and the preference is just a recommendation not a must
 
@@ -400,11 +400,11 @@ namespace CalvoRia.Pgp
                 }
                 else
                 {
-                    return preferredHash;
+                    return configuredHash;
                 }
             }
 
-            return (HashAlgorithmTag)defaultHash;
+            return (HashAlgorithmTag)recipientHash;
         }
         /// <summary>
         /// Same selection rule as PreferredHash, applied to compression across all keys of the
@@ -413,9 +413,9 @@ namespace CalvoRia.Pgp
         /// </summary>
         internal CompressionAlgorithmTag PreferredCompression(PgpPublicKeyRing encKeyRing)
         {
-            CompressionAlgorithmTag preferredCompression = ParseCompressionAlgorithm(Compression.ToString());
+            CompressionAlgorithmTag configuredCompression = ParseCompressionAlgorithm(Compression.ToString());
 
-            int defAlgorithm = -1;
+            int recipientCompression = -1;
 
             // take all PGP key rings for an encryption key
             // get each signature from the key ring
@@ -424,7 +424,7 @@ namespace CalvoRia.Pgp
             {
                 var key = (PgpPublicKey)keys.Current;
                 IEnumerator signatures = key.GetSignatures().GetEnumerator();
-                while (defAlgorithm == -1 && signatures.MoveNext())
+                while (recipientCompression == -1 && signatures.MoveNext())
                 {
                     var signature = (PgpSignature)signatures.Current;
 
@@ -439,12 +439,12 @@ namespace CalvoRia.Pgp
                             // if it's defined take it
                             if (Enum.IsDefined(typeof(CompressionAlgorithmTag), p))
                             {
-                                defAlgorithm = p;
+                                recipientCompression = p;
                             }
 
                             // Stopping on a match keeps the configured algorithm from being
                             // overwritten by later entries in the list.
-                            if ((int)preferredCompression == defAlgorithm)
+                            if ((int)configuredCompression == recipientCompression)
                             {
                                 break;
                             }
@@ -456,13 +456,13 @@ namespace CalvoRia.Pgp
             }
             // -1 means no key in the ring offered a defined compression preference, so the
             // configured Compression is used.
-            if (defAlgorithm == -1)
+            if (recipientCompression == -1)
             {	// if no algorithm was defined by the receiver, 
                 // use the default one
-                defAlgorithm = (int)preferredCompression;
+                recipientCompression = (int)configuredCompression;
             }
 
-            return (CompressionAlgorithmTag)defAlgorithm;
+            return (CompressionAlgorithmTag)recipientCompression;
         }
 
         /// <summary>
@@ -470,15 +470,15 @@ namespace CalvoRia.Pgp
         /// </summary>
         internal CompressionAlgorithmTag PreferredCompression(PgpPublicKey encKey)
         {
-            CompressionAlgorithmTag preferredCompression = ParseCompressionAlgorithm(Compression.ToString());
+            CompressionAlgorithmTag configuredCompression = ParseCompressionAlgorithm(Compression.ToString());
 
-            int defAlgorithm = -1;
+            int recipientCompression = -1;
 
             // take all PGP key rings for an encryption key
             // get each signature from the key ring
             // get the HashedSubPackets
             IEnumerator signatures = encKey.GetSignatures().GetEnumerator();
-            while (defAlgorithm == -1 && signatures.MoveNext())
+            while (recipientCompression == -1 && signatures.MoveNext())
             {
                 var signature = (PgpSignature)signatures.Current;
 
@@ -493,23 +493,23 @@ namespace CalvoRia.Pgp
                         // if it's defined take it
                         if (Enum.IsDefined(typeof(CompressionAlgorithmTag), p))
                         {
-                            defAlgorithm = p;
+                            recipientCompression = p;
                         }
 
-                        if ((int)preferredCompression == defAlgorithm)
+                        if ((int)configuredCompression == recipientCompression)
                         {
                             break;
                         }
                     }
                 }
             }
-            if (defAlgorithm == -1)
+            if (recipientCompression == -1)
             {	// if no algorithm was defined by the receiver, 
                 // use the default one
-                defAlgorithm = (int)preferredCompression;
+                recipientCompression = (int)configuredCompression;
             }
 
-            return (CompressionAlgorithmTag)defAlgorithm;
+            return (CompressionAlgorithmTag)recipientCompression;
         }
 
         // this method is used to add the PRG header to the bcpgOutputStream
@@ -561,16 +561,16 @@ namespace CalvoRia.Pgp
             // created on day 0 with ValidDays 365 fails from day 365 onward.
             if (creation.AddDays(key.ValidDays) < DateTime.Now)
             {
-                string userIDs = string.Empty;
+                string firstUserId = string.Empty;
                 // Only the first user id is put in the message, and it stays empty if the key has
                 // none.
-                IEnumerator eu = key.GetUserIds().GetEnumerator();
-                if (eu.MoveNext())
+                IEnumerator userIdEnumerator = key.GetUserIds().GetEnumerator();
+                if (userIdEnumerator.MoveNext())
                 {
-                    userIDs = (string)eu.Current;
+                    firstUserId = (string)userIdEnumerator.Current;
                 }
 
-                throw new KeyIsExpiredException("The key with Key Id:" + KeyPairInformation.KeyIdToHex(key.KeyId) + " [" + userIDs + "] has expired. See PGPLib.UseExpiredKeys for more information.");
+                throw new KeyIsExpiredException("The key with Key Id:" + KeyPairInformation.KeyIdToHex(key.KeyId) + " [" + firstUserId + "] has expired. See PGPLib.UseExpiredKeys for more information.");
             }
         }
 
@@ -590,13 +590,13 @@ namespace CalvoRia.Pgp
             }
             if (key.IsRevoked())
             {
-                string userIDs = "";
-                IEnumerator eu = key.GetUserIds().GetEnumerator();
-                if (eu.MoveNext())
+                string firstUserId = "";
+                IEnumerator userIdEnumerator = key.GetUserIds().GetEnumerator();
+                if (userIdEnumerator.MoveNext())
                 {
-                    userIDs = (string)eu.Current;
+                    firstUserId = (string)userIdEnumerator.Current;
                 }
-                throw new KeyIsRevokedException("The key with Key Id:" + KeyPairInformation.KeyIdToHex(key.KeyId) + " [" + userIDs + "] is revoked. See PGPLib.UseRevokedKeys for more information.");
+                throw new KeyIsRevokedException("The key with Key Id:" + KeyPairInformation.KeyIdToHex(key.KeyId) + " [" + firstUserId + "] is revoked. See PGPLib.UseRevokedKeys for more information.");
             }
         }
 

@@ -114,12 +114,12 @@ namespace CalvoRia.Pgp
             ShowNagDialog();
 
             // read the default armor version header via reflection
-            ArmoredOutputStream armorOuputstem = new ArmoredOutputStream(new MemoryStream());
+            ArmoredOutputStream versionSourceStream = new ArmoredOutputStream(new MemoryStream());
             // This reads Bouncy Castle's private static "Version" field by name. The default
             // header then matches whatever the linked library writes. The lookup depends on that
             // private field keeping its name, and the throwaway stream exists only to supply an
             // instance for the reflection helper.
-            this.asciiVersionHeader = (string)ReflectionUtils.GetPrivateStaticField(armorOuputstem, "Version");
+            this.asciiVersionHeader = (string)ReflectionUtils.GetPrivateStaticField(versionSourceStream, "Version");
             
         }
         #endregion Constructors

@@ -76,9 +76,9 @@ namespace CalvoRia.Pgp.Inspect
 				PgpEncryptedDataList enc = (PgpEncryptedDataList)o;
 				// The message counts as public-key encrypted if any one recipient packet is
 				// public-key based, even when password packets sit in the same list.
-				foreach(Object pbObj in enc.GetEncryptedDataObjects()) 
+				foreach(Object encryptedDataObject in enc.GetEncryptedDataObjects()) 
 				{
-					if (pbObj is PgpPublicKeyEncryptedData) 
+					if (encryptedDataObject is PgpPublicKeyEncryptedData) 
 					{
 						return true;
 					}
@@ -136,9 +136,9 @@ namespace CalvoRia.Pgp.Inspect
 			{
 				PgpEncryptedDataList enc = (PgpEncryptedDataList)o;
 
-				foreach (Object pbObj in enc.GetEncryptedDataObjects()) 
+				foreach (Object encryptedDataObject in enc.GetEncryptedDataObjects()) 
 				{
-					if (pbObj is PgpPbeEncryptedData) 
+					if (encryptedDataObject is PgpPbeEncryptedData) 
 					{
 						return true;
 					}
@@ -299,14 +299,14 @@ namespace CalvoRia.Pgp.Inspect
 			if (o is PgpEncryptedDataList)
 			{
 				PgpEncryptedDataList enc = (PgpEncryptedDataList)o;
-				foreach(Object pbObj in enc.GetEncryptedDataObjects()) 
+				foreach(Object encryptedDataObject in enc.GetEncryptedDataObjects()) 
 				{
-					if (pbObj is PgpPublicKeyEncryptedData) 
+					if (encryptedDataObject is PgpPublicKeyEncryptedData) 
 					{
-						PgpPublicKeyEncryptedData pbE = (PgpPublicKeyEncryptedData) pbObj;
+						PgpPublicKeyEncryptedData publicKeyEncryptedData = (PgpPublicKeyEncryptedData) encryptedDataObject;
 						// The key id is recorded without any attempt to decrypt, so no private key
 						// is needed and an id of a key that is not held is still listed.
-						l.Add(pbE.KeyId);
+						l.Add(publicKeyEncryptedData.KeyId);
 					}
 				}
 			}
@@ -422,8 +422,8 @@ namespace CalvoRia.Pgp.Inspect
 					}
 					// If decryption succeeds but no signature is found, this returns an empty
 					// array and the checks below are skipped.
-					long[] chksnList = ListSigningKeysFromEncryptedData(enc, true, null, privateKeyStream, privateKeyPassword, null);
-					return chksnList;
+					long[] signerKeyIds = ListSigningKeysFromEncryptedData(enc, true, null, privateKeyStream, privateKeyPassword, null);
+					return signerKeyIds;
 				} catch(SignatureException)
 				{
 				}
@@ -435,8 +435,8 @@ namespace CalvoRia.Pgp.Inspect
 			{
 				try 
 				{
-					long[] chksnList = ListSigningKeysFromCompressedData((PgpCompressedData) o);
-					return chksnList;
+					long[] signerKeyIds = ListSigningKeysFromCompressedData((PgpCompressedData) o);
+					return signerKeyIds;
 				} catch (SignatureException) 
 				{
 				}
@@ -582,15 +582,15 @@ namespace CalvoRia.Pgp.Inspect
 			}
 
 			PgpPrivateKey pgpPrivKey = null;
-			PgpPublicKeyEncryptedData pbE = null;
-			foreach(Object pbObj in enc.GetEncryptedDataObjects()) 
+			PgpPublicKeyEncryptedData publicKeyEncryptedData = null;
+			foreach(Object encryptedDataObject in enc.GetEncryptedDataObjects()) 
 			{
-				if (pbObj is PgpPublicKeyEncryptedData) 
+				if (encryptedDataObject is PgpPublicKeyEncryptedData) 
 				{
-					pbE = (PgpPublicKeyEncryptedData) pbObj;
+					publicKeyEncryptedData = (PgpPublicKeyEncryptedData) encryptedDataObject;
 					// passwd must be non-null here; the first recipient packet whose key is found
 					// and unlocked wins, and later recipients are not tried.
-					pgpPrivKey = BaseLib.GetPrivateKey(secCollection, pbE.KeyId, passwd.ToCharArray());
+					pgpPrivKey = BaseLib.GetPrivateKey(secCollection, publicKeyEncryptedData.KeyId, passwd.ToCharArray());
 					if (pgpPrivKey != null) break;
 				}
 			}
@@ -600,8 +600,8 @@ namespace CalvoRia.Pgp.Inspect
 				throw new WrongPrivateKeyException("Secret key for message not found.");
 			}
 
-			// pbE is the packet that matched pgpPrivKey because the loop breaks at the match.
-			Stream clear = pbE.GetDataStream(pgpPrivKey);
+			// publicKeyEncryptedData is the packet that matched pgpPrivKey because the loop breaks at the match.
+			Stream clear = publicKeyEncryptedData.GetDataStream(pgpPrivKey);
 			PgpObjectFactory pgpFactory = new PgpObjectFactory(clear);
 
 			Object message = pgpFactory.NextPgpObject();
@@ -785,16 +785,16 @@ namespace CalvoRia.Pgp.Inspect
 				secCollection = keyStore.secCollection;
 			}
 
-			PgpPublicKeyEncryptedData pbEng = null;
+			PgpPublicKeyEncryptedData publicKeyEncryptedData = null;
 
 			// Only public-key packets can be matched to a private key by id.
-			foreach(Object pbObj in enc.GetEncryptedDataObjects()) 
+			foreach(Object encryptedDataObject in enc.GetEncryptedDataObjects()) 
 			{
 				// Ignore the other encryption packets they aren't going to contain a valid session key nor Key ID.
-				if (pbObj is PgpPublicKeyEncryptedData)
+				if (encryptedDataObject is PgpPublicKeyEncryptedData)
 				{
-					pbEng = (PgpPublicKeyEncryptedData) pbObj;
-					pgpPrivKey = BaseLib.GetPrivateKey(secCollection, pbEng.KeyId, passwd.ToCharArray());
+					publicKeyEncryptedData = (PgpPublicKeyEncryptedData) encryptedDataObject;
+					pgpPrivKey = BaseLib.GetPrivateKey(secCollection, publicKeyEncryptedData.KeyId, passwd.ToCharArray());
 					if (pgpPrivKey != null) break;
 				}
 			}
@@ -806,7 +806,7 @@ namespace CalvoRia.Pgp.Inspect
 			Stream clear = null;
 			try  
 			{
-				clear = pbEng.GetDataStream(pgpPrivKey);
+				clear = publicKeyEncryptedData.GetDataStream(pgpPrivKey);
 			} catch( PgpException pe)
 			{
 				throw BaseLib.newPGPException(pe);
@@ -882,18 +882,18 @@ namespace CalvoRia.Pgp.Inspect
 
 		/**
 		 * Lists all of the signature keys in an array.
-		 * @param onePassList
+		 * @param signatureList
 		 * @return
 		 */
-		private long[] ListSigningKeysFromSignatureList(PgpSignatureList onePassList)
+		private long[] ListSigningKeysFromSignatureList(PgpSignatureList signatureList)
 		{
 			// The result has one id per signature in list order, and duplicates are kept.
-			long[] chksList = new long[onePassList.Count];
-			for (int i = 0; i != onePassList.Count; i++) 
+			long[] signerKeyIds = new long[signatureList.Count];
+			for (int i = 0; i != signatureList.Count; i++) 
 			{
-				chksList[i] =  onePassList[i].KeyId;
+				signerKeyIds[i] =  signatureList[i].KeyId;
 			}
-			return chksList;
+			return signerKeyIds;
 		}
 
 		/**
@@ -904,12 +904,12 @@ namespace CalvoRia.Pgp.Inspect
 		private long[] ListSigningKeysFromOnePassSignatureList(PgpOnePassSignatureList onePassList)
 		{
 			// The result has one id per one-pass entry in list order, and duplicates are kept.
-			long[] chksList = new long[onePassList.Count];
+			long[] signerKeyIds = new long[onePassList.Count];
 			for (int i = 0; i != onePassList.Count; i++) 
 			{
-				chksList[i] =  onePassList[i].KeyId;
+				signerKeyIds[i] =  onePassList[i].KeyId;
 			}
-			return chksList;
+			return signerKeyIds;
 		}
 	}
 }
