@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.IO;
-using System.Runtime.CompilerServices;
 using System.Text;
 using CalvoRia.BC;
 using CalvoRia.Tar;
@@ -41,12 +40,12 @@ public partial class PGPLib
 		// not the folder itself.
 		if ((dataFile.Attributes & FileAttributes.Directory) == FileAttributes.Directory)
 		{
-			string text = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(outputFile.Name) + ".tar");
-			FileInfo fileInfo2 = new FileInfo(text);
-			TarWriter tarWriter = new TarWriter(fileInfo2.Create());
+			string tempTarPath = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(outputFile.Name) + ".tar");
+			FileInfo tempTarFile = new FileInfo(tempTarPath);
+			TarWriter tarWriter = new TarWriter(tempTarFile.Create());
 			tarWriter.writeFileEntry(new TarEntry(dataFile));
 			tarWriter.close();
-			fileInfo = fileInfo2;
+			fileInfo = tempTarFile;
 		}
 		using Stream dataStream = fileInfo.OpenRead();
 		using Stream output = outputFile.Create();
@@ -103,26 +102,26 @@ public partial class PGPLib
 		{
 			throw new ArgumentException("Please specify at least one file to be encrypted.");
 		}
-		bool flag = false;
+		bool isTarBundle = false;
 		FileInfo fileInfo = dataFiles[0];
-		FileInfo fileInfo2 = null;
+		FileInfo tempTarFile = null;
 		// Two or more files are bundled into one tar so that a single OpenPGP literal-data packet
 		// can carry them all; a single file is encrypted as it is, with no tar step.
 		if (dataFiles.Length > 1)
 		{
-			flag = true;
+			isTarBundle = true;
 			// The temp tar name comes only from the output file's base name, so two concurrent
 			// calls with the same output name in different folders share one temp path.
-			string text = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(outputFile.Name) + ".tar");
-			fileInfo2 = new FileInfo(text);
-			TarWriter tarWriter = new TarWriter(fileInfo2.Create());
-			FileInfo[] array = dataFiles;
-			foreach (FileInfo fileInfo3 in array)
+			string tempTarPath = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(outputFile.Name) + ".tar");
+			tempTarFile = new FileInfo(tempTarPath);
+			TarWriter tarWriter = new TarWriter(tempTarFile.Create());
+			FileInfo[] filesToBundle = dataFiles;
+			foreach (FileInfo dataFile in filesToBundle)
 			{
-				tarWriter.writeFileEntry(new TarEntry(fileInfo3));
+				tarWriter.writeFileEntry(new TarEntry(dataFile));
 			}
 			tarWriter.close();
-			fileInfo = fileInfo2;
+			fileInfo = tempTarFile;
 		}
 		// ContentType is instance state read by the encryption routine; it is saved here and
 		// restored in the finally block so that forcing Binary for a tar does not leak into later
@@ -130,22 +129,22 @@ public partial class PGPLib
 		ContentDataType contentType = ContentType;
 		try
 		{
-			if (flag)
+			if (isTarBundle)
 			{
 				// A tar archive is binary data and must not go through text line-ending
 				// conversion, so Binary is forced only when files were bundled.
 				ContentType = ContentDataType.Binary;
 			}
-			InternalEncryptFile(fileInfo, publicKeyFiles, outputFile, asciiArmor, withIntegrityCheck, flag);
+			InternalEncryptFile(fileInfo, publicKeyFiles, outputFile, asciiArmor, withIntegrityCheck, isTarBundle);
 		}
 		finally
 		{
 			ContentType = contentType;
-			// The temp tar is removed even when encryption throws; for a single file fileInfo2
+			// The temp tar is removed even when encryption throws; for a single file tempTarFile
 			// stays null, so the caller's own file is never deleted.
-			if (fileInfo2 != null)
+			if (tempTarFile != null)
 			{
-				fileInfo2.Delete();
+				tempTarFile.Delete();
 			}
 		}
 	}
@@ -157,21 +156,21 @@ public partial class PGPLib
 	public void EncryptFiles(string[] dataFiles, string[] publicKeyFiles, string outputFileName, bool asciiArmor, bool withIntegrityCheck)
 	{
 		IList list = BaseLib.CreateArrayList();
-		string[] array = publicKeyFiles;
-		foreach (string pathname in array)
+		string[] paths = publicKeyFiles;
+		foreach (string pathname in paths)
 		{
 			FileInfo value = new FileInfo(pathname);
-			list.Add(RuntimeHelpers.GetObjectValue(value));
+			list.Add(value);
 		}
-		FileInfo[] publicKeyFiles2 = BaseLib.ToArray<FileInfo>(list);
-		IList list2 = BaseLib.CreateArrayList();
-		array = dataFiles;
-		foreach (string pathname2 in array)
+		FileInfo[] publicKeyFileInfos = BaseLib.ToArray<FileInfo>(list);
+		IList dataFileList = BaseLib.CreateArrayList();
+		paths = dataFiles;
+		foreach (string dataFilePath in paths)
 		{
-			list2.Add(new FileInfo(pathname2));
+			dataFileList.Add(new FileInfo(dataFilePath));
 		}
-		FileInfo[] dataFiles2 = BaseLib.ToArray<FileInfo>(list2);
-		EncryptFiles(dataFiles2, publicKeyFiles2, new FileInfo(outputFileName), asciiArmor, withIntegrityCheck);
+		FileInfo[] dataFileInfos = BaseLib.ToArray<FileInfo>(dataFileList);
+		EncryptFiles(dataFileInfos, publicKeyFileInfos, new FileInfo(outputFileName), asciiArmor, withIntegrityCheck);
 	}
 
 	/// <summary>
@@ -192,7 +191,7 @@ public partial class PGPLib
 			try
 			{
 				PgpPublicKey value = ReadPublicKeyForEncryption(stream);
-				list.Add(RuntimeHelpers.GetObjectValue(value));
+				list.Add(value);
 			}
 			finally
 			{
@@ -200,48 +199,48 @@ public partial class PGPLib
 			}
 		}
 		PgpPublicKey[] publicKeyFiles = BaseLib.ToArray<PgpPublicKey>(list);
-		IList list2 = BaseLib.CreateArrayList();
+		IList dataFileList = BaseLib.CreateArrayList();
 		array = dataFiles;
 		foreach (string pathname in array)
 		{
-			list2.Add(new FileInfo(pathname));
+			dataFileList.Add(new FileInfo(pathname));
 		}
-		FileInfo[] dataFiles2 = BaseLib.ToArray<FileInfo>(list2);
+		FileInfo[] dataFileInfos = BaseLib.ToArray<FileInfo>(dataFileList);
 		// This repeats the bundling logic of the FileInfo overload, but it takes keys already read
 		// from the store rather than key files.
-		bool flag = false;
-		FileInfo fileInfo = dataFiles2[0];
-		FileInfo fileInfo2 = null;
+		bool isTarBundle = false;
+		FileInfo fileInfo = dataFileInfos[0];
+		FileInfo tempTarFile = null;
 		if (dataFiles.Length > 1)
 		{
-			flag = true;
-			string text = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(outputFileName) + ".tar");
-			fileInfo2 = new FileInfo(text);
-			TarWriter tarWriter = new TarWriter(fileInfo2.Create());
-			FileInfo[] array2 = dataFiles2;
-			foreach (FileInfo fileInfo3 in array2)
+			isTarBundle = true;
+			string tempTarPath = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(outputFileName) + ".tar");
+			tempTarFile = new FileInfo(tempTarPath);
+			TarWriter tarWriter = new TarWriter(tempTarFile.Create());
+			FileInfo[] filesToBundle = dataFileInfos;
+			foreach (FileInfo dataFile in filesToBundle)
 			{
-				tarWriter.writeFileEntry(new TarEntry(fileInfo3));
+				tarWriter.writeFileEntry(new TarEntry(dataFile));
 			}
 			tarWriter.close();
-			fileInfo = fileInfo2;
+			fileInfo = tempTarFile;
 		}
 		ContentDataType contentType = ContentType;
 		try
 		{
-			if (flag)
+			if (isTarBundle)
 			{
 				ContentType = ContentDataType.Binary;
 			}
 			FileInfo outputFile = new FileInfo(outputFileName);
-			InternalEncryptFile(fileInfo, publicKeyFiles, outputFile, asciiArmor, withIntegrityCheck, flag);
+			InternalEncryptFile(fileInfo, publicKeyFiles, outputFile, asciiArmor, withIntegrityCheck, isTarBundle);
 		}
 		finally
 		{
 			ContentType = contentType;
-			if (fileInfo2 != null)
+			if (tempTarFile != null)
 			{
-				fileInfo2.Delete();
+				tempTarFile.Delete();
 			}
 		}
 	}
@@ -256,15 +255,15 @@ public partial class PGPLib
 			throw new ArgumentException("Please specify at least one file to be encrypted.");
 		}
 		IList list = BaseLib.CreateArrayList();
-		long[] array = recipientKeyIds;
-		for (int i = 0; i < array.Length; i++)
+		long[] keyIds = recipientKeyIds;
+		for (int i = 0; i < keyIds.Length; i++)
 		{
-			long num = array[i];
-			Stream stream = createPublicRingStream(keyStore, num);
+			long recipientKeyId = keyIds[i];
+			Stream stream = createPublicRingStream(keyStore, recipientKeyId);
 			try
 			{
 				PgpPublicKey value = ReadPublicKeyForEncryption(stream);
-				list.Add(RuntimeHelpers.GetObjectValue(value));
+				list.Add(value);
 			}
 			finally
 			{
@@ -272,46 +271,46 @@ public partial class PGPLib
 			}
 		}
 		PgpPublicKey[] publicKeyFiles = BaseLib.ToArray<PgpPublicKey>(list);
-		IList list2 = BaseLib.CreateArrayList();
-		string[] array2 = dataFiles;
-		foreach (string pathname in array2)
+		IList dataFileList = BaseLib.CreateArrayList();
+		string[] dataFilePaths = dataFiles;
+		foreach (string pathname in dataFilePaths)
 		{
-			list2.Add(new FileInfo(pathname));
+			dataFileList.Add(new FileInfo(pathname));
 		}
-		FileInfo[] dataFiles2 = BaseLib.ToArray<FileInfo>(list2);
-		bool flag = false;
-		FileInfo fileInfo = dataFiles2[0];
-		FileInfo fileInfo2 = null;
+		FileInfo[] dataFileInfos = BaseLib.ToArray<FileInfo>(dataFileList);
+		bool isTarBundle = false;
+		FileInfo fileInfo = dataFileInfos[0];
+		FileInfo tempTarFile = null;
 		if (dataFiles.Length > 1)
 		{
-			flag = true;
-			string text = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(outputFileName) + ".tar");
-			fileInfo2 = new FileInfo(text);
-			TarWriter tarWriter = new TarWriter(fileInfo2.Create());
-			FileInfo[] array3 = dataFiles2;
-			foreach (FileInfo fileInfo3 in array3)
+			isTarBundle = true;
+			string tempTarPath = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(outputFileName) + ".tar");
+			tempTarFile = new FileInfo(tempTarPath);
+			TarWriter tarWriter = new TarWriter(tempTarFile.Create());
+			FileInfo[] filesToBundle = dataFileInfos;
+			foreach (FileInfo dataFile in filesToBundle)
 			{
-				tarWriter.writeFileEntry(new TarEntry(fileInfo3));
+				tarWriter.writeFileEntry(new TarEntry(dataFile));
 			}
 			tarWriter.close();
-			fileInfo = fileInfo2;
+			fileInfo = tempTarFile;
 		}
 		ContentDataType contentType = ContentType;
 		try
 		{
-			if (flag)
+			if (isTarBundle)
 			{
 				ContentType = ContentDataType.Binary;
 			}
 			FileInfo outputFile = new FileInfo(outputFileName);
-			InternalEncryptFile(fileInfo, publicKeyFiles, outputFile, asciiArmor, withIntegrityCheck, flag);
+			InternalEncryptFile(fileInfo, publicKeyFiles, outputFile, asciiArmor, withIntegrityCheck, isTarBundle);
 		}
 		finally
 		{
 			ContentType = contentType;
-			if (fileInfo2 != null)
+			if (tempTarFile != null)
 			{
-				fileInfo2.Delete();
+				tempTarFile.Delete();
 			}
 		}
 	}
@@ -351,15 +350,15 @@ public partial class PGPLib
 		{
 			throw new ArgumentNullException("outputFile");
 		}
-		bool flag = false;
+		bool isTarBundle = false;
 		FileInfo fileInfo = folder;
-		// A plain file passed as a folder is encrypted directly; flag stays false, so that file is
+		// A plain file passed as a folder is encrypted directly; isTarBundle stays false, so that file is
 		// not deleted in the finally block.
 		if ((folder.Attributes & FileAttributes.Directory) == FileAttributes.Directory)
 		{
-			flag = true;
-			string text = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(outputFile.Name) + ".tar");
-			fileInfo = new FileInfo(text);
+			isTarBundle = true;
+			string tempTarPath = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(outputFile.Name) + ".tar");
+			fileInfo = new FileInfo(tempTarPath);
 			TarWriter tarWriter = new TarWriter(fileInfo.Create());
 			tarWriter.writeFileEntry(new TarEntry(folder));
 			tarWriter.close();
@@ -370,14 +369,14 @@ public partial class PGPLib
 			// Unlike EncryptFiles, this overload forces Binary even when the input is a plain file
 			// rather than a tar.
 			ContentType = ContentDataType.Binary;
-			InternalEncryptFile(fileInfo, new FileInfo[1] { publicKeyFile }, outputFile, asciiArmor, withIntegrityCheck, flag);
+			InternalEncryptFile(fileInfo, new FileInfo[1] { publicKeyFile }, outputFile, asciiArmor, withIntegrityCheck, isTarBundle);
 		}
 		finally
 		{
 			ContentType = contentType;
-			if (flag)
+			if (isTarBundle)
 			{
-				// Only the temp tar built above is deleted, because flag is set only on the
+				// Only the temp tar built above is deleted, because isTarBundle is set only on the
 				// directory branch.
 				fileInfo.Delete();
 			}
@@ -387,16 +386,16 @@ public partial class PGPLib
 	public void EncryptFile(string dataFileName, string[] publicKeyFiles, string outputFileName, bool asciiArmor, bool withIntegrityCheck)
 	{
 		IList list = BaseLib.CreateArrayList();
-		string[] array = publicKeyFiles;
-		foreach (string pathname in array)
+		string[] publicKeyFilePaths = publicKeyFiles;
+		foreach (string pathname in publicKeyFilePaths)
 		{
 			list.Add(new FileInfo(pathname));
 		}
-		FileInfo[] publicKeyFiles2 = BaseLib.ToArray<FileInfo>(list);
+		FileInfo[] publicKeyFileInfos = BaseLib.ToArray<FileInfo>(list);
 		EncryptFiles(new FileInfo[1]
 		{
 			new FileInfo(dataFileName)
-		}, publicKeyFiles2, new FileInfo(outputFileName), asciiArmor, withIntegrityCheck);
+		}, publicKeyFileInfos, new FileInfo(outputFileName), asciiArmor, withIntegrityCheck);
 	}
 
 	/// <summary>
@@ -406,11 +405,11 @@ public partial class PGPLib
 	public void EncryptFile(string dataFileName, Stream[] publicKeysStreams, string outputFileName, bool asciiArmor, bool withIntegrityCheck)
 	{
 		IList list = BaseLib.CreateArrayList();
-		Stream[] array = publicKeysStreams;
-		foreach (Stream publicKeyStream in array)
+		Stream[] keyStreams = publicKeysStreams;
+		foreach (Stream publicKeyStream in keyStreams)
 		{
 			PgpPublicKey value = ReadPublicKeyForEncryption(publicKeyStream);
-			list.Add(RuntimeHelpers.GetObjectValue(value));
+			list.Add(value);
 		}
 		PgpPublicKey[] publicKeyFiles = BaseLib.ToArray<PgpPublicKey>(list);
 		InternalEncryptFile(new FileInfo(dataFileName), publicKeyFiles, new FileInfo(outputFileName), asciiArmor, withIntegrityCheck);
@@ -443,13 +442,13 @@ public partial class PGPLib
 	{
 		// The streams opened here are handed to the stream-array overload and are not disposed in
 		// this method.
-		Stream[] array = new Stream[encryptionKeysUserIds.Length];
-		int num = encryptionKeysUserIds.Length - 1;
-		for (int i = 0; i <= num; i++)
+		Stream[] keyStreams = new Stream[encryptionKeysUserIds.Length];
+		int lastIndex = encryptionKeysUserIds.Length - 1;
+		for (int i = 0; i <= lastIndex; i++)
 		{
-			array[i] = createPublicRingStream(keyStore, encryptionKeysUserIds[i]);
+			keyStreams[i] = createPublicRingStream(keyStore, encryptionKeysUserIds[i]);
 		}
-		EncryptFile(dataFileName, array, outputFileName, asciiArmor, withIntegrityCheck);
+		EncryptFile(dataFileName, keyStreams, outputFileName, asciiArmor, withIntegrityCheck);
 	}
 
 	public void EncryptFile(string dataFileName, KeyStore keyStore, long keyId, string outputFileName, bool asciiArmor, bool withIntegrityCheck)
@@ -480,21 +479,21 @@ public partial class PGPLib
 	public string EncryptString(string stringToEncrypt, FileInfo[] publicKeyFiles)
 	{
 		IList list = BaseLib.CreateArrayList();
-		int num = 0;
-		FileInfo[] array = publicKeyFiles;
-		foreach (FileInfo fileInfo in array)
+		int fileIndex = 0;
+		FileInfo[] keyFiles = publicKeyFiles;
+		foreach (FileInfo fileInfo in keyFiles)
 		{
 			// Null entries are reported with their position, for example "publicKeyFiles[1]" for
 			// the second file; the counter goes up only after that check, so it equals the entry's
 			// index.
 			if (fileInfo == null)
 			{
-				throw new ArgumentNullException("publicKeyFiles[" + num + "]");
+				throw new ArgumentNullException("publicKeyFiles[" + fileIndex + "]");
 			}
-			num++;
+			fileIndex++;
 			using Stream publicKeyStream = fileInfo.OpenRead();
 			PgpPublicKey value = ReadPublicKeyForEncryption(publicKeyStream);
-			list.Add(RuntimeHelpers.GetObjectValue(value));
+			list.Add(value);
 		}
 		PgpPublicKey[] pgpPublicKeys = BaseLib.ToArray<PgpPublicKey>(list);
 		return InternalEncryptString(stringToEncrypt, pgpPublicKeys);
@@ -577,14 +576,14 @@ public partial class PGPLib
 
 	public string EncryptString(string stringToEncrypt, KeyStore keyStore, string[] encryptionKeysUserIds)
 	{
-		PgpPublicKeyRing[] array = new PgpPublicKeyRing[encryptionKeysUserIds.Length];
-		int num = encryptionKeysUserIds.Length - 1;
-		for (int i = 0; i <= num; i++)
+		PgpPublicKeyRing[] publicKeyRings = new PgpPublicKeyRing[encryptionKeysUserIds.Length];
+		int lastIndex = encryptionKeysUserIds.Length - 1;
+		for (int i = 0; i <= lastIndex; i++)
 		{
 			Stream pkr = createPublicRingStream(keyStore, encryptionKeysUserIds[i]);
-			array[i] = ReadPublicKeyRingForEncryption(pkr);
+			publicKeyRings[i] = ReadPublicKeyRingForEncryption(pkr);
 		}
-		return InternalEncryptString(stringToEncrypt, array);
+		return InternalEncryptString(stringToEncrypt, publicKeyRings);
 	}
 
 	public string EncryptString(string stringToEncrypt, KeyStore keyStore, long keyId)

@@ -51,7 +51,7 @@ namespace CalvoRia.Pgp {
             }
 
             // Fails in ReadSigningSecretKey when no signing key is found in the stream.
-            PgpSecretKey secretKey = ReadSigningSecretKey(privateKeyStream, (string)privateKeyPassword);
+            PgpSecretKey secretKey = ReadSigningSecretKey(privateKeyStream, privateKeyPassword);
             PgpPrivateKey privateKey = BaseLib.ExtractPrivateKey(secretKey, privateKeyPassword);
             PgpSignatureGenerator sGen = new PgpSignatureGenerator(secretKey.PublicKey.Algorithm, ParseHashAlgorithm(hash.ToString()));
 
@@ -227,7 +227,7 @@ namespace CalvoRia.Pgp {
         /// <param name="privateKeyPassword">The passphrase of the private key</param>
         public string SignString(string stringToSign, Stream privateKeyStream, string privateKeyPassword)
         {
-            PgpSecretKey secretKey = ReadSigningSecretKey(privateKeyStream, (string)privateKeyPassword);
+            PgpSecretKey secretKey = ReadSigningSecretKey(privateKeyStream, privateKeyPassword);
             PgpPrivateKey privateKey = BaseLib.ExtractPrivateKey(secretKey, privateKeyPassword);
             PgpSignatureGenerator sGen = new PgpSignatureGenerator(secretKey.PublicKey.Algorithm, ParseHashAlgorithm(hash.ToString()));
 
@@ -363,7 +363,7 @@ namespace CalvoRia.Pgp {
                 {
                     SetAsciiVersionHeader(aOut);
 
-                    PgpSecretKey secretKey = ReadSigningSecretKey(privateKeyStream, (string)privateKeyPassword);
+                    PgpSecretKey secretKey = ReadSigningSecretKey(privateKeyStream, privateKeyPassword);
                     PgpPrivateKey privateKey = BaseLib.ExtractPrivateKey(secretKey, privateKeyPassword);
                     PgpSignatureGenerator sGen = new PgpSignatureGenerator(secretKey.PublicKey.Algorithm, ParseHashAlgorithm(hash.ToString()));
 
@@ -1157,7 +1157,7 @@ namespace CalvoRia.Pgp {
                 SetAsciiVersionHeader(outStream);
             }
 
-            PgpSecretKey secretKey = ReadSigningSecretKey(privateKeyStream, (string)privateKeyPassword);
+            PgpSecretKey secretKey = ReadSigningSecretKey(privateKeyStream, privateKeyPassword);
             PgpPrivateKey privateKey = BaseLib.ExtractPrivateKey(secretKey, privateKeyPassword);
 
             // Detached signatures are always produced with the V3 signature generator, whatever

@@ -551,31 +551,31 @@ namespace CalvoRia.Pgp
                 publicKeyStreams[i] = File.OpenRead(publicKeyFileNames[i]);
             }
 
-            FileInfo fileToEncrypt = new FileInfo(outputFileName);
+            FileInfo outputFileInfo = new FileInfo(outputFileName);
 
-            bool isMixFilesOperation = false;
+            bool isTarBundle = false;
             // The first name is used as is when only one file is given. An empty array throws
             // here, before any output or temp file exists.
-            FileInfo encFile = new FileInfo(inputFileNames[0]);
+            FileInfo dataFile = new FileInfo(inputFileNames[0]);
             FileInfo tempFileContainer = null;
 
             // With two or more inputs, all files are packed into one tar and that tar is encrypted
             // as a single literal entry.
             if (inputFileNames.Length > 1)
             {
-                isMixFilesOperation = true;
+                isTarBundle = true;
                 // we need to mix all files into a single one
-                var tempFilePath = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(fileToEncrypt.Name) + ".tar");
+                var tempFilePath = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(outputFileInfo.Name) + ".tar");
                 tempFileContainer = new FileInfo(tempFilePath);
                 var tarOut = new CalvoRia.Tar.TarWriter(tempFileContainer.Create());
                 foreach (var fileName in inputFileNames)
                 {
                     tarOut.writeFileEntry(new CalvoRia.Tar.TarEntry(new FileInfo(fileName)));
                 }
-                // The tar must be closed before encFile.OpenRead below, or the encrypted content
+                // The tar must be closed before dataFile.OpenRead below, or the encrypted content
                 // could miss its final bytes.
                 tarOut.close();
-                encFile = tempFileContainer;
+                dataFile = tempFileContainer;
             } 
             
             bool exceptionThrown = false;
@@ -585,24 +585,24 @@ namespace CalvoRia.Pgp
             ContentDataType oldContentType = ContentType;
             try
             {
-                if (isMixFilesOperation)
+                if (isTarBundle)
                 {
                     // The tar archive is binary data, so it must not go through text-mode
                     // conversion that could change line endings and break the archive.
                     ContentType = ContentDataType.Binary;
                 }
                 // Reads either the single input file or the temp tar.
-                using (Stream clearIn = encFile.OpenRead())
+                using (Stream clearIn = dataFile.OpenRead())
                 {
                     using (Stream secretKeyIn = privateKeyFileInfo.OpenRead())
                     {
                         using (Stream output = File.Create(outputFileName))
                         {                            
                                 outputCreated = true;
-                                // When files were mixed, encFile.Name is the tar file name, so
+                                // When files were mixed, dataFile.Name is the tar file name, so
                                 // that name becomes the internal file name recorded in the
                                 // message.
-                                InternalSignAndEncryptStream(clearIn, encFile.Name, secretKeyIn, password, string.Empty, publicKeyStreams, output, DateTime.UtcNow, asciiArmor, withIntegrityCheck, isMixFilesOperation); 
+                                InternalSignAndEncryptStream(clearIn, dataFile.Name, secretKeyIn, password, string.Empty, publicKeyStreams, output, DateTime.UtcNow, asciiArmor, withIntegrityCheck, isTarBundle); 
                         }
                     }
                 }
@@ -628,7 +628,7 @@ namespace CalvoRia.Pgp
                 {
                     // Deleted only on failure, after the output stream has been disposed by its
                     // using block.
-                    File.Delete(fileToEncrypt.FullName);
+                    File.Delete(outputFileInfo.FullName);
                 }
 
                 // The public key streams are opened outside any using block, so they are closed
@@ -663,21 +663,21 @@ namespace CalvoRia.Pgp
                 publicKeyStreams[i] = createPublicRingStream(keyStore, encryptionPublicKeysUserIds[i]);
             }
 
-            FileInfo fileToEncrypt = new FileInfo(outputFileName);
+            FileInfo outputFileInfo = new FileInfo(outputFileName);
 
-            bool isMixFilesOperation = false;
+            bool isTarBundle = false;
             // The same single-file and tar rules apply as in the file-based overload: an empty
             // array throws here, and two or more files are packed into a temp tar.
-            FileInfo encFile = new FileInfo(inputFileNames[0]);
+            FileInfo dataFile = new FileInfo(inputFileNames[0]);
             FileInfo tempFileContainer = null;
 
             // If more then one file should be encrypt - we need to mix all files into a single one
             if (inputFileNames.Length > 1)
             {
-                isMixFilesOperation = true;
+                isTarBundle = true;
                 
                 // create a temp file where our tar should be created
-                var tempFilePath = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(fileToEncrypt.Name) + ".tar");
+                var tempFilePath = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(outputFileInfo.Name) + ".tar");
                 // The tar is built before the try block, so its temp file already exists when
                 // encryption starts.
                 tempFileContainer = new FileInfo(tempFilePath);
@@ -690,7 +690,7 @@ namespace CalvoRia.Pgp
                 }
                 tarOut.close();
 
-                encFile = tempFileContainer;
+                dataFile = tempFileContainer;
             }
 
             bool exceptionThrown = false;
@@ -698,14 +698,14 @@ namespace CalvoRia.Pgp
             ContentDataType oldContentType = ContentType;
             try
             {
-                if (isMixFilesOperation)
+                if (isTarBundle)
                 {
                     // The tar is binary, so text conversion is switched off while it is encrypted.
                     // The previous value is restored in finally.
                     ContentType = ContentDataType.Binary;
                 }
                 
-                using (Stream clearIn = encFile.OpenRead())
+                using (Stream clearIn = dataFile.OpenRead())
                 {
                     // The using block only ensures privateKeyStream is disposed. The call below
                     // reads privateKeyStream directly, which is the same object as secretKeyIn.
@@ -714,9 +714,9 @@ namespace CalvoRia.Pgp
                         using (Stream output = File.Create(outputFileName))
                         {
                             outputCreated = true;
-                            InternalSignAndEncryptStream(clearIn, encFile.Name, privateKeyStream, signingPrivateKeyPassword,
+                            InternalSignAndEncryptStream(clearIn, dataFile.Name, privateKeyStream, signingPrivateKeyPassword,
                                                          string.Empty, publicKeyStreams, output, DateTime.UtcNow, asciiArmor,
-                                                         withIntegrityCheck, isMixFilesOperation);
+                                                         withIntegrityCheck, isTarBundle);
                         } 
                     }
                 }
@@ -741,7 +741,7 @@ namespace CalvoRia.Pgp
                 {
                     // Partial output is removed only on failure. The temp tar above is removed in
                     // both cases.
-                    File.Delete(fileToEncrypt.FullName);
+                    File.Delete(outputFileInfo.FullName);
                 }                
             }
         }
@@ -769,20 +769,20 @@ namespace CalvoRia.Pgp
                 publicKeyStreams[i] = createPublicRingStream(keyStore, encryptionPublicKeysIds[i]);
             }
 
-            FileInfo fileToEncrypt = new FileInfo(outputFileName);
+            FileInfo outputFileInfo = new FileInfo(outputFileName);
 
-            bool isMixFilesOperation = false;
+            bool isTarBundle = false;
             // An empty inputFileNames throws here, before any file is created.
-            FileInfo encFile = new FileInfo(inputFileNames[0]);
+            FileInfo dataFile = new FileInfo(inputFileNames[0]);
             FileInfo tempFileContainer = null;
 
             // If more then one file should be encrypt - we need to mix all files into a single one
             if (inputFileNames.Length > 1)
             {
-                isMixFilesOperation = true;
+                isTarBundle = true;
                 
                 // create a temp file where our tar should be created
-                var tempFilePath = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(fileToEncrypt.Name) + ".tar");
+                var tempFilePath = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(outputFileInfo.Name) + ".tar");
                 // The tar is built before the try block, so its temp file already exists when
                 // encryption starts.
                 tempFileContainer = new FileInfo(tempFilePath);
@@ -795,7 +795,7 @@ namespace CalvoRia.Pgp
                 }
                 tarOut.close();
 
-                encFile = tempFileContainer;
+                dataFile = tempFileContainer;
             }
 
             bool exceptionThrown = false;
@@ -803,23 +803,23 @@ namespace CalvoRia.Pgp
             ContentDataType oldContentType = ContentType;
             try
             {
-                if (isMixFilesOperation)
+                if (isTarBundle)
                 {
                     // The tar is binary, so it must be encrypted as binary content to keep the
                     // archive intact.
                     ContentType = ContentDataType.Binary;
                 }
                 
-                using (Stream clearIn = encFile.OpenRead())
+                using (Stream clearIn = dataFile.OpenRead())
                 {
                     using (Stream secretKeyIn = privateKeyStream)
                     {
                         using (Stream output = File.Create(outputFileName))
                         {
                             outputCreated = true;
-                            InternalSignAndEncryptStream(clearIn, encFile.Name, privateKeyStream, signingPrivateKeyPassword,
+                            InternalSignAndEncryptStream(clearIn, dataFile.Name, privateKeyStream, signingPrivateKeyPassword,
                                                          string.Empty, publicKeyStreams, output, DateTime.UtcNow, asciiArmor,
-                                                         withIntegrityCheck, isMixFilesOperation);
+                                                         withIntegrityCheck, isTarBundle);
                         } 
                     }
                 }
@@ -842,7 +842,7 @@ namespace CalvoRia.Pgp
                 if (exceptionThrown)
                 {
                     // Partial output is removed only on failure.
-                    File.Delete(fileToEncrypt.FullName);
+                    File.Delete(outputFileInfo.FullName);
                 }                
             }
         }
@@ -909,7 +909,7 @@ namespace CalvoRia.Pgp
             // These FileInfo objects only hold paths. Nothing is opened until the try block.
             FileInfo privateKeyFileInfo = new FileInfo(privateKeyFileName);
             FileInfo publicKeyFileInfo = new FileInfo(publicKeyFileName);
-            FileInfo fileToEncrypt = new FileInfo(outputFileName);
+            FileInfo outputFileInfo = new FileInfo(outputFileName);
             bool exceptionThrown = false;
             bool outputCreated = false;
             try
@@ -918,7 +918,7 @@ namespace CalvoRia.Pgp
                 {
                     using (Stream publicKeyIn = publicKeyFileInfo.OpenRead())
                     {
-                        using (Stream encryptedOut = fileToEncrypt.Create())
+                        using (Stream encryptedOut = outputFileInfo.Create())
                         {
                             outputCreated = true;
                             // The full input path is passed both as the file to read and as the
@@ -940,7 +940,7 @@ namespace CalvoRia.Pgp
                 {
                     // The output is deleted only on failure, after the using blocks have closed
                     // it.
-                    File.Delete(fileToEncrypt.FullName);
+                    File.Delete(outputFileInfo.FullName);
                 }
             }
         }

@@ -14,28 +14,28 @@ namespace CalvoRia.Pgp
         public void SignAndEncryptFilePBE(string inputFileName, string privateKeyFileName, string privateKeyPassword, string publicKeyFileName, string additionalDecryptionPassword, string outputFileName, bool armor, bool withIntegrityCheck)
         {
             FileInfo file = new FileInfo(inputFileName);
-            FileInfo info2 = new FileInfo(privateKeyFileName);
-            FileInfo info3 = new FileInfo(publicKeyFileName);
-            FileInfo info4 = new FileInfo(outputFileName);
-            bool flag = false;
+            FileInfo privateKeyFile = new FileInfo(privateKeyFileName);
+            FileInfo publicKeyFile = new FileInfo(publicKeyFileName);
+            FileInfo outputFile = new FileInfo(outputFileName);
+            bool deleteOutput = false;
             bool created = false;
             // If anything fails after the output is created, the partly written output is
             // removed. Because Create runs innermost, a failure before it leaves any
             // existing file of that name in place.
             try
             {
-                using (Stream stream = file.OpenRead())
+                using (Stream dataIn = file.OpenRead())
                 {
-                    using (Stream stream2 = info2.OpenRead())
+                    using (Stream privateKeyIn = privateKeyFile.OpenRead())
                     {
-                        using (Stream stream3 = info3.OpenRead())
+                        using (Stream publicKeyIn = publicKeyFile.OpenRead())
                         {
-                            using (Stream stream4 = info4.Create())
+                            using (Stream output = outputFile.Create())
                             {
                                 created = true;
                                 // The source file's last write time is stamped into the literal
                                 // packet as its modification date.
-                                InternalSignAndEncryptStream(stream, inputFileName, stream2, privateKeyPassword, additionalDecryptionPassword, new Stream[] { stream3 }, stream4, file.LastWriteTime, armor, withIntegrityCheck);
+                                InternalSignAndEncryptStream(dataIn, inputFileName, privateKeyIn, privateKeyPassword, additionalDecryptionPassword, new Stream[] { publicKeyIn }, output, file.LastWriteTime, armor, withIntegrityCheck);
                             }
                         }
                     }
@@ -43,14 +43,14 @@ namespace CalvoRia.Pgp
             }
             catch (Exception exception)
             {
-                flag = created;
+                deleteOutput = created;
                 throw exception;
             }
             finally
             {
-                if (flag)
+                if (deleteOutput)
                 {
-                    File.Delete(info4.FullName);
+                    File.Delete(outputFile.FullName);
                 }
             }
         }
@@ -175,7 +175,7 @@ namespace CalvoRia.Pgp
             FileInfo info = new FileInfo(outputFileName);
             Stream privateKeyStream = this.createPrivateRingStream(keyStore, signingKeyUserId);
             Stream publicKeyStream = this.createPublicRingStream(keyStore, encryptionKeyUserId);
-            bool flag = false;
+            bool deleteOutput = false;
             try
             {
                 using (Stream stream3 = info.Create())
@@ -187,12 +187,12 @@ namespace CalvoRia.Pgp
             }
             catch (Exception exception)
             {
-                flag = true;
+                deleteOutput = true;
                 throw exception;
             }
             finally
             {
-                if (flag)
+                if (deleteOutput)
                 {
                     File.Delete(info.FullName);
                 }
@@ -208,7 +208,7 @@ namespace CalvoRia.Pgp
             {
                 publicKeysStreams[i] = this.createPublicRingStream(keyStore, encryptionKeysUserIds[i]);
             }
-            bool flag = false;
+            bool deleteOutput = false;
             try
             {
                 using (Stream stream3 = info.Create())
@@ -218,12 +218,12 @@ namespace CalvoRia.Pgp
             }
             catch (Exception exception)
             {
-                flag = true;
+                deleteOutput = true;
                 throw exception;
             }
             finally
             {
-                if (flag)
+                if (deleteOutput)
                 {
                     File.Delete(info.FullName);
                 }
@@ -235,7 +235,7 @@ namespace CalvoRia.Pgp
             FileInfo info = new FileInfo(outputFileName);
             Stream privateKeyStream = this.createPrivateRingStream(keyStore, signingKeyId);
             Stream publicKeyStream = this.createPublicRingStream(keyStore, encryptionKeyId);
-            bool flag = false;
+            bool deleteOutput = false;
             try
             {
                 using (Stream stream3 = info.Create())
@@ -245,12 +245,12 @@ namespace CalvoRia.Pgp
             }
             catch (Exception exception)
             {
-                flag = true;
+                deleteOutput = true;
                 throw exception;
             }
             finally
             {
-                if (flag)
+                if (deleteOutput)
                 {
                     File.Delete(info.FullName);
                 }
@@ -266,7 +266,7 @@ namespace CalvoRia.Pgp
             {
                 publicKeysStreams[i] = this.createPublicRingStream(keyStore, encryptionKeysIds[i]);
             }
-            bool flag = false;
+            bool deleteOutput = false;
             try
             {
                 using (Stream stream3 = info.Create())
@@ -276,12 +276,12 @@ namespace CalvoRia.Pgp
             }
             catch (Exception exception)
             {
-                flag = true;
+                deleteOutput = true;
                 throw exception;
             }
             finally
             {
-                if (flag)
+                if (deleteOutput)
                 {
                     File.Delete(info.FullName);
                 }
@@ -293,7 +293,7 @@ namespace CalvoRia.Pgp
             FileInfo info = new FileInfo(outputFileName);
             Stream privateKeyStream = this.createPrivateRingStream(keyStore, signingKeyUserId);
             Stream publicKeyStream = this.createPublicRingStream(keyStore, encryptionKeyUserId);
-            bool flag = false;
+            bool deleteOutput = false;
             try
             {
                 using (Stream stream3 = info.Create())
@@ -303,12 +303,12 @@ namespace CalvoRia.Pgp
             }
             catch (Exception exception)
             {
-                flag = true;
+                deleteOutput = true;
                 throw exception;
             }
             finally
             {
-                if (flag)
+                if (deleteOutput)
                 {
                     File.Delete(info.FullName);
                 }
@@ -320,7 +320,7 @@ namespace CalvoRia.Pgp
             FileInfo info = new FileInfo(outputFileName);
             Stream privateKeyStream = this.createPrivateRingStream(keyStore, signingKeyId);
             Stream publicKeyStream = this.createPublicRingStream(keyStore, encryptionKeyId);
-            bool flag = false;
+            bool deleteOutput = false;
             try
             {
                 using (Stream stream3 = info.Create())
@@ -330,12 +330,12 @@ namespace CalvoRia.Pgp
             }
             catch (Exception exception)
             {
-                flag = true;
+                deleteOutput = true;
                 throw exception;
             }
             finally
             {
-                if (flag)
+                if (deleteOutput)
                 {
                     File.Delete(info.FullName);
                 }
@@ -500,12 +500,12 @@ namespace CalvoRia.Pgp
                     // the armor header block.
                     this.SetAsciiVersionHeader(outStream);
                 }
-                PgpPrivateKey key2 = CalvoRia.BC.BaseLib.ExtractPrivateKey(key, privateKeyPassword);
+                PgpPrivateKey privateKey = CalvoRia.BC.BaseLib.ExtractPrivateKey(key, privateKeyPassword);
                 // The digest comes from the hash field's ToString() parsed back.
                 PgpSignatureGenerator generator = new PgpSignatureGenerator(key.PublicKey.Algorithm, ParseHashAlgorithm(this.hash.ToString()));
                 // Signature type 0 is a binary-document signature, so the digest covers the raw
                 // bytes exactly as read, with no line-ending normalisation.
-                generator.InitSign(0, key2);
+                generator.InitSign(0, privateKey);
                 IEnumerator enumerator = key.PublicKey.GetUserIds().GetEnumerator();
                 try
                 {
@@ -514,10 +514,10 @@ namespace CalvoRia.Pgp
                     // subpacket at all.
                     while (enumerator.MoveNext())
                     {
-                        string iD = (string)enumerator.Current;
-                        PgpSignatureSubpacketGenerator generator2 = new PgpSignatureSubpacketGenerator();
-                        generator2.SetSignerUserId(false, iD);
-                        generator.SetHashedSubpackets(generator2.Generate());
+                        string userId = (string)enumerator.Current;
+                        PgpSignatureSubpacketGenerator subpacketGenerator = new PgpSignatureSubpacketGenerator();
+                        subpacketGenerator.SetSignerUserId(false, userId);
+                        generator.SetHashedSubpackets(subpacketGenerator.Generate());
                     }
                 }
                 finally
@@ -531,28 +531,28 @@ namespace CalvoRia.Pgp
                 // The compression algorithm comes from the signing key's own preferences, not the
                 // recipient's.
                 CompressionAlgorithmTag preferredCompression = this.PreferredCompression(key.PublicKey);
-                PgpCompressedDataGenerator generator3 = new PgpCompressedDataGenerator(preferredCompression);
-                BcpgOutputStream stream3 = null;
+                PgpCompressedDataGenerator compressedDataGenerator = new PgpCompressedDataGenerator(preferredCompression);
+                BcpgOutputStream packetOut = null;
                 // With no compression the packets go straight to the output, and calling Close on
                 // the unused compressor is expected to write nothing.
                 if (preferredCompression.Equals(CompressionAlgorithmTag.Uncompressed))
                 {
-                    stream3 = new BcpgOutputStream(outStream);
+                    packetOut = new BcpgOutputStream(outStream);
                 }
                 else
                 {
-                    stream3 = new BcpgOutputStream(generator3.Open(outStream));
+                    packetOut = new BcpgOutputStream(compressedDataGenerator.Open(outStream));
                 }
-                using (stream3)
+                using (packetOut)
                 {
                     // The one-pass header must precede the literal packet and the signature must
                     // follow it, so readers can verify in a single pass. Reordering these writes
                     // breaks verification.
-                    generator.GenerateOnePassVersion(false).Encode(stream3);
-                    PgpLiteralDataGenerator generator4 = new PgpLiteralDataGenerator();
+                    generator.GenerateOnePassVersion(false).Encode(packetOut);
+                    PgpLiteralDataGenerator literalDataGenerator = new PgpLiteralDataGenerator();
                     // The 1 MiB buffer makes the literal packet use partial-length chunks, so the
                     // input length need not be known in advance.
-                    using (Stream stream4 = generator4.Open(stream3, this.GetContentType(), internalFileName, DateTime.UtcNow, new byte[0x100000]))
+                    using (Stream literalOut = literalDataGenerator.Open(packetOut, this.GetContentType(), internalFileName, DateTime.UtcNow, new byte[0x100000]))
                     {
                         // Each chunk is written to the literal packet and fed to the signer in the
                         // same order, so the signature covers exactly the bytes embedded. For
@@ -560,17 +560,17 @@ namespace CalvoRia.Pgp
                         byte[] buffer = new byte[0x100000];
                         for (int i = dataStream.Read(buffer, 0, buffer.Length); i > 0; i = dataStream.Read(buffer, 0, buffer.Length))
                         {
-                            stream4.Write(buffer, 0, i);
+                            literalOut.Write(buffer, 0, i);
                             generator.Update(buffer, 0, i);
                         }
                     }
                     // The signature is generated only after the literal stream is disposed, so the
                     // literal packet is complete before the signature packet is appended.
-                    generator.Generate().Encode(stream3);
+                    generator.Generate().Encode(packetOut);
                     // The compressor is closed before the armor is closed so the compressed packet
                     // is flushed inside the armored block. The reverse order would cut the output
                     // short.
-                    generator3.Close();
+                    compressedDataGenerator.Close();
                 }
                 // The armor trailer and checksum are written here. A caller's outStream is wrapped
                 // only when armoring, and the original stream is left open for the caller to

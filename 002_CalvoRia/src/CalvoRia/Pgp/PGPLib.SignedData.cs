@@ -33,16 +33,16 @@ namespace CalvoRia.Pgp
             }
 
 
-            Stream encOut = Stream.Null;
+            Stream rawOutputStream = Stream.Null;
             Stream _out = outputStream;
 
             // Ascii Armor (Base64 encoding) will be applied if requested
             if (asciiArmor)
             {
-                // The caller's stream is kept in encOut, and every packet below is written through
+                // The caller's stream is kept in rawOutputStream, and every packet below is written through
                 // the armoring wrapper instead.
-                encOut = _out;
-                _out = new ArmoredOutputStream(encOut);
+                rawOutputStream = _out;
+                _out = new ArmoredOutputStream(rawOutputStream);
                 // The version header is set before any packet is written, so it is part of the
                 // armor header block.
                 SetAsciiVersionHeader(_out);
@@ -198,15 +198,15 @@ namespace CalvoRia.Pgp
 
             PgpSignatureGenerator signatureGenerator = null;
 
-            Stream encOut = Stream.Null;
+            Stream rawOutputStream = Stream.Null;
 
             // Ascii Armor (Base64 encoding) will be applied if requested
             if (armor)
             {
-                encOut = outputStream;
-                // From here on, outputStream refers to the armoring wrapper and encOut holds the
+                rawOutputStream = outputStream;
+                // From here on, outputStream refers to the armoring wrapper and rawOutputStream holds the
                 // caller's stream.
-                outputStream = new ArmoredOutputStream(encOut);
+                outputStream = new ArmoredOutputStream(rawOutputStream);
                 SetAsciiVersionHeader(outputStream);
             }
 
@@ -393,15 +393,15 @@ namespace CalvoRia.Pgp
 
             PgpSignatureGenerator signatureGenerator = null;
 
-            Stream encOut = null;
+            Stream rawOutputStream = null;
 
             // Ascii Armor (Base64 encoding) will be applied if requested
             if (armor)
             {
-                encOut = outputStream;
+                rawOutputStream = outputStream;
                 // From here on, outputStream refers to the armoring wrapper that the outer finally
                 // closes.
-                outputStream = new ArmoredOutputStream(encOut);
+                outputStream = new ArmoredOutputStream(rawOutputStream);
                 SetAsciiVersionHeader(outputStream);
             }
 
@@ -663,7 +663,7 @@ namespace CalvoRia.Pgp
             return literalDataFileName;
         }
 
-        private string[] ParseLiteralDataVersion3To(PgpLiteralData ld, PgpSignature ops, string folderName)
+        private string[] ParseLiteralDataVersion3To(PgpLiteralData ld, PgpSignature signature, string folderName)
         {
             String literalDataFileName = ld.FileName;
 
@@ -677,7 +677,7 @@ namespace CalvoRia.Pgp
                 string outputFileName = Path.Combine(folderName, Path.GetFileName(literalDataFileName));
                 using (Stream fOut = File.Create(outputFileName)) {
                     // The using block closes the created file even when copying throws.
-                    ParseLiteralDataVersion3(ld, ops, fOut);
+                    ParseLiteralDataVersion3(ld, signature, fOut);
                     return new[]{outputFileName};
                 }
             }

@@ -122,11 +122,11 @@ namespace CalvoRia.Pgp
 			// by the public-key overloads.
 			Stream inputStream = new MemoryStream(Encoding.UTF8.GetBytes(signedString));
 			var outputStream = new MemoryStream(1024 * 1024);
-			bool aux = VerifyStream(inputStream, keyStore, outputStream);
+			bool isVerified = VerifyStream(inputStream, keyStore, outputStream);
 
 			byte[] temp = outputStream.ToArray();
 			plainText = Encoding.UTF8.GetString(temp, 0, temp.Length);
-			return aux;
+			return isVerified;
 		}
 
 		/// <summary>
@@ -146,8 +146,8 @@ namespace CalvoRia.Pgp
 			Stream inputStream = new MemoryStream(BaseLib.AsciiGetBytes(signedString));
 			// A null output stream means the signed content is not written anywhere; only the
 			// status is returned.
-			var final = VerifyStream(inputStream, publicKeyStream, null);
-			return final;
+			var isVerified = VerifyStream(inputStream, publicKeyStream, null);
+			return isVerified;
 		}
 
 		/// <summary>
@@ -630,18 +630,18 @@ namespace CalvoRia.Pgp
 		private void InternalEncryptFile(FileInfo dataFile, PgpPublicKey[] publicKeys, FileInfo outputFile, bool asciiArmor,
 			bool withIntegrityCheck, bool writePgpMarker)
 		{
-			Stream armoredOutputStream = null;
+			Stream outputFileStream = null;
 
 			// The output file is created before the try block. When armour is requested, the
 			// armour stream wraps the raw file stream.
-			Stream rawOutputStream = outputFile.Create();
+			Stream packetOut = outputFile.Create();
 
 			if (asciiArmor)
 			{
-				armoredOutputStream = rawOutputStream;
-				rawOutputStream = new ArmoredOutputStream(armoredOutputStream);
+				outputFileStream = packetOut;
+				packetOut = new ArmoredOutputStream(outputFileStream);
 
-				SetAsciiVersionHeader(rawOutputStream);
+				SetAsciiVersionHeader(packetOut);
 			}
 
 			try
@@ -661,8 +661,8 @@ namespace CalvoRia.Pgp
 				if (writePgpMarker)
 				{
 					// The marker is written in the clear, in front of the encrypted packet, which
-					// is why it goes to rawOutputStream and is flushed first.
-					var bOut = new BcpgOutputStream(rawOutputStream);
+					// is why it goes to packetOut and is flushed first.
+					var bOut = new BcpgOutputStream(packetOut);
 					writeMarker(bOut);
 					bOut.Flush();
 				}
@@ -676,7 +676,7 @@ namespace CalvoRia.Pgp
 					encryptedDataGenerator.AddMethod(publicKey);
 				}
 				// stream containing encrypted data
-				using (Stream cryptedOut = encryptedDataGenerator.Open(rawOutputStream, new byte[0x100000]))
+				using (Stream cryptedOut = encryptedDataGenerator.Open(packetOut, new byte[0x100000]))
 				{
 					var pgpLiteralDataGenerator = new PgpLiteralDataGenerator();
 
@@ -726,8 +726,8 @@ namespace CalvoRia.Pgp
 			{
 				// The armour stream is closed before the file stream it wraps, so its trailer is
 				// written before the file is closed.
-				BaseLib.CloseAsciiStream(rawOutputStream);
-				BaseLib.CloseAsciiStream(armoredOutputStream);
+				BaseLib.CloseAsciiStream(packetOut);
+				BaseLib.CloseAsciiStream(outputFileStream);
 			}
 		}
 
