@@ -143,9 +143,9 @@ namespace PFProcessObjects
         {
             // Seconds to milliseconds, e.g. 60 becomes 60,000 ms. Values above about 2,147,483
             // seconds overflow int.
-            int ProcessMaxRun = 1000 * _maxProcessRunSeconds;
-            DateTime StartTime = DateTime.MinValue;
-            DateTime TempTime = DateTime.MinValue;
+            int maxRunMilliseconds = 1000 * _maxProcessRunSeconds;
+            DateTime startTime = DateTime.MinValue;
+            DateTime now = DateTime.MinValue;
             TimeSpan deltaTime = TimeSpan.MinValue;
 
             bool hasProcessRunTooLong = false;
@@ -180,15 +180,15 @@ namespace PFProcessObjects
                 errReader.Start();
             }
             
-            StartTime = DateTime.Now;
+            startTime = DateTime.Now;
       
             // Must wait a bit for threads to launch before checking their state
             System.Threading.Thread.Sleep(1000);
 
             while (!oProcess.HasExited)
             {
-                TempTime = DateTime.Now;
-                deltaTime = TempTime.Subtract(StartTime);
+                now = DateTime.Now;
+                deltaTime = now.Subtract(startTime);
 
                 if (this._checkIfProcessWaitingForInput)
                 {
@@ -208,7 +208,7 @@ namespace PFProcessObjects
 
                 // Checked only once a second, so the program can run up to about a second past the
                 // limit.
-                if (deltaTime.TotalMilliseconds > ProcessMaxRun && ProcessMaxRun > 0)
+                if (deltaTime.TotalMilliseconds > maxRunMilliseconds && maxRunMilliseconds > 0)
                 {
                     oProcess.Kill();
                     hasProcessRunTooLong = true;
@@ -225,7 +225,7 @@ namespace PFProcessObjects
             {
                 _msg.Append("Process terminated after exceeding maximum allowed runtime. ");
                 _msg.Append("Max runtime: ");
-                _msg.Append(ProcessMaxRun.ToString("#,##0 ms"));
+                _msg.Append(maxRunMilliseconds.ToString("#,##0 ms"));
                 _msg.Append(System.Environment.NewLine);
             }
 
@@ -253,9 +253,9 @@ namespace PFProcessObjects
             // valid only after the program has exited.
             oProcess.WaitForExit();
             this._processExitCode = oProcess.ExitCode;
-            TempTime = DateTime.Now;
+            now = DateTime.Now;
 
-            deltaTime = TempTime.Subtract(StartTime);
+            deltaTime = now.Subtract(startTime);
             // Counted from just after Start, and includes up to one second of polling delay.
             _elapsedTime = deltaTime;
 

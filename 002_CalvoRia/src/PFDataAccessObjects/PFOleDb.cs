@@ -802,14 +802,14 @@ namespace PFDataAccessObjects
             // The target table must already exist and be named exactly dt.TableName.
             OleDbCommandBuilder cb = new OleDbCommandBuilder(da);
             da.InsertCommand = cb.GetInsertCommand();
-            string dbRemedyText = string.Empty;
+            string insertSql = string.Empty;
             // When the builder can only produce "DEFAULT VALUES", the INSERT is rebuilt with one
             // positional "?" per DataTable column, in column order.
             if (da.InsertCommand.CommandText.ToLower().Contains("default values"))
             {
-                dbRemedyText = this.BuildInsertScript(dt);
+                insertSql = this.BuildInsertScript(dt);
                 da.InsertCommand = null;
-                da.InsertCommand = new OleDbCommand(dbRemedyText, _conn);
+                da.InsertCommand = new OleDbCommand(insertSql, _conn);
                 for (int p = 0; p < dt.Columns.Count; p++)
                 {
                     OleDbParameter insParm = new OleDbParameter();
@@ -857,33 +857,33 @@ namespace PFDataAccessObjects
         /// Example: table T with columns A, B and C gives "INSERT INTO T (A, B, C) VALUES (?, ?,
         /// ?)". Names are not quoted, and the parameters bind by position.
         /// </summary>
-        private string BuildInsertScript(DataTable rdr)
+        private string BuildInsertScript(DataTable table)
         {
             System.Text.StringBuilder sql = new System.Text.StringBuilder();
             int i = 0;
-            int maxdims = rdr.Columns.Count - 1;
+            int lastColumnIndex = table.Columns.Count - 1;
             sql.Length = 0;
             sql.Append("INSERT INTO ");
-            sql.Append(rdr.TableName);
+            sql.Append(table.TableName);
             sql.Append(" ");
-            for (i = 0; i <= maxdims; i += 1)
+            for (i = 0; i <= lastColumnIndex; i += 1)
             {
                 if (i == 0)
                     sql.Append("(");
-                DataColumn dataColumn = rdr.Columns[i];
+                DataColumn dataColumn = table.Columns[i];
                 sql.Append(dataColumn.ColumnName);
-                if (i < maxdims)
+                if (i < lastColumnIndex)
                     sql.Append(", ");
                 else
                     sql.Append(")");
             }
             sql.Append(" VALUES ");
-            for (i = 0; i <= maxdims; i += 1)
+            for (i = 0; i <= lastColumnIndex; i += 1)
             {
                 if (i == 0)
                     sql.Append("(");
                 sql.Append("?");
-                if (i < maxdims)
+                if (i < lastColumnIndex)
                     sql.Append(", ");
                 else
                     sql.Append(")");

@@ -392,13 +392,13 @@ namespace PFFileSystemObjects {
         public bool AddFolderEx(string folderName, string searchPattern, bool includeSubFolders, int pathLevels) {
             bool success = false;
             string source_folder = folderName;
-            PFFileSpec fs = new PFFileSpec(searchPattern);
+            PFFileSpec fileSpec = new PFFileSpec(searchPattern);
             try {
                 if (!source_folder.EndsWith(Path.DirectorySeparatorChar.ToString())) { source_folder += Path.DirectorySeparatorChar; }
                 string[] files = Directory.GetFiles(source_folder);
 
                 foreach (string file in files) {
-                    if (fs.IsMatch(file)) {
+                    if (fileSpec.IsMatch(file)) {
                         /*
                          * We will use the lower-level C1Zip method 
                          * to obtain our desired goals (i.e. that of
@@ -740,7 +740,7 @@ namespace PFFileSystemObjects {
         public int ExtractWildcard(string searchPattern) {
             int extracted = 0;
             int fileCount = _zip.Entries.Count;
-            PFFileSpec fs = new PFFileSpec(searchPattern);
+            PFFileSpec fileSpec = new PFFileSpec(searchPattern);
             try {
                 if (fileCount > 0) {
                     for (int idx = 0; idx < fileCount; idx++) {
@@ -750,7 +750,7 @@ namespace PFFileSystemObjects {
                         * on the wildcard pattern.  This will be used to indicate whether
                         * the file should be extracted out of the ZIP file or not.
                         */
-                        if (fs.IsMatch(file.FileName)) {
+                        if (fileSpec.IsMatch(file.FileName)) {
                             GetEntryDestination(string.Empty, file.FileName);
                             _zip.Entries.Extract(file.FileName);
                             extracted++;
@@ -778,7 +778,7 @@ namespace PFFileSystemObjects {
             int extracted = 0;
             int fileCount = _zip.Entries.Count;
             string dest_file = string.Empty;
-            PFFileSpec fs = new PFFileSpec(searchPattern);
+            PFFileSpec fileSpec = new PFFileSpec(searchPattern);
             try {
                 if (fileCount > 0) {
                     for (int idx = 0; idx < fileCount; idx++) {
@@ -788,7 +788,7 @@ namespace PFFileSystemObjects {
                         * on the wildcard pattern.  This will be used to indicate whether
                         * the file should be extracted out of the ZIP file or not.
                         */
-                        if (fs.IsMatch(file.FileName)) {
+                        if (fileSpec.IsMatch(file.FileName)) {
                             dest_file = GetEntryDestination(destinationFolder, file.FileName);
                             _zip.Entries.Extract(file.FileName, dest_file);
                             extracted++;
@@ -946,7 +946,7 @@ namespace PFFileSystemObjects {
         public int RemoveWildcard(string searchPattern) {
             int removed = 0;
             string[] filesObtained = null;
-            PFFileSpec fs = new PFFileSpec(searchPattern);
+            PFFileSpec fileSpec = new PFFileSpec(searchPattern);
             try {
                 if (_zip.Entries.Count > 0) {
                     filesObtained = new string[_zip.Entries.Count];
@@ -959,7 +959,7 @@ namespace PFFileSystemObjects {
                         * on the wildcard pattern.  This will be used to indicate whether
                         * the file should be removed from the ZIP file or not.
                         */
-                        if (fs.IsMatch(filesObtained[i])) {
+                        if (fileSpec.IsMatch(filesObtained[i])) {
                             _zip.Entries.Remove(filesObtained[i]);
                             removed++;
                         }

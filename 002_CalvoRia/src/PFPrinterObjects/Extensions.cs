@@ -15,16 +15,16 @@ namespace PFPrinterObjects
         public static void DrawImbeddedImage<T>(this IEnumerable<T> list, Graphics g,
                 int pagewidth, int pageheight, Margins margins)
         {
-            foreach (T l in list)
+            foreach (T item in list)
             {
-                if (l is DGVPrinter.ImbeddedImage)
+                if (item is DGVPrinter.ImbeddedImage)
                 {
-                    DGVPrinter.ImbeddedImage EachInst = (DGVPrinter.ImbeddedImage)Convert.ChangeType(l, typeof(DGVPrinter.ImbeddedImage));
-                        g.DrawImage(EachInst.theImage,
+                    DGVPrinter.ImbeddedImage image = (DGVPrinter.ImbeddedImage)Convert.ChangeType(item, typeof(DGVPrinter.ImbeddedImage));
+                        g.DrawImage(image.theImage,
                             new Rectangle(
-                            EachInst.upperleft(pagewidth, pageheight, margins),
+                            image.upperleft(pagewidth, pageheight, margins),
                             new Size(
-                                EachInst.theImage.Width, EachInst.theImage.Height)));
+                                image.theImage.Width, image.theImage.Height)));
                 }
             }
         }

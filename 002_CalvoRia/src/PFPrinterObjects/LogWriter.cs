@@ -18,7 +18,7 @@ namespace PFPrinterObjects
         {
             StringBuilder sb = new StringBuilder();
 
-            sb.Append(System.DateTime.Now.ToShortDateString().ToString());
+            sb.Append(System.DateTime.Now.ToShortDateString());
             sb.Append("-");
             sb.Append(System.DateTime.Now.ToLongTimeString().ToString());
             sb.Append(", ");

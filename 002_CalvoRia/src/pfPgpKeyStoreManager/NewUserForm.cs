@@ -12,7 +12,7 @@ namespace pfPgpKeyStoreManager
     {
         #region Private Member Variables
         private MainForm _frm;
-        private KeyListForm _klf;
+        private KeyListForm _keyListForm;
         #endregion
 
         #region Constructors
@@ -20,7 +20,7 @@ namespace pfPgpKeyStoreManager
         {
             InitializeComponent();
             _frm = frm;
-            _klf = klf;
+            _keyListForm = klf;
             this.Text = StaticKeysSection.Settings.PopUpFormCaption;
             txtNewUserPassword.UseSystemPasswordChar = Settings.Default.HidePasswords;
         }
@@ -32,8 +32,8 @@ namespace pfPgpKeyStoreManager
             if (_frm._appProcessor.CreateKeyPair(_frm, _frm._km, txtNewUserId.Text, _frm.txtExpirationDate.Text, _frm.cboKeyType, _frm.cboKeySize,
                 txtNewUserPassword.Text, _frm.chklistCypher, _frm.chklistHash, _frm.chklistCompression))
             {
-                _klf.listviewKeys.Items.Clear();
-                _frm._appProcessor.LoadKeyListForm(_klf, _frm);
+                _keyListForm.listviewKeys.Items.Clear();
+                _frm._appProcessor.LoadKeyListForm(_keyListForm, _frm);
                 this.DialogResult = DialogResult.OK;
             }
         }

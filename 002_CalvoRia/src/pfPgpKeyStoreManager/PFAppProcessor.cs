@@ -66,25 +66,25 @@ namespace pfPgpKeyStoreManager
         {
             PFProcessObjects.PFProcess p = new PFProcessObjects.PFProcess();
 
-            string cedAssemblyFolder = AppGlobals.AppInfo.CurrentEntryAssemblyDirectory;
-            string msAppconfigExe = AppGlobals.AppInfo.CurrentEntryAssembly;
-            string appConfigManagerPath = Path.Combine(cedAssemblyFolder, _appConfigManagerExe);
+            string entryAssemblyFolder = AppGlobals.AppInfo.CurrentEntryAssemblyDirectory;
+            string entryAssemblyPath = AppGlobals.AppInfo.CurrentEntryAssembly;
+            string appConfigManagerPath = Path.Combine(entryAssemblyFolder, _appConfigManagerExe);
 
             bool isConfigManagerInstalled = false;
 
             string pfKeyStoreSettingsOrigFile;
-            pfKeyStoreSettingsOrigFile = Path.Combine(cedAssemblyFolder, "pfKeyStoreSettingsOrig.xml");
+            pfKeyStoreSettingsOrigFile = Path.Combine(entryAssemblyFolder, "pfKeyStoreSettingsOrig.xml");
 
 
             try
             {
                 // Each argument is quoted so that paths containing spaces reach the editor as
                 // single arguments.
-                p.Arguments = "\"" + msAppconfigExe + "\" \"" + _helpFilePath + "\" \"Change an Application Setting\" \"" + pfKeyStoreSettingsOrigFile + "\"";
+                p.Arguments = "\"" + entryAssemblyPath + "\" \"" + _helpFilePath + "\" \"Change an Application Setting\" \"" + pfKeyStoreSettingsOrigFile + "\"";
                 if (File.Exists(appConfigManagerPath))
                 {
                     isConfigManagerInstalled = true;
-                    p.WorkingDirectory = cedAssemblyFolder;
+                    p.WorkingDirectory = entryAssemblyFolder;
                     p.ExecutableToRun = appConfigManagerPath;
 
                 }
@@ -116,7 +116,7 @@ namespace pfPgpKeyStoreManager
                     // the code to actually show the configuration manager was not found, display message and exit
                     _msg.Length = 0;
                     _msg.Append("Unable to find Application Configuration Manager Application in current app folder: ");
-                    _msg.Append(cedAssemblyFolder);
+                    _msg.Append(entryAssemblyFolder);
                     throw new Exception(_msg.ToString());
                 }
                 p.CreateNoWindow = true;
@@ -166,24 +166,24 @@ namespace pfPgpKeyStoreManager
             {
                 keystoreFile = frm._saveSelectionsFile;
                 //  Prompt user to enter file password
-                AppGlobals.InputBox howManyDigitsBox = new AppGlobals.InputBox();
-                DialogResult titleBoxResult = DialogResult.None;
+                AppGlobals.InputBox passwordBox = new AppGlobals.InputBox();
+                DialogResult passwordDialogResult = DialogResult.None;
                 bool loopAgain = true;
                 _msg.Length = 0;
                 _msg.Append("Specify password for ");
                 _msg.Append(keystoreFile);
                 _msg.Append(":");
-                howManyDigitsBox.InputTextLabel = _msg.ToString();
-                howManyDigitsBox.Caption = "Key Store Password Prompt";
-                howManyDigitsBox.OkButtonText = "OK";
+                passwordBox.InputTextLabel = _msg.ToString();
+                passwordBox.Caption = "Key Store Password Prompt";
+                passwordBox.OkButtonText = "OK";
                 // The prompt repeats until a store is created or the user cancels; a wrong path or
                 // password only shows an alert and asks again.
                 while (loopAgain)
                 {
-                    titleBoxResult = howManyDigitsBox.ShowDialog();
-                    if (titleBoxResult == DialogResult.OK)
+                    passwordDialogResult = passwordBox.ShowDialog();
+                    if (passwordDialogResult == DialogResult.OK)
                     {
-                        keystorePassword = howManyDigitsBox.InputText;
+                        keystorePassword = passwordBox.InputText;
                         //Use PGPKeyManager to construct file, create new file.
                         PFPgpEncryptionObjects.PGPKeyManager km = null;
                         try
@@ -249,24 +249,24 @@ namespace pfPgpKeyStoreManager
             {
                 keystoreFile = frm._saveSelectionsFile;
                 //  Prompt user to enter file password
-                AppGlobals.InputBox howManyDigitsBox = new AppGlobals.InputBox();
-                DialogResult titleBoxResult = DialogResult.None;
+                AppGlobals.InputBox passwordBox = new AppGlobals.InputBox();
+                DialogResult passwordDialogResult = DialogResult.None;
                 bool loopAgain = true;
                 _msg.Length = 0;
                 _msg.Append("Specify password for ");
                 _msg.Append(keystoreFile);
                 _msg.Append(":");
-                howManyDigitsBox.InputTextLabel = _msg.ToString();
-                howManyDigitsBox.Caption = "Key Store Password Prompt";
-                howManyDigitsBox.OkButtonText = "OK";
+                passwordBox.InputTextLabel = _msg.ToString();
+                passwordBox.Caption = "Key Store Password Prompt";
+                passwordBox.OkButtonText = "OK";
                 // The prompt repeats until the store opens or the user cancels, so a wrong
                 // password can be retried without reselecting the file.
                 while (loopAgain)
                 {
-                    titleBoxResult = howManyDigitsBox.ShowDialog();
-                    if (titleBoxResult == DialogResult.OK)
+                    passwordDialogResult = passwordBox.ShowDialog();
+                    if (passwordDialogResult == DialogResult.OK)
                     {
-                        keystorePassword = howManyDigitsBox.InputText;
+                        keystorePassword = passwordBox.InputText;
                         //Use PGPKeyManager to construct file reference file.
                         PFPgpEncryptionObjects.PGPKeyManager km = null;
                         try

@@ -21,7 +21,7 @@ namespace CalvoRia.BC
         /// </summary>
         private readonly byte[] randomPrefixBytes;
         private readonly BcpgInputStream bcpgInput;
-        internal Stream encStream;
+        internal Stream decryptedStream;
 
         /// <summary>
         /// Matches the 8-byte IDEA block size. The prefix read is this plus the 2 check bytes.
@@ -82,17 +82,17 @@ namespace CalvoRia.BC
                 // No algorithm byte is read from the packet.
                 SymmetricKeyAlgorithmTag keyAlgorithm = SymmetricKeyAlgorithmTag.Idea;
                 
-                IBufferedCipher c = CipherUtilities.GetCipher(PgpUtilities.GetSymmetricCipherName(keyAlgorithm) + "/CFB/NoPadding");
+                IBufferedCipher prefixCipher = CipherUtilities.GetCipher(PgpUtilities.GetSymmetricCipherName(keyAlgorithm) + "/CFB/NoPadding");
                 // The prefix is decrypted starting from an all-zero IV.
-                c.Init(false, new ParametersWithIV(key, new byte[c.GetBlockSize()]));
+                prefixCipher.Init(false, new ParametersWithIV(key, new byte[prefixCipher.GetBlockSize()]));
 
                 // With an 8-byte block, the 10 prefix bytes come back as 8 here and the last 2
                 // from DoFinal.
-                byte[] randomPrefix = c.ProcessBytes(this.randomPrefixBytes);
+                byte[] randomPrefix = prefixCipher.ProcessBytes(this.randomPrefixBytes);
 
-                byte[] checksumm = c.DoFinal();
+                byte[] checkBytes = prefixCipher.DoFinal();
 
-                if (2 < checksumm.Length)
+                if (2 < checkBytes.Length)
                 {
                     throw new EndOfStreamException("unexpected end of stream.");
                 }
@@ -100,20 +100,20 @@ namespace CalvoRia.BC
                 // A matching pass phrase makes the last two random bytes reappear as the two check
                 // bytes.
                 bool isQuickCheckSuccess =
-                    randomPrefix[randomPrefix.Length - 2] == checksumm[0] &&
-                    randomPrefix[randomPrefix.Length - 1] == checksumm[1];
+                    randomPrefix[randomPrefix.Length - 2] == checkBytes[0] &&
+                    randomPrefix[randomPrefix.Length - 1] == checkBytes[1];
 
                 //
                 // some versions of PGP appear to produce 0 for the extra
                 // bytes rather than repeating the two previous bytes
                 //
-                bool isQuickCheckZero = checksumm[0] == 0 && checksumm[1] == 0;
+                bool isQuickCheckZero = checkBytes[0] == 0 && checkBytes[1] == 0;
 
                 if (!isQuickCheckSuccess && !isQuickCheckZero)
                 {
                     throw new PgpDataValidationException("quick check failed.");
                 }               
-                byte[] keyIv = new byte[c.GetBlockSize()];
+                byte[] keyIv = new byte[prefixCipher.GetBlockSize()];
                 // The second cipher starts from the last 8 encrypted prefix bytes, at offset 10 -
                 // 8 = 2, so the body decrypts in step after the check bytes.
                 Array.Copy(this.randomPrefixBytes, this.randomPrefixBytes.Length - keyIv.Length, keyIv, 0, keyIv.Length);
@@ -123,14 +123,14 @@ namespace CalvoRia.BC
                 // following the checksum.  However we want the following block as the iv
                 // even in the standard case so we need to use the extra instance as above.
                 //
-                IBufferedCipher c2 = CipherUtilities.GetCipher(PgpUtilities.GetSymmetricCipherName(keyAlgorithm) + "/CFB/NoPadding");
-                c2.Init(false, new ParametersWithIV(key, keyIv));
+                IBufferedCipher bodyCipher = CipherUtilities.GetCipher(PgpUtilities.GetSymmetricCipherName(keyAlgorithm) + "/CFB/NoPadding");
+                bodyCipher.Init(false, new ParametersWithIV(key, keyIv));
 
                 // Wrap is found by name through reflection, so this depends on that private method
                 // existing in the referenced Bouncy Castle build. A failure here reaches the
                 // caller as the wrapped PgpException below.
-                this.encStream = (BcpgInputStream)ReflectionUtils.CallPrivateStaticMethod(typeof(BcpgInputStream), "Wrap", new CipherStream(GetInputStream(), c2, null));
-                return encStream;
+                this.decryptedStream = (BcpgInputStream)ReflectionUtils.CallPrivateStaticMethod(typeof(BcpgInputStream), "Wrap", new CipherStream(GetInputStream(), bodyCipher, null));
+                return decryptedStream;
             }
             catch (PgpException e)
             {

@@ -562,12 +562,12 @@ namespace CalvoRia.Pgp
         /// <summary>
         /// Internal helper method that assigns a designated revoker to a public key
         /// </summary>
-        /// <param name="publicKey">The key that should be assigned a designated revoker</param>
-        /// <param name="privateKey">The private key of the owner of the public key</param>
+        /// <param name="publicRing">The key that should be assigned a designated revoker</param>
+        /// <param name="secretRing">The private key of the owner of the public key</param>
         /// <param name="privateKeyPassword">The password of the private key</param>
-        /// <param name="revokerPublicKey">The public key of the new revoker to be assigned to publicKey</param>
+        /// <param name="revokerPublicRing">The public key of the new revoker to be assigned to publicRing</param>
         /// <returns>The public key ring with the assigned designated revoker</returns>
-        private PgpPublicKeyRing InternalAssignDesignatedRevoker(PgpPublicKeyRing publicKey, PgpSecretKeyRing privateKey, string privateKeyPassword, PgpPublicKeyRing revokerPublicKey)
+        private PgpPublicKeyRing InternalAssignDesignatedRevoker(PgpPublicKeyRing publicRing, PgpSecretKeyRing secretRing, string privateKeyPassword, PgpPublicKeyRing revokerPublicRing)
         {
             PgpSignatureSubpacketGeneratorExtended hashedGenerator = new PgpSignatureSubpacketGeneratorExtended();
             hashedGenerator.SetSignatureCreationTime(false, DateTime.UtcNow);
@@ -576,32 +576,32 @@ namespace CalvoRia.Pgp
             hashedGenerator.SetRevocable(false, false);
             // The subpacket stores the revoker's algorithm and full fingerprint.
             // RevokeWithDisignatedRevokerHelper later matches the revoker by this fingerprint.
-            hashedGenerator.SetRevocationKey(false, (byte)revokerPublicKey.GetPublicKey().Algorithm,
-                revokerPublicKey.GetPublicKey().GetFingerprint());
+            hashedGenerator.SetRevocationKey(false, (byte)revokerPublicRing.GetPublicKey().Algorithm,
+                revokerPublicRing.GetPublicKey().GetFingerprint());
 
             PgpSignatureSubpacketGeneratorExtended unhashedGenerator = new PgpSignatureSubpacketGeneratorExtended();
             // The issuer id is the target ring's master key id, placed in the unhashed area.
-            unhashedGenerator.SetIssuerKeyID(false, publicKey.GetPublicKey().KeyId);
+            unhashedGenerator.SetIssuerKeyID(false, publicRing.GetPublicKey().KeyId);
 
             // The generator takes the algorithm of the secret ring's master key, which must be the
             // key behind GetSecretKey for signing to succeed. The hash is fixed at SHA-1.
-            PgpSignatureGenerator sigGenerator = new PgpSignatureGenerator(privateKey.GetPublicKey().Algorithm, HashAlgorithmTag.Sha1);
+            PgpSignatureGenerator sigGenerator = new PgpSignatureGenerator(secretRing.GetPublicKey().Algorithm, HashAlgorithmTag.Sha1);
             // A DirectKey signature over the master key carries the designation. The password must
             // unlock the secret ring's first secret key.
-            sigGenerator.InitSign(PgpSignature.DirectKey, BaseLib.ExtractPrivateKey(privateKey.GetSecretKey(), privateKeyPassword));
+            sigGenerator.InitSign(PgpSignature.DirectKey, BaseLib.ExtractPrivateKey(secretRing.GetSecretKey(), privateKeyPassword));
             sigGenerator.SetHashedSubpackets(hashedGenerator.Generate());
             sigGenerator.SetUnhashedSubpackets(unhashedGenerator.Generate());
 
             // The certification covers only the target's master key, with no user id.
-            PgpSignature certification = sigGenerator.GenerateCertification(publicKey.GetPublicKey());
-            PgpPublicKey changedPublicKey = PgpPublicKey.AddCertification(publicKey.GetPublicKey(), certification);
+            PgpSignature certification = sigGenerator.GenerateCertification(publicRing.GetPublicKey());
+            PgpPublicKey changedPublicKey = PgpPublicKey.AddCertification(publicRing.GetPublicKey(), certification);
 
             // Rings are immutable, so the master key is swapped by building new rings. The
             // certified copy replaces the old entry.
-            publicKey = PgpPublicKeyRing.RemovePublicKey(publicKey, publicKey.GetPublicKey());
-            publicKey = PgpPublicKeyRing.InsertPublicKey(publicKey, changedPublicKey);
+            publicRing = PgpPublicKeyRing.RemovePublicKey(publicRing, publicRing.GetPublicKey());
+            publicRing = PgpPublicKeyRing.InsertPublicKey(publicRing, changedPublicKey);
 
-            return publicKey;
+            return publicRing;
         }
 
         /// <summary>
@@ -609,12 +609,12 @@ namespace CalvoRia.Pgp
         /// </summary>
         /// <param name="pubRing">The public key ring to be revoked</param>
         /// <param name="pubKey">The revoked public key</param>
-        /// <param name="privKey">The private key of the revoked public key</param>
-        /// <param name="privateKeyPassword">The password for privKey</param>
+        /// <param name="secretRing">The private key of the revoked public key</param>
+        /// <param name="privateKeyPassword">The password for secretRing</param>
         /// <param name="reason">The reason of revocation</param>
         /// <param name="description">A humen readable description of the revocation</param>
         /// <returns>Returns the reovked public key</returns>
-        private PgpPublicKeyRing RevokeKeyHelper(PgpPublicKeyRing pubRing, PgpPublicKey pubKey, PgpSecretKeyRing privKey,
+        private PgpPublicKeyRing RevokeKeyHelper(PgpPublicKeyRing pubRing, PgpPublicKey pubKey, PgpSecretKeyRing secretRing,
             string privateKeyPassword, byte reason, string description)
         {
             PgpSignatureSubpacketGeneratorExtended hashedGenerator = new PgpSignatureSubpacketGeneratorExtended();
@@ -625,22 +625,22 @@ namespace CalvoRia.Pgp
             PgpSignatureSubpacketGeneratorExtended unhashedGenerator = new PgpSignatureSubpacketGeneratorExtended();
             // The issuer id is the key id of the secret ring's first secret key. It goes unhashed,
             // the place the certificate readers look.
-            unhashedGenerator.SetIssuerKeyID(false, privKey.GetSecretKey().KeyId);
+            unhashedGenerator.SetIssuerKeyID(false, secretRing.GetSecretKey().KeyId);
 
             // The algorithm comes from the secret ring's signing key, which may differ from the
             // algorithm of the key being revoked.
-            PgpSignatureGenerator sigGenerator = new PgpSignatureGenerator(privKey.GetSecretKey().PublicKey.Algorithm, HashAlgorithmTag.Sha1);
+            PgpSignatureGenerator sigGenerator = new PgpSignatureGenerator(secretRing.GetSecretKey().PublicKey.Algorithm, HashAlgorithmTag.Sha1);
 
             // A master key gets KeyRevocation; a subkey gets SubkeyRevocation.
             if (pubKey.IsMasterKey)
             {
                 sigGenerator.InitSign(PgpSignature.KeyRevocation, BaseLib.ExtractPrivateKey(
-                    privKey.GetSecretKey(), privateKeyPassword));
+                    secretRing.GetSecretKey(), privateKeyPassword));
             }
             else
             {
                 sigGenerator.InitSign(PgpSignature.SubkeyRevocation, BaseLib.ExtractPrivateKey(
-                    privKey.GetSecretKey(), privateKeyPassword));
+                    secretRing.GetSecretKey(), privateKeyPassword));
             }
 
             sigGenerator.SetHashedSubpackets(hashedGenerator.Generate());
@@ -662,7 +662,7 @@ namespace CalvoRia.Pgp
         /// <summary>
         /// Internal helper method for creating a revocation certificate text string
         /// </summary>
-        private string CreateRevocationCertificateHelper(PgpSecretKeyRing certKey, string privateKeyPassword, byte reason, string description)
+        private string CreateRevocationCertificateHelper(PgpSecretKeyRing certifyingRing, string privateKeyPassword, byte reason, string description)
         {
             PgpSignatureSubpacketGeneratorExtended hashedGenerator = new PgpSignatureSubpacketGeneratorExtended();
             hashedGenerator.SetSignatureCreationTime(false, DateTime.UtcNow);
@@ -673,20 +673,20 @@ namespace CalvoRia.Pgp
             PgpSignatureSubpacketGeneratorExtended unhashedGenerator = new PgpSignatureSubpacketGeneratorExtended();
             // The issuer key id goes in the unhashed area. The certificate-reading helpers look
             // for it there; a certificate without it would never match.
-            unhashedGenerator.SetIssuerKeyID(false, certKey.GetPublicKey().KeyId);
+            unhashedGenerator.SetIssuerKeyID(false, certifyingRing.GetPublicKey().KeyId);
 
-            PgpSignatureGenerator sigGenerator = new PgpSignatureGenerator(certKey.GetPublicKey().Algorithm, HashAlgorithmTag.Sha1);
+            PgpSignatureGenerator sigGenerator = new PgpSignatureGenerator(certifyingRing.GetPublicKey().Algorithm, HashAlgorithmTag.Sha1);
 
             // This always makes a KeyRevocation, even when the secret ring's first secret key is
             // not the master.
-            sigGenerator.InitSign(PgpSignature.KeyRevocation, BaseLib.ExtractPrivateKey(certKey.GetSecretKey(), privateKeyPassword));
+            sigGenerator.InitSign(PgpSignature.KeyRevocation, BaseLib.ExtractPrivateKey(certifyingRing.GetSecretKey(), privateKeyPassword));
 
             sigGenerator.SetHashedSubpackets(hashedGenerator.Generate());
             sigGenerator.SetUnhashedSubpackets(unhashedGenerator.Generate());
 
             // The certification covers the certifying ring's own master key, so the certificate
             // revokes the key that signed it.
-            PgpSignature certification = sigGenerator.GenerateCertification(certKey.GetPublicKey());
+            PgpSignature certification = sigGenerator.GenerateCertification(certifyingRing.GetPublicKey());
 
             /*
              * Write armored revocation certificate and return it
@@ -750,8 +750,8 @@ namespace CalvoRia.Pgp
                             // The issuer id is read from the unhashed subpackets, where this class
                             // writes it. A signature that carries it only in the hashed area is
                             // skipped.
-                            PgpSignatureSubpacketVector hashed = certificateSignature.GetUnhashedSubPackets();
-                            SignatureSubpacket subpacket = hashed.GetSubpacket(SignatureSubpacketTag.IssuerKeyId);
+                            PgpSignatureSubpacketVector unhashed = certificateSignature.GetUnhashedSubPackets();
+                            SignatureSubpacket subpacket = unhashed.GetSubpacket(SignatureSubpacketTag.IssuerKeyId);
 
                             // sometimes the issuer tag is not present - defer to later tests
                             if (subpacket != null)
@@ -852,8 +852,8 @@ namespace CalvoRia.Pgp
 
                         if (certificateSignature.SignatureType == PgpSignature.KeyRevocation)
                         {
-                            PgpSignatureSubpacketVector hashed = certificateSignature.GetUnhashedSubPackets();
-                            SignatureSubpacket subpacket = hashed.GetSubpacket(SignatureSubpacketTag.IssuerKeyId);
+                            PgpSignatureSubpacketVector unhashed = certificateSignature.GetUnhashedSubPackets();
+                            SignatureSubpacket subpacket = unhashed.GetSubpacket(SignatureSubpacketTag.IssuerKeyId);
 
                             // sometimes the issuer tag is not present - defer to later tests
                             if (subpacket != null)
@@ -995,12 +995,12 @@ namespace CalvoRia.Pgp
         /// Revokes a key signed by its "Designated Revoker"
         /// </summary>
         /// <param name="pubRing">The public key to be revoked</param>
-        /// <param name="revKey">The private key of the "Designated Revoker" to be used to revoke the pubRing public key</param>
-        /// <param name="revokerPassword">The password of the revKey private key</param>
+        /// <param name="revokerRing">The private key of the "Designated Revoker" to be used to revoke the pubRing public key</param>
+        /// <param name="revokerPassword">The password of the revokerRing private key</param>
         /// <param name="reason">Reason of revocation</param>
         /// <param name="description">A humen readable description of the revocation</param>
         /// <returns>Returns the revoked public key</returns>
-        private PgpPublicKeyRing RevokeWithDisignatedRevokerHelper(PgpPublicKeyRing pubRing, PgpSecretKeyRing revKey, string revokerPassword,
+        private PgpPublicKeyRing RevokeWithDisignatedRevokerHelper(PgpPublicKeyRing pubRing, PgpSecretKeyRing revokerRing, string revokerPassword,
             byte reason, string description)
         {
             // iterate trough the direct key signatures of the targeted key
@@ -1030,24 +1030,24 @@ namespace CalvoRia.Pgp
 
                     // see if this is the right revoker
                     byte[] revokersFingerprint = revoker.GetFingerprint();
-                    byte[] revKeysFingerprint = revKey.GetPublicKey().GetFingerprint();
+                    byte[] revKeysFingerprint = revokerRing.GetPublicKey().GetFingerprint();
 
                     // check if key's fingerprint matches
                     if (revokersFingerprint.Length == revKeysFingerprint.Length)
                     {
-                        bool uIDMatches = true;
+                        bool fingerprintMatches = true;
                         for (int i = 0; i < revokersFingerprint.Length; ++i)
                         {
                             if (revokersFingerprint[i] != revKeysFingerprint[i])
                             {
-                                uIDMatches = false;
+                                fingerprintMatches = false;
                                 break;
                             }
                         }
 
                         // The whole fingerprint must match byte for byte; a matching key id alone
                         // is not enough.
-                        revSigFound = uIDMatches;
+                        revSigFound = fingerprintMatches;
                     }
                 }
 
@@ -1064,7 +1064,7 @@ namespace CalvoRia.Pgp
             {
                 // The message shows the revoker fingerprint as hex, which is what was compared.
                 throw new PgpException("Target key has no designated revoker signature with fingerprint: " +
-                    BaseLib.UTF8GetString(Org.BouncyCastle.Utilities.Encoders.Hex.Encode(revKey.GetPublicKey().GetFingerprint())));
+                    BaseLib.UTF8GetString(Org.BouncyCastle.Utilities.Encoders.Hex.Encode(revokerRing.GetPublicKey().GetFingerprint())));
             }
 
             PgpSignatureSubpacketGeneratorExtended hashedGenerator = new PgpSignatureSubpacketGeneratorExtended();
@@ -1074,14 +1074,14 @@ namespace CalvoRia.Pgp
             PgpSignatureSubpacketGeneratorExtended unhashedGenerator = new PgpSignatureSubpacketGeneratorExtended();
             // The issuer is the revoker's key id, not the target's, so readers can find the
             // revoker's key to verify it.
-            unhashedGenerator.SetIssuerKeyID(false, revKey.GetPublicKey().KeyId);
+            unhashedGenerator.SetIssuerKeyID(false, revokerRing.GetPublicKey().KeyId);
 
-            PgpSignatureGenerator sigGenerator = new PgpSignatureGenerator(revKey.GetPublicKey().Algorithm, HashAlgorithmTag.Sha1);
+            PgpSignatureGenerator sigGenerator = new PgpSignatureGenerator(revokerRing.GetPublicKey().Algorithm, HashAlgorithmTag.Sha1);
 
             // This is a KeyRevocation made with the revoker's secret key over the target ring's
             // master key. Whether it is honored depends on the designated-revoker signature found
             // above.
-            sigGenerator.InitSign(PgpSignature.KeyRevocation, BaseLib.ExtractPrivateKey(revKey.GetSecretKey(), revokerPassword));
+            sigGenerator.InitSign(PgpSignature.KeyRevocation, BaseLib.ExtractPrivateKey(revokerRing.GetSecretKey(), revokerPassword));
             sigGenerator.SetHashedSubpackets(hashedGenerator.Generate());
             sigGenerator.SetUnhashedSubpackets(unhashedGenerator.Generate());
 
