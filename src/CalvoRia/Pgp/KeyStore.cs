@@ -2230,7 +2230,7 @@ namespace CalvoRia.Pgp
 
             return GenerateKeyPair(keySize, userId, EC, password,
                     ToString(compressionTypes), ToString(hashingAlgorithmTypes),
-                        ToString(cipherTypes), ValidDays(activeTime));
+                        ToString(cipherTypes), ValidDays(activeTime, "validToDate"));
         }
 
         /// <summary>
@@ -2364,7 +2364,7 @@ namespace CalvoRia.Pgp
 
             return GenerateKeyPair(keySize, userId, keyAlgorithm.ToString(), password,
                     ToString(compressionTypes), ToString(hashingAlgorithmTypes),
-                        ToString(cipherTypes), ValidDays(activeTime));
+                        ToString(cipherTypes), ValidDays(activeTime, "validToDate"));
         }
 
          /// <summary>
@@ -2388,19 +2388,19 @@ namespace CalvoRia.Pgp
             // Same day rounding as the other expiring overloads.
             TimeSpan activeTime = validToDate.Subtract(DateTime.Now);
             return GenerateKeyPair(keySize, userId, keyAlgorithm, password, compressionTypes, hashingAlgorithmTypes,
-                   cipherTypes, ValidDays(activeTime));
+                   cipherTypes, ValidDays(activeTime, "validToDate"));
         }
 
         /// <summary>
         /// Whole days in activeTime, and at least one, as zero days or less would give a key that
-        /// never expires. A time not in the future is refused.
+        /// never expires. A time not in the future is refused, naming paramName as the cause.
         /// </summary>
-        private static long ValidDays(TimeSpan activeTime)
+        internal static long ValidDays(TimeSpan activeTime, string paramName)
         {
             long days = Math.Max(activeTime.Days, 1);
             if (activeTime <= TimeSpan.Zero)
             {
-                throw new ArgumentException("The expiration date must be in the future.", "validToDate");
+                throw new ArgumentException("The expiration date must be in the future.", paramName);
             }
             return days;
         }

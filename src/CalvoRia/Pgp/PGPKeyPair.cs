@@ -230,17 +230,12 @@ namespace CalvoRia.Pgp
             // and a date less than a day ahead gives 1, as 0 would mean no expiry. A date not in
             // the future is rejected.
             var validity = expirationDate.Subtract(DateTime.Now);
-            var validityDays = Math.Max(validity.Days, 1);
-            if (validity <= TimeSpan.Zero)
-            {
-                throw new ArgumentException("The expiration date must be in the future.", "expirationDate");
-            }
 
             var keyGenerator = KeyStore.CreateKeyRingGenerator(false, keySize, userId,
                 KeyAlgorithm.EC.ToString(), password,
                 KeyStore.ToString(compressionTypes),
                 KeyStore.ToString(hashingAlgorithmTypes),
-                KeyStore.ToString(cipherTypes), validityDays);
+                KeyStore.ToString(cipherTypes), KeyStore.ValidDays(validity, "expirationDate"));
 
             var privateKeyRing = keyGenerator.GenerateSecretKeyRing();
 
@@ -402,17 +397,12 @@ namespace CalvoRia.Pgp
             // call. Only whole days reach the generator, so 3 days and 23 hours gives 3, a date
             // less than a day ahead gives 1, and a date not in the future is rejected.
             var validity = expirationDate.Subtract(DateTime.Now);
-            var validityDays = Math.Max(validity.Days, 1);
-            if (validity <= TimeSpan.Zero)
-            {
-                throw new ArgumentException("The expiration date must be in the future.", "expirationDate");
-            }
 
             var keyGenerator = KeyStore.CreateKeyRingGenerator(false, keySize, userId,
                 keyAlgorithm.ToString(), password,
                 KeyStore.ToString(compressionTypes),
                 KeyStore.ToString(hashingAlgorithmTypes),
-                KeyStore.ToString(cipherTypes), validityDays);
+                KeyStore.ToString(cipherTypes), KeyStore.ValidDays(validity, "expirationDate"));
 
             var privateKeyRing = keyGenerator.GenerateSecretKeyRing();
 
