@@ -838,8 +838,15 @@ namespace pfPgpKeyStoreManager
                 newPassword = frm.txtNewPrivateKeyPassword.Text;
                 userId = frm.txtUserId.Text;
                 keyId = AppGlobals.AppTextGlobals.ConvertStringToLong(frm.txtKeyID.Text, -1);
+                // The old key ring is kept aside so that it can be put back if the new key pair
+                // cannot be created.
+                string oldKeyRingFile = Path.GetTempFileName();
                 try
                 {
+                    if (frm._km.KeyExists(userId))
+                    {
+                        frm._km.ExportKeyRing(oldKeyRingFile, userId, false);
+                    }
                     // DeleteKey shows its own confirmation; answering No leaves
                     // deleteExistingKeySuccessful false and nothing else happens, with no error
                     // shown.
@@ -856,10 +863,11 @@ namespace pfPgpKeyStoreManager
                             frm.txtPassword.Text, frm.chklistCypher, frm.chklistHash, frm.chklistCompression))
                         {
                             frm.txtPassword.Text = currentPassword;
+                            frm._km.ImportKey(oldKeyRingFile);
                             _msg.Length = 0;
                             _msg.Append("Password change failed for ");
                             _msg.Append(userId);
-                            _msg.Append(". The old key was deleted and a new key was not created.");
+                            _msg.Append(". A new key was not created and the old key was put back.");
                             frm.txtResultMessages.Text = _msg.ToString();
                             throw new Exception(_msg.ToString());
                         }
@@ -879,6 +887,10 @@ namespace pfPgpKeyStoreManager
                     _msg.Length = 0;
                     _msg.Append(AppGlobals.AppMessages.FormatErrorMessage(e));
                     AppGlobals.AppMessages.DisplayErrorMessage(_msg.ToString(), _saveErrorMessagesToAppLog);
+                }
+                finally
+                {
+                    File.Delete(oldKeyRingFile);
                 }
                 // The form is refilled from the store because the recreated key has a new key id;
                 // FillFormKeyInformationFields clears the password box, so the new password is

@@ -110,6 +110,11 @@ namespace Security.Tests
 
             Assert.Equal("pbe string", _pgp.DecryptStringPBE(_pgp.EncryptStringPBE("pbe string", "pass word"), "pass word"));
 
+            // a folder is packed into a temp tar, which is removed once encrypted
+            WriteFile("pbefolder/d.txt", "fourth");
+            _pgp.EncryptFolderPBE(new FileInfo(Path.Combine(_dir, "pbefolder")), "pass word", new FileInfo(Path.Combine(_dir, "pbefolder.pgp")), false, true);
+            Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), "pbefolder.tar")));
+
             // to a public key and a password: either one opens it
             MemoryStream encStream = new MemoryStream(), backStream = new MemoryStream();
             _pgp.EncryptStreamPBE(new MemoryStream(Encoding.UTF8.GetBytes("pbe stream")), Store.ExportPublicKeyStream(Bob), "pass word", encStream, false, true);

@@ -207,6 +207,11 @@ namespace Security.Tests
             store.SetTrust(_keys.Key.KeyId, TrustLevel.Trusted);
             Assert.True(store.IsTrusted(User));
             Assert.Equal(TrustLevel.Trusted, new KeyStore(store.FileName, "s").GetKey(User).Trust);
+
+            // made a trusted introducer through a partial user id, the key gains no user id of that text
+            KeyStore signer = _keys.NewStore();
+            signer.SignPublicKeyAsTrustedIntroducer("alice", _keys.Key.KeyId, Pass);
+            Assert.Equal(new[] { User }, signer.GetKey(_keys.Key.KeyId).UserIds);
         }
     }
 }

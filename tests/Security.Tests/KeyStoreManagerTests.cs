@@ -282,7 +282,13 @@ namespace Security.Tests
                 string oldKeyId = _frm.txtKeyID.Text;
                 _frm.txtPassword.Text = "keypw";
                 _frm.txtNewPrivateKeyPassword.Text = "newkeypw";
-                bool changed = false;
+                bool changed = true;
+                // a new key that can't be created (key size out of range) leaves the old key in the store
+                _frm.cboKeySize.Text = "512";
+                Answer(() => changed = _proc.ChangePrivateKeyPassword(_frm), "Yes", "OK", "OK", "OK");
+                Assert.False(changed);
+                Assert.Equal(oldKeyId, new PGPKeyManager(Path.Combine(_dir, "test.keystore"), "storepw").Keys.Single().KeyId.ToString());
+                _frm.cboKeySize.Text = "1024";
                 Answer(() => changed = _proc.ChangePrivateKeyPassword(_frm), "Yes", "OK", "OK", "OK");
                 Assert.True(changed);
                 PGPKeyInformation ki = new PGPKeyManager(Path.Combine(_dir, "test.keystore"), "storepw").Keys.Single();

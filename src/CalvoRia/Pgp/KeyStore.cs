@@ -2673,7 +2673,18 @@ namespace CalvoRia.Pgp
                 throw new WrongPrivateKeyException("No key found with Key Id: " + signingKeyUserId);
             }
 
-            InternalSignKeyAsTrustedIntroducer(pubRing, pubKey, userId, certKey, signingKeyPassword);
+            // userId may be a partial user id or a hex key id, so the key's own first user id is certified.
+            string keyUserId = "";
+
+            IEnumerator enumer = pubKey.GetUserIds().GetEnumerator();
+
+            while (enumer.MoveNext())
+            {
+                keyUserId = (string)enumer.Current;
+                break;
+            }
+
+            InternalSignKeyAsTrustedIntroducer(pubRing, pubKey, keyUserId, certKey, signingKeyPassword);
         }
 
 

@@ -47,9 +47,20 @@ public partial class PGPLib
 			tarWriter.close();
 			fileInfo = tempTarFile;
 		}
-		using Stream dataStream = fileInfo.OpenRead();
-		using Stream output = outputFile.Create();
-		EncryptStreamPBE(dataStream, fileInfo.Name, passphrase, output, asciiArmor, withIntegrityCheck);
+		try
+		{
+			using Stream dataStream = fileInfo.OpenRead();
+			using Stream output = outputFile.Create();
+			EncryptStreamPBE(dataStream, fileInfo.Name, passphrase, output, asciiArmor, withIntegrityCheck);
+		}
+		finally
+		{
+			// The temp tar of a folder is removed even when encryption throws.
+			if (fileInfo != dataFile)
+			{
+				fileInfo.Delete();
+			}
+		}
 	}
 
 	public void EncryptFolderPBE(FileInfo folder, string passphrase, FileInfo outputFile, bool asciiArmor, bool withIntegrityCheck)

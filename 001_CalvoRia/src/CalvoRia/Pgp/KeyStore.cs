@@ -2493,8 +2493,7 @@ namespace CalvoRia.Pgp
 
 
 
-            // Certifies the userId argument, not the first user id found above.
-            InternalSignKeyAsTrustedIntroducer(pubRing, pubKey, userId, certKey, signingKeyPassword);
+            InternalSignKeyAsTrustedIntroducer(pubRing, pubKey, currentUserId, certKey, signingKeyPassword);
         }
 
         #endregion
