@@ -127,6 +127,10 @@ namespace Security.Tests
             Assert.Equal(new[] { _f.KeyId }, inspect.ListEncryptionKeyIds(new FileInfo(pk)));
             Assert.Equal(new[] { _f.KeyId }, inspect.ListSigningKeyIds(new FileInfo(signed)));
             Assert.Equal(new[] { _f.KeyId }, inspect.ListSigningKeyIds(new FileInfo(both), new FileInfo(_f.PrivateKeyFile), CalvoRiaSignFixture.Password));
+            // signed and encrypted with no compression layer, the signer is listed too
+            _pgp.Compression = CompressionAlgorithm.UNCOMPRESSED;
+            _pgp.SignAndEncryptFile(data, _f.Store, CalvoRiaSignFixture.User, CalvoRiaSignFixture.Password, CalvoRiaSignFixture.User, both, false, true);
+            Assert.Equal(new[] { _f.KeyId }, inspect.ListSigningKeyIds(new FileInfo(both), new FileInfo(_f.PrivateKeyFile), CalvoRiaSignFixture.Password));
         }
 
         [Fact]
